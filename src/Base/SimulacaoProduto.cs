@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Input;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.Sensores.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Mathematics.Model.Dimensions;
@@ -431,6 +430,21 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
         }
     }
 
+    public bool Processando
+    {
+        get;
+        set
+        {
+            if (field == value)
+            {
+                return;
+            }
+
+            field = value;
+            OnPropertyChanged(nameof(Processando));
+        }
+    }
+
     public bool ValvulaGeralEstaAberta
     {
         get;
@@ -677,6 +691,8 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
 
         return CorStatus.Vermelho;
     }
+
+    partial void OnMetaErroDoseChanged();
 
     private void OnIdentidadeValvulaGeralChanged()
     {

@@ -1,0 +1,21 @@
+// Stand-in for the host's date type (Solribex.Mathematics): a local date and time to the second.
+namespace Solribex.Mathematics.Model.TimeDate;
+
+public readonly record struct Year(int Value)
+{
+    public override string ToString() => Value.ToString();
+}
+
+public readonly record struct CoarseSolribexEpochDateTime(DateTime Valor)
+{
+    public static CoarseSolribexEpochDateTime Now => FromDateTime(DateTime.Now);
+
+    public static CoarseSolribexEpochDateTime FromDateTime(DateTime dataHora) =>
+        new(new DateTime(dataHora.Ticks - dataHora.Ticks % TimeSpan.TicksPerSecond, dataHora.Kind));
+
+    public int Day => Valor.Day;
+    public int Month => Valor.Month;
+    public Year Year => new(Valor.Year);
+    public int Hour => Valor.Hour;
+    public int Minute => Valor.Minute;
+}
