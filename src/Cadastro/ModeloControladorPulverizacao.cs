@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Solribex.Framework.Aplicacao.Extensions;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Mapa.Mensagens.LayersImutaveis;
 using Solribex.Mapa.Mensagens.Mapas.Dados;
@@ -380,6 +379,16 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
         // Thread Principal
         protected override Task Controlando()
         {
+            // Consumption since the previous cycle: each product's measured flow (L/min) times the
+            // minutes elapsed, while the controller is on.
+            if (StatusControladorEditavel.Status)
+            {
+                var minutos = (StatusControladorEditavel.DataHora - StatusControlador.DataHora).Value / 60;
+                ConsumidoP1 += SensoresEditavel.VazaoLpmP1.Valor * minutos;
+                ConsumidoP2 += SensoresEditavel.VazaoLpmP2.Valor * minutos;
+                ConsumidoP3 += SensoresEditavel.VazaoLpmP3.Valor * minutos;
+            }
+
             // SensoresSecaoEditavel and StatusControladorEditavel.Secoes must each hold at least
             // as many entries as the device has sections, or the indexing throws.
             for (var cont = 0; cont < ((DispositivoControlando)DispositivoControlando).Secoes.Count; cont++)

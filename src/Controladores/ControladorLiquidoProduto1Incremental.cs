@@ -23,7 +23,6 @@ using Solribex;
 using Solribex.Threading;
 using Solribex.Validation;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Modelo;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Controladores;
@@ -304,6 +303,17 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
         if (notification.IdentidadeComponente != DispositivoControlando.ComponenteTeorico1.IdentidadeComponente)
             return Task.CompletedTask;
         controladorFluxoIncremental.Configuracao = notification.ConfiguracaoControladorFluxoIncremental;
+        return Task.CompletedTask;
+    }
+    private Task EventoEletronica(StatusControladorFluxoIncrementalAlterado notification, CancellationToken cancellationToken)
+    {
+        // Same filtering again: the cached status follows only this device's controller while
+        // not paused.
+        if (controladorFluxoIncremental == null || Pausado)
+            return Task.CompletedTask;
+        if (notification.IdentidadeComponente != DispositivoControlando.ComponenteTeorico1.IdentidadeComponente)
+            return Task.CompletedTask;
+        controladorFluxoIncremental.Status = notification.StatusControladorFluxoIncremental;
         return Task.CompletedTask;
     }
 

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Dependency;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho;
@@ -13,7 +12,6 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
-using Solribex.Maquina.Mensagens.ModuloControlador.Controladores;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Controladores

@@ -6,7 +6,6 @@ using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ServicoAplicacao;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.DispositivosControlando;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
@@ -21,7 +20,6 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosi
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
-using Solribex.Presentation.View;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Controladores
 {

@@ -1,7 +1,5 @@
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.ModuloPulverizacao.Controladores;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioOperacao.SessoesDeTrabalho;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.Controladores;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
@@ -10,7 +8,6 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
-using Solribex.Maquina.Mensagens.ModuloControlador.Controladores.Solicitacoes;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
 using System.Threading;

@@ -1,4 +1,3 @@
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.SessoesDeTrabalho;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
@@ -7,9 +6,6 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosi
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.Valvulas;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.Valvulas.Dados;
-using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.EntradaAplicacao;
 using Solribex.Framework.Aplicacao.Messaging;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Controladores

@@ -32,5 +32,6 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPu
         public static readonly IdentidadeAlarme DoseForaDaMeta = new(8, nameof(DoseForaDaMeta));
         public static readonly IdentidadeAlarme SistemaAbastecido = new(9, nameof(SistemaAbastecido));
         public static readonly IdentidadeAlarme SistemaCalibrado = new(10, nameof(SistemaCalibrado));
+        public static readonly IdentidadeAlarme ValvulaSemComunicacao = new(11, nameof(ValvulaSemComunicacao));
     }
 }
