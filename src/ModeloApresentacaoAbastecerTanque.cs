@@ -7,9 +7,9 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ModeloAplicacao;
+using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Utils;
-using Solribex.Maquina.Controladores.ControladorLiquido.Properties.Language;
 using Solribex.Presentation.View;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
@@ -92,6 +92,43 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         #endregion Propriedades
 
         #region Funcoes
+
+        /// <summary>
+        /// Takes the controller and builds one row per product of its type, grouped as the tank
+        /// configuration screen groups them, from the parameters and the current tank levels.
+        /// </summary>
+        protected override async Task OnRunStarting(ModeloControladorPulverizacao input)
+        {
+            await base.OnRunStarting(input).WithSync();
+            ModeloControlador = input;
+
+            var parametros = ModeloControlador.Parametros;
+            var indicadores = ModeloControlador.Indicadores;
+            ProdutosTanque.Clear();
+            switch (ModeloControlador.Identidade)
+            {
+                case IdentidadeTipoControladorPulverizacao.TerraPresenca:
+                case IdentidadeTipoControladorPulverizacao.TerraPresenca_Legado:
+                    ProdutosTanque.Add(CriarDadosTanqueProdutos(parametros.NomeProdutoP1, StringsLiquido.Produto1, parametros.TanqueP1, parametros.PorcentagemNivelTanqueP1, indicadores.NivelTanqueP1));
+                    break;
+                case IdentidadeTipoControladorPulverizacao.TerraPresencaDupla:
+                case IdentidadeTipoControladorPulverizacao.TerraPresencaDupla_Legado:
+                    ProdutosTanque.Add(CriarDadosTanqueProdutos(parametros.NomeProdutoP1, StringsLiquido.Produto1, parametros.TanqueP1, parametros.PorcentagemNivelTanqueP1, indicadores.NivelTanqueP1));
+                    ProdutosTanque.Add(CriarDadosTanqueProdutos(parametros.NomeProdutoP2, StringsLiquido.Produto2, parametros.TanqueP2, parametros.PorcentagemNivelTanqueP2, indicadores.NivelTanqueP2));
+                    break;
+                case IdentidadeTipoControladorPulverizacao.TerraPresencaTripla:
+                case IdentidadeTipoControladorPulverizacao.TerraPresencaTripla_Legado:
+                    ProdutosTanque.Add(CriarDadosTanqueProdutos(parametros.NomeProdutoP1, StringsLiquido.Produto1, parametros.TanqueP1, parametros.PorcentagemNivelTanqueP1, indicadores.NivelTanqueP1));
+                    ProdutosTanque.Add(CriarDadosTanqueProdutos(parametros.NomeProdutoP2, StringsLiquido.Produto2, parametros.TanqueP2, parametros.PorcentagemNivelTanqueP2, indicadores.NivelTanqueP2));
+                    ProdutosTanque.Add(CriarDadosTanqueProdutos(parametros.NomeProdutoP3, StringsLiquido.Produto3, parametros.TanqueP3, parametros.PorcentagemNivelTanqueP3, indicadores.NivelTanqueP3));
+                    break;
+            }
+
+            foreach (var item in ProdutosTanque)
+            {
+                item.PropertyChanged += ModeloApresentacaoTanqueDoProduto_PropertyChanged;
+            }
+        }
 
         /// <summary>
         /// Detaches from every tank so edits after the screen finishes no longer reach the handler.

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador.Informacoes;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
@@ -16,7 +15,6 @@ using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao;
 
-using Solribex.Dominio.Mensagens.ModuloCapacidade.Dados;
 using Solribex.Presentation.View;
 using Solribex.Presentation.View.UseCase;
 using Solribex.Validation;
@@ -768,13 +766,13 @@ public class ModeloApresentacaoConfiguracaoDeFluxoDoOperador
 
             case 1:
                 AcionamentoValvula = ModeloControlador?.Parametros.TempoAberturaValvulaP2;
-                InfoQtdBicos = ModeloControlador?.Parametros.QuantidadeDeBicosP1;
+                InfoQtdBicos = ModeloControlador?.Parametros.QuantidadeDeBicosP2;
                 VazaoMinima = ModeloControlador?.Parametros.VazaoMinimoP2;
                 break;
 
             case 2:
                 AcionamentoValvula = ModeloControlador?.Parametros.TempoAberturaValvulaP3;
-                InfoQtdBicos = ModeloControlador?.Parametros.QuantidadeDeBicosP1;
+                InfoQtdBicos = ModeloControlador?.Parametros.QuantidadeDeBicosP3;
                 VazaoMinima = ModeloControlador?.Parametros.VazaoMinimoP3;
                 break;
 

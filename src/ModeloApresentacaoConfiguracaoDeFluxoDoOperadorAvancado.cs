@@ -8,8 +8,6 @@ using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulver
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador;
-using Solribex.Maquina.Campo;
-using Solribex.Sepultura;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
 {

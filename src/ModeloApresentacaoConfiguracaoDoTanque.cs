@@ -10,8 +10,6 @@ using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Utils;
 using System.Linq;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao;
-using Solribex.Maquina.Campo;
-using Solribex.Sepultura;
 
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using Solribex.Dominio.Mensagens;
-using Solribex.Framework.Aplicacao.Solicitations;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Base;
@@ -9,7 +8,6 @@ using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadas
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados;
-using Solribex.Maquina.Mensagens.ModuloBasico.EntradasDigital.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.Sensores.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
@@ -18,18 +16,11 @@ using Solribex.Maquina.Cadastro.ModeloAplicacao;
 using Solribex.Presentation.View;
 using Solribex.Mathematics.Model;
 using Solribex.Mathematics.Model.Dimensions;
-using Solribex.Mathematics.Model.Dimensions.Flows;
 using Solribex.Mathematics.Model.Dimensions.Speed;
 using Solribex.Mathematics.Model.Geographic;
 using Solribex.Validation;
 using System.Threading.Tasks;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Modelo.UnitsOfWork.Interfaces;
-using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.CalibrarSecoes;
-using Solribex.Presentation.Core;
-using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.CalibrarSecoes;
-using Solribex.Framework.Mensagens.Exceptions.Common;
-using Solribex.Framework.Mensagens.Exceptions.Domain;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao;
 
@@ -1067,6 +1058,24 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     {
         // The field accepts 0 to 999. The applied speed itself is clamped to 0 to 99.9.
         HabilitaDefinirValor = NovaVelocidadeSimulada is >= 0f and <= 999;
+    }
+
+    private void OnNovaDoseTeoricaChanged()
+    {
+        // An edited dose enables its apply button again; an empty field leaves it off.
+        HabilitaDefinirValor = NovaDoseTeorica.HasValue;
+    }
+
+    private void OnNovaVazaoMaximaChanged()
+    {
+        // The maximum can be applied only when it is not below the product's minimum.
+        HabilitaDefinirVazaoMaxima = ProdutoSelecionado != null && NovaVazaoMaxima >= ProdutoSelecionado.VazaoMinima;
+    }
+
+    private void OnNovaVazaoMinimaChanged()
+    {
+        // The minimum can be applied only when it is not above the product's maximum.
+        HabilitaDefinirVazaoMinima = ProdutoSelecionado != null && NovaVazaoMinima <= ProdutoSelecionado.VazaoMaxima;
     }
 
     /// <summary>

@@ -3,9 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Windows.Input;
 using Solribex.Maquina.Cadastro.ModeloAplicacao;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioCentroDeCusto.CentrosDeCustoAplicados;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Modulos.ModuloPulverizacao.Parametros.ApontamentosPrograma;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioOperacao.SessoesDeTrabalho;
 using Solribex.Maquina.Cadastro.ServicoAplicacao;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
@@ -18,23 +16,15 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados;
-using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloBasico.EntradasControladorFluxo;
-using Solribex.Maquina.Mensagens.ModuloControlador.Controladores.Alarmes.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Dados;
-using Solribex.Dominio.Mensagens.ModuloBase.Simbolos;
-using Solribex.Mapa.Mensagens.Versoes.ModuloPulverizacao.SistemasPosicionamento;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Modelo;
-using Solribex.Framework.Modelo.Collections;
 using Solribex.Infraestrutura.Dependency;
 using Solribex.Mathematics.Model.Dimensions.Time;
 using Solribex.Mathematics.Model.TimeDate;
 using Solribex.Presentation.View;
-using Solribex.Presentation.View.Dialog;
-using Solribex.Presentation.View.Threading;
 using Solribex.Presentation.View.UseCase;
 using Solribex.Validation;
 
@@ -1086,6 +1076,34 @@ public abstract partial class ModeloApresentacaoTesteCalibracaoBase : ModeloApre
 
     private void OnProdutoSelecionadoChanged() {
         ObterDadosCalibracaoBase();
+    }
+
+    /// <summary>
+    /// Loads the selected product: its index, dose, nozzle count, width, speed and main-valve
+    /// inversion, and the flow controller, main valve and section valves in its slots.
+    /// </summary>
+    private void ObterDadosCalibracaoBase() {
+        Requires.NotNull(ModeloControlador, nameof(ModeloControlador));
+
+        IndiceProduto = Produtos.IndexOf(ProdutoSelecionado);
+        (float? doseTeorica, int? quantidadeBicos, bool? inverterValvula) = IndiceProduto switch {
+            0 => (ModeloControlador.Sensores.DoseTeoricaP1, ModeloControlador.Parametros.QuantidadeDeBicosP1, ModeloControlador.Parametros.InverterValvulaP1),
+            1 => (ModeloControlador.Sensores.DoseTeoricaP2, ModeloControlador.Parametros.QuantidadeDeBicosP2, ModeloControlador.Parametros.InverterValvulaP2),
+            2 => (ModeloControlador.Sensores.DoseTeoricaP3, ModeloControlador.Parametros.QuantidadeDeBicosP3, ModeloControlador.Parametros.InverterValvulaP3),
+            _ => throw new ArgumentOutOfRangeException(nameof(ProdutoSelecionado), "Índice deve ser entre 1 e 3.")
+        };
+        DoseTeorica = doseTeorica ?? 25;
+        QuantidadeBicos = quantidadeBicos ?? ModeloControlador.DispositivoControlando.Secoes.Count;
+        LarguraAplicacao = ModeloControlador.Largura.Value;
+        VelocidadeSimulada = ModeloControlador.Parametros.VelocidadeSimulada ?? 10;
+        inverterValvulaGeral = inverterValvula ?? false;
+
+        var dispositivo = ModeloControlador.DispositivoControlando;
+        IdentidadeControladorFluxoPrincipal = ObterControladorFluxoPrincipal(dispositivo, IndiceProduto);
+        IdentidadeValvulaGeral = ObterControladorValvulaGeral(dispositivo, IndiceProduto);
+        IdentidadeValvulas = UsaPonteH(dispositivo.SecoesComponente[0])
+            ? ObterTodasValvulasPonteH(dispositivo.SecoesComponente, IndiceProduto)
+            : ObterTodasValvulasTransistor(dispositivo.SecoesComponente, IndiceProduto);
     }
 
     private void OnMlColetadoChanged() {

@@ -1,7 +1,5 @@
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.Comum.Teclado.Dados;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioProduto.Produtos;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
@@ -11,7 +9,6 @@ using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.C
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
-using Solribex.Maquina.Mensagens.ModuloEmbarcado.Dados;
 using Solribex.Presentation.View;
 using Solribex.Validation;
 

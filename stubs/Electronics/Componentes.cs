@@ -70,7 +70,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.Sensores
 {
     using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Dados;
 
-    public sealed record ObterSensorPosicao(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool ComConfiguracao, bool ComStatus)
+    public sealed record ObterSensorPosicao(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool HistoricoControlado, bool DadosEmTempoReal)
         : IRequest<Result<SensorPosicao, AvisosSensorPosicao>>;
 
     public sealed record ObterTodosSensoresPosicao(IdentidadeDispositivo Solicitante, IdentidadeMicrocontrolador? Microcontrolador)
@@ -88,7 +88,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.Sensores
 {
     using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados;
 
-    public sealed record ObterSensorPosicaoPreciso(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool ComConfiguracao, bool ComStatus)
+    public sealed record ObterSensorPosicaoPreciso(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool HistoricoControlado, bool DadosEmTempoReal)
         : IRequest<Result<SensorPosicaoPreciso, AvisosSensorPosicaoPreciso>>;
 
     public sealed record ObterTodosSensoresPosicaoPreciso(IdentidadeDispositivo Solicitante, IdentidadeMicrocontrolador? Microcontrolador = null)
@@ -106,7 +106,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.Entradas
 {
     using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.EntradasDigital.Dados;
 
-    public sealed record ObterEntradaDigital(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool ComConfiguracao, bool ComStatus)
+    public sealed record ObterEntradaDigital(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool HistoricoControlado, bool DadosEmTempoReal)
         : IRequest<Result<EntradaDigital, AvisosEntradaDigital>>;
 }
 
@@ -129,14 +129,14 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPo
         public ConfiguracaoSaidaPonteH? Configuracao { get; set; }
     }
 
-    public enum AvisosSaidaPonteH { Nenhum, NaoEncontrado }
+    public enum AvisosSaidaPonteH { Nenhum, NaoEncontrado, AlteradoSucesso = Nenhum }
 }
 
 namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH
 {
     using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Dados;
 
-    public sealed record ObterSaidaPonteH(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool ComConfiguracao, bool ComStatus)
+    public sealed record ObterSaidaPonteH(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool HistoricoControlado, bool DadosEmTempoReal)
         : IRequest<Result<SaidaPonteH, AvisosSaidaPonteH>>;
 
     public sealed record ObterTodasSaidasPonteH(IdentidadeDispositivo Solicitante, IdentidadeMicrocontrolador? Microcontrolador)
@@ -174,18 +174,18 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTr
         public ConfiguracaoSaidaTransistor? Configuracao { get; set; }
     }
 
-    public enum AvisosSaidaTransistor { Nenhum, NaoEncontrado }
+    public enum AvisosSaidaTransistor { Nenhum, NaoEncontrado, AlteradoSucesso = Nenhum }
+
+    public sealed record AlterarComandoSaidaTransistor(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, ComandoSaidaTransistor Comando)
+        : IRequest<AvisosSaidaTransistor>;
 }
 
 namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor
 {
     using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados;
 
-    public sealed record ObterSaidaTransistor(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool ComConfiguracao, bool ComStatus)
+    public sealed record ObterSaidaTransistor(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool HistoricoControlado, bool DadosEmTempoReal)
         : IRequest<Result<SaidaTransistor, AvisosSaidaTransistor>>;
-
-    public sealed record AlterarComandoSaidaTransistor(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, ComandoSaidaTransistor Comando)
-        : IRequest<AvisosSaidaTransistor>;
 
     public sealed record ConfigurarSaidaTransistor(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, ConfiguracaoSaidaTransistor Configuracao)
         : IRequest<AvisosSaidaTransistor>;
@@ -257,7 +257,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 {
     using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
 
-    public sealed record ObterControladorFluxoIncremental(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool ComConfiguracao, bool ComStatus)
+    public sealed record ObterControladorFluxoIncremental(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool HistoricoControlado, bool DadosEmTempoReal)
         : IRequest<Result<ControladorFluxoIncremental, AvisosControladorFluxoIncremental>>;
 
     public sealed record ObterTodosControladoresFluxoIncremental(IdentidadeDispositivo Solicitante, IdentidadeMicrocontrolador? Microcontrolador)
@@ -348,7 +348,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
 {
     using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo.Dados;
 
-    public sealed record ObterControladorFluxo(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool ComConfiguracao, bool ComStatus)
+    public sealed record ObterControladorFluxo(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, bool HistoricoControlado, bool DadosEmTempoReal)
         : IRequest<Result<ControladorFluxo, AvisosControladorFluxo>>;
 
     public sealed record AlterarComandoControladorFluxo(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, ComandoControladorFluxo Comando)

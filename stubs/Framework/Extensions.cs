@@ -21,18 +21,28 @@ namespace Solribex
 
         public static bool IsNull<T>(this T? valor) where T : class => valor is null;
 
+        public static bool IsNull<T>(this T? valor) where T : struct => !valor.HasValue;
+
         public static bool IsNullOrEmpty(this string? valor) => string.IsNullOrEmpty(valor);
     }
 }
 
 namespace Solribex.Validation
 {
+    using System.Runtime.CompilerServices;
+
     public static class Requires
     {
-        public static void NotNull(object? valor, string nome)
+        public static void NotNull(object? valor, [CallerArgumentExpression(nameof(valor))] string? nome = null)
         {
             if (valor is null)
                 throw new ArgumentNullException(nome);
+        }
+
+        public static void NotNullOrWhiteSpace(string? valor, [CallerArgumentExpression(nameof(valor))] string? nome = null)
+        {
+            if (string.IsNullOrWhiteSpace(valor))
+                throw new ArgumentException("Valor vazio", nome);
         }
     }
 
@@ -43,6 +53,8 @@ namespace Solribex.Validation
             if (!condicao)
                 throw new InvalidOperationException(mensagem);
         }
+
+        public static void FailOperation(string mensagem, Exception causa) => throw new InvalidOperationException(mensagem, causa);
     }
 }
 

@@ -33,7 +33,7 @@ namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.D
 
     public sealed record Secao(int Numero, Metre Largura);
 
-    public sealed class DispositivoControlando
+    public sealed class DispositivoControlando : DispositivoControlandoComponente
     {
         public required IdentidadeDispositivoControlando Identidade { get; init; }
 
@@ -44,6 +44,14 @@ namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.D
         /// <summary>The component slots of each section, in the order of Secoes.</summary>
         public required List<DispositivoControlandoComponenteSecao> SecoesComponente { get; init; }
 
+        public IEnumerable<ComponenteTeorico> Componentes =>
+            new[] { ComponenteTeoricoSensorPosicao, ComponenteTeorico0, ComponenteTeorico1, ComponenteTeorico2, ComponenteTeorico3, ComponenteTeorico4, ComponenteTeorico5, ComponenteTeorico6 }
+                .Concat(SecoesComponente.SelectMany(s => new[] { s.ComponenteTeorico0, s.ComponenteTeorico1, s.ComponenteTeorico2, s.ComponenteTeorico3, s.ComponenteTeorico4, s.ComponenteTeorico5 }));
+    }
+
+    /// <summary>The device's own component slots: position sensor, flow controllers and main valves.</summary>
+    public abstract class DispositivoControlandoComponente
+    {
         public required ComponenteTeorico ComponenteTeoricoSensorPosicao { get; init; }
         public required ComponenteTeorico ComponenteTeorico0 { get; init; }
         public required ComponenteTeorico ComponenteTeorico1 { get; init; }
@@ -52,10 +60,6 @@ namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.D
         public required ComponenteTeorico ComponenteTeorico4 { get; init; }
         public required ComponenteTeorico ComponenteTeorico5 { get; init; }
         public required ComponenteTeorico ComponenteTeorico6 { get; init; }
-
-        public IEnumerable<ComponenteTeorico> Componentes =>
-            new[] { ComponenteTeoricoSensorPosicao, ComponenteTeorico0, ComponenteTeorico1, ComponenteTeorico2, ComponenteTeorico3, ComponenteTeorico4, ComponenteTeorico5, ComponenteTeorico6 }
-                .Concat(SecoesComponente.SelectMany(s => new[] { s.ComponenteTeorico0, s.ComponenteTeorico1, s.ComponenteTeorico2, s.ComponenteTeorico3, s.ComponenteTeorico4, s.ComponenteTeorico5 }));
     }
 
     public sealed record IdentidadeDispositivoAplicando(IdentidadeDispositivo IdentidadeDispositivo, int Valor);

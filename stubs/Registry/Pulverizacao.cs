@@ -99,6 +99,9 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPu
 
     public sealed class MetasSensorPulverizacao
     {
+        public MetaSensor? DoseTeoricaP1 { get; set; }
+        public MetaSensor? DoseTeoricaP2 { get; set; }
+        public MetaSensor? DoseTeoricaP3 { get; set; }
         public MetaSensor ErroDaDoseP1 { get; set; } = new(0, 5, -10, 10);
         public MetaSensor ErroDaDoseP2 { get; set; } = new(0, 5, -10, 10);
         public MetaSensor ErroDaDoseP3 { get; set; } = new(0, 5, -10, 10);
@@ -125,23 +128,23 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPu
 
     public sealed class IndicadoresPulverizacao
     {
-        public float NivelTanqueP1 { get; set; }
-        public float NivelTanqueP2 { get; set; }
-        public float NivelTanqueP3 { get; set; }
-        public float TotalAplicadoP1 { get; set; }
-        public float TotalAplicadoP2 { get; set; }
-        public float TotalAplicadoP3 { get; set; }
+        public float? NivelTanqueP1 { get; set; } = 0;
+        public float? NivelTanqueP2 { get; set; } = 0;
+        public float? NivelTanqueP3 { get; set; } = 0;
+        public float? TotalAplicadoP1 { get; set; } = 0;
+        public float? TotalAplicadoP2 { get; set; } = 0;
+        public float? TotalAplicadoP3 { get; set; } = 0;
         /// <summary>Hectares.</summary>
-        public float AreaTrabalhada { get; set; }
-        public float PorcentagemQualidade { get; set; }
+        public float? AreaTrabalhada { get; set; } = 0;
+        public float? PorcentagemQualidade { get; set; } = 0;
         /// <summary>Seconds.</summary>
-        public float TempoTrabalhado { get; set; }
-        public float TempoTranslado { get; set; }
-        public float TempoParado { get; set; }
+        public float? TempoTrabalhado { get; set; } = 0;
+        public float? TempoTranslado { get; set; } = 0;
+        public float? TempoParado { get; set; } = 0;
         /// <summary>Hectares per hour.</summary>
-        public float RendimentoQualidade { get; set; }
-        public float RendimentoTrabalhado { get; set; }
-        public float RendimentoTotal { get; set; }
+        public float? RendimentoQualidade { get; set; } = 0;
+        public float? RendimentoTrabalhado { get; set; } = 0;
+        public float? RendimentoTotal { get; set; } = 0;
     }
 
     public static class ServicoIndicadorPulverizacao
@@ -149,7 +152,7 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPu
         /// <summary>The indicators as the named values a work session keeps.</summary>
         public static ColecaoValorIndicador ObterColecao(IndicadoresPulverizacao indicadores) =>
             new(typeof(IndicadoresPulverizacao).GetProperties()
-                .Select(p => new ValorIndicador(p.Name, (float)p.GetValue(indicadores)!)).ToList());
+                .Select(p => new ValorIndicador(p.Name, (float?)p.GetValue(indicadores) ?? 0)).ToList());
     }
 }
 

@@ -1,7 +1,7 @@
 // Stand-in for the registry's sensor targets and controller section status (Solribex.Maquina.Mensagens / Cadastro).
 namespace Solribex.Maquina.Mensagens.ModuloControlador.Sensores.Dados
 {
-    public sealed record MetaSensor(float Meta, float Desvio, float Minimo, float Maximo);
+    public sealed record MetaSensor(float Media, float Desvio, float Minimo, float Maximo);
 }
 
 namespace Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores

@@ -40,12 +40,7 @@ namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequenc
         public required ConfiguracaoControladorFluxo Configuracao { get; set; }
     }
 
-    public enum AvisosControladorFluxoTeorico { Nenhum, NaoEncontrado }
-}
-
-namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxo
-{
-    using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxo.Dados;
+    public enum AvisosControladorFluxoTeorico { Nenhum, NaoEncontrado, NENHUM = Nenhum }
 
     public sealed record ObterControladorFluxoTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade)
         : IRequest<Result<ControladorFluxoTeorico, AvisosControladorFluxoTeorico>>;
@@ -53,6 +48,7 @@ namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequenc
     public sealed record ConfigurarControladorFluxoTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade, ConfiguracaoControladorFluxo Configuracao)
         : IRequest<AvisosControladorFluxoTeorico>;
 }
+
 
 namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloBasico.SaidasPonteH.Dados
 {

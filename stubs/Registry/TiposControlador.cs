@@ -76,9 +76,9 @@ public enum IdentidadeTipoControladorPulverizacao
     EletronicaTransistor = Produto1IncrementalIsobus,
 }
 
-public sealed record IdentidadeTipoControlador(int Valor);
+public sealed record IdentidadeTipoControlador(IdentidadeTipoControladorPulverizacao Valor);
 
 public static class ServicoTipoControladorPulverizacao
 {
-    public static IdentidadeTipoControlador TipoControlador(IdentidadeTipoControladorPulverizacao tipo) => new((int)tipo);
+    public static IdentidadeTipoControlador TipoControlador(IdentidadeTipoControladorPulverizacao tipo) => new(tipo);
 }

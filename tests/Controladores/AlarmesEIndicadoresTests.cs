@@ -128,11 +128,11 @@ public class AlarmesEIndicadoresTests
         // 11 s at 36 L/min leave the tank, which stops at 0; the area of a step is booked at the next.
         var indicadores = controlador.Indicadores;
         Assert.Equal(0f, indicadores.NivelTanqueP1);
-        Assert.Equal(36f * 11 / 60, indicadores.TotalAplicadoP1, 3);
-        Assert.Equal(10 * 5 * 12 / 10_000f, indicadores.AreaTrabalhada, 4);
-        Assert.Equal((11f, 2f, 1f), (indicadores.TempoTrabalhado, indicadores.TempoTranslado, indicadores.TempoParado));
-        Assert.Equal(0.06f * 3600 / 11, indicadores.RendimentoTrabalhado, 3);
-        Assert.Equal(0.06f * 3600 / 14, indicadores.RendimentoTotal, 3);
+        Assert.Equal(36f * 11 / 60, indicadores.TotalAplicadoP1!.Value, 3);
+        Assert.Equal(10 * 5 * 12 / 10_000f, indicadores.AreaTrabalhada!.Value, 4);
+        Assert.Equal(((float?)11f, (float?)2f, (float?)1f), (indicadores.TempoTrabalhado, indicadores.TempoTranslado, indicadores.TempoParado));
+        Assert.Equal(0.06f * 3600 / 11, indicadores.RendimentoTrabalhado!.Value, 3);
+        Assert.Equal(0.06f * 3600 / 14, indicadores.RendimentoTotal!.Value, 3);
     }
 
     [Fact]
@@ -143,7 +143,7 @@ public class AlarmesEIndicadoresTests
 
         await maquina.Posicoes(1, 0);
 
-        Assert.Equal((0f, 0f, 0f), (controlador.Indicadores.RendimentoQualidade, controlador.Indicadores.RendimentoTrabalhado, controlador.Indicadores.RendimentoTotal));
+        Assert.Equal(((float?)0f, (float?)0f, (float?)0f), (controlador.Indicadores.RendimentoQualidade, controlador.Indicadores.RendimentoTrabalhado, controlador.Indicadores.RendimentoTotal));
     }
 
     private static Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao.ParametroTipoAplicacaoPulverizacao Copia(

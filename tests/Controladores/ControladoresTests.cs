@@ -163,7 +163,7 @@ public class ControladoresTests
         await maquina.Posicoes(1, 18);
         Assert.Equal(-50f, controlador.Sensores.ErroDaDoseP1!.Value, 3);
         // Two seconds at 18 L/min and one at 9 L/min are booked from the tank.
-        Assert.Equal(1500f - 0.6f - 0.15f, controlador.Indicadores.NivelTanqueP1, 2);
+        Assert.Equal(1500f - 0.6f - 0.15f, controlador.Indicadores.NivelTanqueP1!.Value, 2);
     }
 
     [Fact]
@@ -188,7 +188,7 @@ public class ControladoresTests
 
         await controlador.AbastecerTanque(2000, null, 100);
 
-        Assert.Equal((2000f, 400f, 100f), (controlador.Indicadores.NivelTanqueP1, controlador.Indicadores.NivelTanqueP2, controlador.Indicadores.NivelTanqueP3));
+        Assert.Equal(((float?)2000f, (float?)400f, (float?)100f), (controlador.Indicadores.NivelTanqueP1, controlador.Indicadores.NivelTanqueP2, controlador.Indicadores.NivelTanqueP3));
         Assert.Contains("SistemaAbastecido", maquina.Alarmes);
         Assert.Single(maquina.Cadastro.SessoesDeTrabalho);
     }
