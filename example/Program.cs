@@ -3,6 +3,7 @@
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
+using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Mapa.Mensagens.Mapas.Dados;
 using Solribex.Maquina.Cadastro;
@@ -10,7 +11,9 @@ using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.CriacaoGeomet
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Controladores;
+using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.DependencyInversion;
 using Solribex.Mathematics.Model.Dimensions.Speed;
+using Solribex.Presentation.View;
 
 CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 var arquivo = ArquivoMaquina.Ler(args.Length > 0 ? args[0] : "example/maquina.json");
@@ -24,9 +27,17 @@ mapa.Alterado += layer =>
         Console.WriteLine($"[mapa] layer {(layer.Resumida ? "resumida" : "completa")} de {mapa.Sensores[layer]}, legenda: {mapa.Legendas.GetValueOrDefault(layer)?.ToString() ?? "nenhuma"}");
 };
 
-var fabrica = new FabricaControladorLiquido(bus, new SynchronizationContext());
+// The host builds its container from the module's registration, with its own services.
+var registro = new LiquidoControladorModeloApresentacaoContainerRegistration();
+var navegacao = new NavigationController();
+var container = registro.Build(bus, new MessageDialog(), new SynchronizationContext(), navegacao);
 ModeloControladorPulverizacao? controlador = null;
 object? atual = null;
+navegacao.Voltou += tela =>
+{
+    Console.WriteLine($"[navegação] voltar de {tela.GetType().Name}");
+    if (ReferenceEquals(atual, tela)) atual = controlador;
+};
 
 string? linha;
 while ((linha = Console.ReadLine()) != null)
@@ -40,11 +51,18 @@ while ((linha = Console.ReadLine()) != null)
         {
             case "controlador":
                 if (controlador is not null) await controlador.Parar();
-                controlador = fabrica.Criar(Enum.Parse<IdentidadeTipoControladorPulverizacao>(partes.Length > 1 ? partes[1] : arquivo.Tipo));
+                controlador = container.Resolve<FabricaControladorLiquido>().Criar(Enum.Parse<IdentidadeTipoControladorPulverizacao>(partes.Length > 1 ? partes[1] : arquivo.Tipo));
                 await controlador.LerConfiguracao(cadastro.SessaoDoDispositivo);
                 await controlador.Iniciar(new IdentidadeMapa(1));
                 atual = controlador;
                 Console.WriteLine($"{controlador.GetType().Name}: Identidade {controlador.Identidade}, Configurado {controlador.Configurado}");
+                break;
+            case "tela":
+                if (atual is IDisposable anterior && atual != controlador) anterior.Dispose();
+                atual = await AbrirTela(partes[1], partes.Length > 2 ? partes[2] : arquivo.Tipo);
+                break;
+            case "voltar":
+                await Executar(atual!, atual!.GetType().GetProperty("ComandoVoltar") is null ? "TaskComandoVoltar" : "ComandoVoltar", []);
                 break;
             case "definir":
                 Definir(atual!, partes[1], string.Join(' ', partes.Skip(2)));
@@ -74,6 +92,26 @@ while ((linha = Console.ReadLine()) != null)
     {
         Console.WriteLine($"erro: {(e is TargetInvocationException { InnerException: { } interna } ? interna : e).Message}");
     }
+}
+
+// Resolves the screen model from the container, binds its popups to the console and runs it with its input: the
+// controller type, or the current controller.
+async Task<object> AbrirTela(string nome, string tipo)
+{
+    var classe = registro.Registrations.Select(r => r.Tipo).Single(t => t.Name == nome || t.Name == "ModeloApresentacao" + nome);
+    var tela = container.Resolve(classe);
+    foreach (var popup in classe.GetProperties().Where(p => p.Name.StartsWith("ShowPopup", StringComparison.OrdinalIgnoreCase) && p.PropertyType == typeof(ICommand) && p.CanWrite))
+        popup.SetValue(tela, new SynchronizedCommand(o => Console.WriteLine($"[popup] {popup.Name} {o}")));
+    foreach (var popup in classe.GetFields().Where(f => f.Name.StartsWith("ShowPopup") && f.FieldType == typeof(EventHandler<(string, string)>)))
+        popup.SetValue(tela, new EventHandler<(string, string)>((_, e) => Console.WriteLine($"[popup] {popup.Name} {e.Item1}: {e.Item2}")));
+    var entrada = classe.BaseType!;
+    while (!entrada.IsGenericType || entrada.GetGenericTypeDefinition() != typeof(ModeloApresentacaoBase<>)) entrada = entrada.BaseType!;
+    object? valor = entrada.GetGenericArguments()[0] == typeof(IdentidadeTipoControladorPulverizacao)
+        ? Enum.Parse<IdentidadeTipoControladorPulverizacao>(tipo)
+        : controlador ?? throw new InvalidOperationException("esta tela recebe o controlador: use 'controlador' antes");
+    await (Task)entrada.GetMethod("Run")!.Invoke(tela, [valor])!;
+    Console.WriteLine($"{classe.Name} aberta");
+    return tela;
 }
 
 static object? Resolver(object? objeto, string caminho)
@@ -108,13 +146,22 @@ static object? Converter(string valor, Type tipo)
     if (tipo == typeof(string)) return valor;
     if (tipo.IsEnum) return Enum.Parse(tipo, valor, true);
     if (tipo == typeof(CancellationToken)) return CancellationToken.None;
-    var construtor = tipo.GetConstructor([typeof(float)]);
-    if (construtor is not null && !tipo.IsPrimitive) return construtor.Invoke([float.Parse(valor, CultureInfo.InvariantCulture)]);
+    var construtor = tipo.GetConstructor([typeof(float)]) ?? tipo.GetConstructor([typeof(int)]);
+    if (construtor is not null && !tipo.IsPrimitive)
+        return construtor.Invoke([Convert.ChangeType(valor, construtor.GetParameters()[0].ParameterType, CultureInfo.InvariantCulture)]);
     return Convert.ChangeType(valor, tipo, CultureInfo.InvariantCulture);
 }
 
 static async Task<object?> Executar(object objeto, string nome, string[] argumentos)
 {
+    if (objeto.GetType().GetProperty(nome)?.GetValue(objeto) is ICommand comando)
+    {
+        var parametro = argumentos.Length > 0 ? argumentos[0] : null;
+        if (comando is SynchronizedCommand sincronizado) await sincronizado.ExecuteAsync(parametro);
+        else comando.Execute(parametro);
+        return null;
+    }
+
     var metodo = objeto.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
         .Where(m => m.Name == nome)
         .FirstOrDefault(m => m.GetParameters().Count(p => p.ParameterType != typeof(CancellationToken) && !p.IsOptional) <= argumentos.Length)

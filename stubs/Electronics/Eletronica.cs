@@ -63,21 +63,21 @@ namespace Solribex.Maquina.Embarcado
 
             bus.RegisterHandler<ObterSaidaPonteH, Result<SaidaPonteH, AvisosSaidaPonteH>>(r => Obter<SaidaPonteH, AvisosSaidaPonteH>(r.Identidade, AvisosSaidaPonteH.NaoEncontrado));
             bus.RegisterHandler<ObterTodasSaidasPonteH, Result<SaidaPonteH[], AvisosSaidaPonteH>>(r => Result<SaidaPonteH[], AvisosSaidaPonteH>.Ok(Todos<SaidaPonteH>(r.Microcontrolador)));
-            bus.RegisterHandler<AlterarComandoSaidaPonteH, AvisosSaidaPonteH>(r => Alterar<SaidaPonteH, AvisosSaidaPonteH>(r.Identidade, s => s.Comando = r.Comando, new StatusSaidaPonteHAlterado(r.Identidade, r.Comando)));
-            bus.RegisterHandler<ConfigurarSaidaPonteH, AvisosSaidaPonteH>(r => Alterar<SaidaPonteH, AvisosSaidaPonteH>(r.Identidade, s => s.Configuracao = r.Configuracao, null as object));
+            bus.RegisterHandler<AlterarComandoSaidaPonteH, AvisosSaidaPonteH>(r => Alterar<SaidaPonteH, AvisosSaidaPonteH>(r.Identidade, s => s.Comando = r.Comando, new StatusSaidaPonteHAlterado(r.Identidade, r.Comando), AvisosSaidaPonteH.NaoEncontrado));
+            bus.RegisterHandler<ConfigurarSaidaPonteH, AvisosSaidaPonteH>(r => Alterar<SaidaPonteH, AvisosSaidaPonteH>(r.Identidade, s => s.Configuracao = r.Configuracao, null as object, AvisosSaidaPonteH.NaoEncontrado));
 
             bus.RegisterHandler<ObterSaidaTransistor, Result<SaidaTransistor, AvisosSaidaTransistor>>(r => Obter<SaidaTransistor, AvisosSaidaTransistor>(r.Identidade, AvisosSaidaTransistor.NaoEncontrado));
-            bus.RegisterHandler<AlterarComandoSaidaTransistor, AvisosSaidaTransistor>(r => Alterar<SaidaTransistor, AvisosSaidaTransistor>(r.Identidade, s => s.Comando = r.Comando, null as object));
-            bus.RegisterHandler<ConfigurarSaidaTransistor, AvisosSaidaTransistor>(r => Alterar<SaidaTransistor, AvisosSaidaTransistor>(r.Identidade, s => s.Configuracao = r.Configuracao, null as object));
+            bus.RegisterHandler<AlterarComandoSaidaTransistor, AvisosSaidaTransistor>(r => Alterar<SaidaTransistor, AvisosSaidaTransistor>(r.Identidade, s => s.Comando = r.Comando, null as object, AvisosSaidaTransistor.NaoEncontrado));
+            bus.RegisterHandler<ConfigurarSaidaTransistor, AvisosSaidaTransistor>(r => Alterar<SaidaTransistor, AvisosSaidaTransistor>(r.Identidade, s => s.Configuracao = r.Configuracao, null as object, AvisosSaidaTransistor.NaoEncontrado));
 
             bus.RegisterHandler<ObterControladorFluxoIncremental, Result<ControladorFluxoIncremental, AvisosControladorFluxoIncremental>>(r => Obter<ControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r.Identidade, AvisosControladorFluxoIncremental.NaoEncontrado));
             bus.RegisterHandler<ObterTodosControladoresFluxoIncremental, Result<ControladorFluxoIncremental[], AvisosControladorFluxoIncremental>>(r => Result<ControladorFluxoIncremental[], AvisosControladorFluxoIncremental>.Ok(Todos<ControladorFluxoIncremental>(r.Microcontrolador)));
-            bus.RegisterHandler<AlterarComandoControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r => Alterar<ControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r.Identidade, c => c.Comando = r.Comando, new ComandoControladorFluxoIncrementalAlterado(r.Identidade, r.Comando)));
-            bus.RegisterHandler<ConfigurarControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r => Alterar<ControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r.Identidade, c => c.Configuracao = r.Configuracao.Clone(), new ConfiguracaoControladorFluxoIncrementalAlterado(r.Identidade, r.Configuracao.Clone())));
+            bus.RegisterHandler<AlterarComandoControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r => Alterar<ControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r.Identidade, c => c.Comando = r.Comando, new ComandoControladorFluxoIncrementalAlterado(r.Identidade, r.Comando), AvisosControladorFluxoIncremental.NaoEncontrado));
+            bus.RegisterHandler<ConfigurarControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r => Alterar<ControladorFluxoIncremental, AvisosControladorFluxoIncremental>(r.Identidade, c => c.Configuracao = r.Configuracao.Clone(), new ConfiguracaoControladorFluxoIncrementalAlterado(r.Identidade, r.Configuracao.Clone()), AvisosControladorFluxoIncremental.NaoEncontrado));
 
             bus.RegisterHandler<ObterControladorFluxo, Result<ControladorFluxo, AvisosControladorFluxo>>(r => Obter<ControladorFluxo, AvisosControladorFluxo>(r.Identidade, AvisosControladorFluxo.NaoEncontrado));
-            bus.RegisterHandler<AlterarComandoControladorFluxo, AvisosControladorFluxo>(r => Alterar<ControladorFluxo, AvisosControladorFluxo>(r.Identidade, c => c.Comando = r.Comando, null as object));
-            bus.RegisterHandler<ConfigurarControladorFluxo, AvisosControladorFluxo>(r => Alterar<ControladorFluxo, AvisosControladorFluxo>(r.Identidade, c => c.Configuracao = r.Configuracao.Clone(), null as object));
+            bus.RegisterHandler<AlterarComandoControladorFluxo, AvisosControladorFluxo>(r => Alterar<ControladorFluxo, AvisosControladorFluxo>(r.Identidade, c => c.Comando = r.Comando, null as object, AvisosControladorFluxo.NaoEncontrado));
+            bus.RegisterHandler<ConfigurarControladorFluxo, AvisosControladorFluxo>(r => Alterar<ControladorFluxo, AvisosControladorFluxo>(r.Identidade, c => c.Configuracao = r.Configuracao.Clone(), null as object, AvisosControladorFluxo.NaoEncontrado));
 
             this.periodo = periodo ?? Periodo;
             timer = new Timer(_ => Publicar().Forget(), null, this.periodo, this.periodo);
@@ -139,14 +139,14 @@ namespace Solribex.Maquina.Embarcado
                     .Select(c => (T)c.Copiar()).ToArray();
         }
 
-        private async Task<TAviso> Alterar<T, TAviso>(IdentidadeComponente identidade, Action<T> alteracao, object? evento)
+        private async Task<TAviso> Alterar<T, TAviso>(IdentidadeComponente identidade, Action<T> alteracao, object? evento, TAviso naoEncontrado)
             where T : ComponenteEmbarcado where TAviso : struct, Enum
         {
             string descricao;
             lock (sync)
             {
                 if (componentes.GetValueOrDefault(identidade) is not T componente)
-                    return Enum.GetValues<TAviso>()[1];
+                    return naoEncontrado;
                 alteracao(componente);
                 descricao = $"{typeof(T).Name} {identidade.Valor}: {Descrever(componente)}";
             }

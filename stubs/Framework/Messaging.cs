@@ -35,6 +35,8 @@ public readonly struct Result<TValor, TAviso>
     }
 
     public TValor GetValue() => HasValue ? valor : throw new InvalidOperationException("Sem valor: " + aviso);
+
+    public override string ToString() => (HasValue ? valor?.ToString() : aviso?.ToString()) ?? string.Empty;
 }
 
 public sealed class TransientEventMessageHandler<TEvento>
