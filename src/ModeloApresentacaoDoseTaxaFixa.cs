@@ -1,6 +1,5 @@
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores.Genericos;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloLiquido.TiposControlador;
+using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Presentation.View;
 using Solribex.Validation;
 
@@ -77,7 +76,7 @@ public partial class ModeloApresentacaoDoseTaxaFixa : ModeloApresentacaoControla
     {
         // The new dose goes to the controller before the base save runs, so the controller already
         // holds the new dose even when the save then returns false.
-        await ModeloControlador.TrocarComando(Dose).WithSync();
+        ModeloControlador.TrocarComando(Dose);
 
         var resultado = await base.TaskComandoSalvar().WithSync();
 
@@ -89,5 +88,11 @@ public partial class ModeloApresentacaoDoseTaxaFixa : ModeloApresentacaoControla
             HabilitarSalvar = false;
         }
         return resultado;
+    }
+
+    private void OnDoseChanged()
+    {
+        // Save is offered while the edited dose differs from the controller's P1 dose.
+        HabilitarSalvar = Dose != (ModeloControlador?.Sensores.DoseTeoricaP1 ?? 0);
     }
 }

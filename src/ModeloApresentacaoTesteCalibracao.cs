@@ -7,15 +7,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores.Componentes.Dados;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores.Genericos;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloBase.DispositivosControlando;
-using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloLiquido.TiposControlador;
+using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Base;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Dados;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasTransistor.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo.Eventos;
@@ -26,7 +23,6 @@ using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.C
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxo.Dados;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
-using Solribex.Maquina.Mensagens.ModuloControlador.Controladores.Genericos;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
@@ -568,7 +564,7 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
         }
         
         this.TesteIniciado = true;
-        this.EstadoCalibracao = EstadoCalibracao.Aguardando;
+        this.EstadoCalibracao = EstadoCalibracao.Estabilizando;
         this.tempoEstavelFluxometro.Reset();
 
         float doseTeorica = this.DoseTeorica;
@@ -601,12 +597,36 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
         await this.AlterarStatusValvulas(true).WithSync();
     }
 
+    /// <summary>
+    /// Records the entered sample in litres and recomputes the new pulses per litre from the mean
+    /// of all samples, as the base screen does in millilitres. A sample that is not positive is
+    /// not recorded.
+    /// </summary>
+    private void AdicionarColeta()
+    {
+        if (this.LitrosColetados <= 0)
+        {
+            return;
+        }
+
+        this.ColetasLitros.Add(this.LitrosColetados);
+        this.MediaLitrosColetados = this.ColetasLitros.Average();
+
+        var divisor = this.LitrosTeorico * this.PulsosAtuais;
+        var quociente = this.MediaLitrosColetados * this.QuantidadeBicos;
+
+        if (divisor != 0 && quociente != 0)
+        {
+            this.NovoPulsos = divisor / quociente;
+        }
+    }
+
     private async Task<bool> EnviarComandoControladorFluxoIncremental(bool parar = false)
     {
         var comando = parar switch
         {
-            true => new ComandoControladorFluxoIncremental(this.LitrosTeorico),
-            false => new ComandoControladorFluxoIncremental()
+            true => new ComandoControladorFluxoIncremental(),
+            false => new ComandoControladorFluxoIncremental(this.LitrosTeorico)
         };
 
         var avisos = await this.Bus.Send(
@@ -622,8 +642,8 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
     {
         var comando = parar switch
         {
-            true => new ComandoControladorFluxo(this.LitrosTeorico),
-            false => new ComandoControladorFluxo()
+            true => new ComandoControladorFluxo(),
+            false => new ComandoControladorFluxo(this.LitrosTeorico)
         };
 
         var avisos = await this.Bus.Send(
@@ -766,6 +786,7 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
                 this.ColetaIniciada = true;
                 this.EstadoCalibracao = EstadoCalibracao.Coletando;
                 this.contadorEventos++;
+                this.litrosAcumulado += litrosPorMinutoFiltrado;
 
                 this.LitrosAtuais = litrosPorMinutoFiltrado;
                 this.LitrosMedio = this.litrosAcumulado / this.contadorEventos;
@@ -864,7 +885,7 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
         // theoretical value alone.
         if (controladorIncrementalRealResult.TryGetValue(out var controladorIncrementalReal, out _))
         {
-            this.controladorIncrementalTeorico.Configuracao.FlowmeterK = this.NovoPulsos;
+            controladorIncrementalReal.Configuracao.FlowmeterK = this.NovoPulsos;
 
             var configurarControladorFluxo = await this.Bus.Send(
                 new ConfigurarControladorFluxoIncremental(
@@ -925,7 +946,7 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
         // theoretical value alone.
         if (controladorPosicionalRealResult.TryGetValue(out var controladorPosicionalReal, out _))
         {
-            this.controladorPosicionalTeorico.Configuracao.PulsosPorLitro = this.NovoPulsos;
+            controladorPosicionalReal.Configuracao.PulsosPorLitro = this.NovoPulsos;
 
             var configurarControladorFluxo = await this.Bus.Send(
                 new ConfigurarControladorFluxo(

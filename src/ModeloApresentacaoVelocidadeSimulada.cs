@@ -6,32 +6,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
-using Solribex.Framework.Infraestrutura.MessageBus;
-using Solribex.Framework.Infraestrutura.Serialize;
 using Solribex.Maquina.Cadastro.ModeloAplicacao;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.ControladorPulverizacao.TipoControladores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.ControladorPulverizacao.TipoControladores.Servicos.ConversorPulseCounter;
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Equipamentos;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Equipamentos.ProdutoControlador.Servicos.MapeadorControladores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Equipamentos.Servicos.CriacaoIdentidade;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Equipamentos.Valores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.ModuloPulverizacao.TiposControlador;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.ModuloPulverizacao.TiposControlador.Sensores;
-using Solribex.Maquina.Cadastro.ModeloAplicacao.ModuloPulverizacao.TiposControlador.Valores;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadastro;
-using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Comandos.AberturaBicoControladas.ModuloControladorBico.Abertura;
-using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Scrolls;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens;
-using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.TiposMensagemPulverizador;
-using Solribex.Maquina.Mensagens.Config;
-using Solribex.Maquina.Mensagens.Config.Hardware;
-using Solribex.Mapa.Mensagens.Shapes.Agricultura;
 using Solribex.Presentation.View;
-using Solribex.Presentation.View.TypedArgs;
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
 {
     public class ModeloApresentacaoVelocidadeSimulada : ModeloApresentacaoBase<ModeloControladorPulverizacao>
@@ -394,6 +376,38 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
 
         #region " Metodos "
 
+        /// <summary>
+        /// Takes the controller: the configured names of the products its type has, its editable
+        /// section statuses, its width, the first product's tank figures and the simulated speed.
+        /// The first product is then selected, which loads its dose.
+        /// </summary>
+        protected override async Task OnRunStarting(ModeloControladorPulverizacao input)
+        {
+            await base.OnRunStarting(input).WithSync();
+            this.ModeloControlador = input;
+            this.identidade = input.Identidade;
+
+            var parametros = this.ModeloControlador.Parametros;
+            var quantidadeProdutos = this.identidade switch
+            {
+                IdentidadeTipoControladorPulverizacao.Produto2Incremental or IdentidadeTipoControladorPulverizacao.Produto2Posicional => 2,
+                IdentidadeTipoControladorPulverizacao.Produto3Incremental or IdentidadeTipoControladorPulverizacao.Produto3Posicional => 3,
+                _ => 1
+            };
+            this.Produtos.Clear();
+            foreach (var nome in new[] { parametros.NomeProdutoP1, parametros.NomeProdutoP2, parametros.NomeProdutoP3 }.Take(quantidadeProdutos))
+            {
+                this.Produtos.Add(nome);
+            }
+
+            this.ListaSessoes = this.ModeloControlador.StatusControladorEditavel.Secoes;
+            this.Largura = this.ModeloControlador.Largura.Value;
+            this.CapacidadeTanque = parametros.TanqueP1 ?? 0;
+            this.ProdutoNoTanque = this.ModeloControlador.Indicadores.NivelTanqueP1 ?? 0;
+            this.VelocidadeSimulada = parametros.VelocidadeSimulada ?? 0;
+            this.ProdutoSelecionado = this.Produtos[0];
+        }
+
         protected override async Task OnRunFinishing()
         {
             // Every section is switched off before the base finishing logic runs, so closing the
@@ -483,14 +497,19 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             if (VelocidadeSimulada < 0 && DoseTeoricaLt < 0) return;
             // The product is identified by comparing the selected name with the configured names
             // P1, P2 and P3; a name that matches none of them falls through with no action.
+            // The dose goes to the selected product; the other products keep theirs.
+            var sensores = ModeloControlador.Sensores;
             if (ProdutoSelecionado == ModeloControlador.Parametros.NomeProdutoP1)
             {
+                ModeloControlador.TrocarComando(DoseTeoricaLt, sensores.DoseTeoricaP2 ?? 0, sensores.DoseTeoricaP3 ?? 0);
             }
             else if (ProdutoSelecionado == ModeloControlador.Parametros.NomeProdutoP2)
             {
+                ModeloControlador.TrocarComando(sensores.DoseTeoricaP1 ?? 0, DoseTeoricaLt, sensores.DoseTeoricaP3 ?? 0);
             }
             else if (ProdutoSelecionado == ModeloControlador.Parametros.NomeProdutoP3)
             {
+                ModeloControlador.TrocarComando(sensores.DoseTeoricaP1 ?? 0, sensores.DoseTeoricaP2 ?? 0, DoseTeoricaLt);
             }
         }
 

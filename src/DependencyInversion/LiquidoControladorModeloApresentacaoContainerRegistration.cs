@@ -38,5 +38,9 @@ public sealed class LiquidoControladorModeloApresentacaoContainerRegistration : 
         yield return CreateTransient<ModeloApresentacaoSimulacaoIncremental>( );
         yield return CreateTransient<ModeloApresentacaoSimulacaoPosicional>( );
         yield return CreateTransient<ModeloApresentacaoAbastecerTanque>( );
+        yield return CreateTransient<ModeloApresentacaoDoseTaxaFixa>( );
+        yield return CreateTransient<ModeloApresentacaoMapaTrabalho>( );
+        yield return CreateTransient<ModeloApresentacaoTesteCalibracao>( );
+        yield return CreateTransient<ModeloApresentacaoVelocidadeSimulada>( );
     }
 }

@@ -130,6 +130,9 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPo
     }
 
     public enum AvisosSaidaPonteH { Nenhum, NaoEncontrado, AlteradoSucesso = Nenhum }
+
+    public sealed record AlterarComandoSaidaPonteH(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, ComandoSaidaPonteH Comando)
+        : IRequest<AvisosSaidaPonteH>;
 }
 
 namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH
@@ -141,9 +144,6 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPo
 
     public sealed record ObterTodasSaidasPonteH(IdentidadeDispositivo Solicitante, IdentidadeMicrocontrolador? Microcontrolador)
         : IRequest<Result<SaidaPonteH[], AvisosSaidaPonteH>>;
-
-    public sealed record AlterarComandoSaidaPonteH(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, ComandoSaidaPonteH Comando)
-        : IRequest<AvisosSaidaPonteH>;
 
     public sealed record ConfigurarSaidaPonteH(IdentidadeDispositivo Solicitante, IdentidadeComponente Identidade, ConfiguracaoSaidaPonteH Configuracao)
         : IRequest<AvisosSaidaPonteH>;
@@ -250,7 +250,7 @@ namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Cont
         }
     }
 
-    public enum AvisosControladorFluxoIncremental { Nenhum, NaoEncontrado }
+    public enum AvisosControladorFluxoIncremental { Nenhum, NaoEncontrado, Ok = Nenhum }
 }
 
 namespace Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental

@@ -24,6 +24,9 @@ namespace Solribex
         public static bool IsNull<T>(this T? valor) where T : struct => !valor.HasValue;
 
         public static bool IsNullOrEmpty(this string? valor) => string.IsNullOrEmpty(valor);
+
+        /// <summary>Posts to the context, as its own Post does, with the callback named as the framework names it.</summary>
+        public static void Post(this SynchronizationContext contexto, SendOrPostCallback callback, object? state) => contexto.Post(callback, state);
     }
 }
 

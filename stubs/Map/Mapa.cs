@@ -63,3 +63,32 @@ namespace Solribex.Mapa.Mensagens.LayersImutaveis
         }
     }
 }
+
+namespace Solribex.Mapa.Mensagens.Mapas
+{
+    /// <summary>The light 3D view of the map, as a screen holds it.</summary>
+    public interface IMapa3DLight;
+}
+
+namespace Solribex.Mapa.Mensagens.LayersMutaveis.Dados
+{
+    public sealed record IdentidadeMapaLayerMutavel(int Valor);
+
+    public sealed record IdentidadeMapaLayerMutavelGeometria(IdentidadeMapaLayerMutavel Layer, int Valor);
+}
+
+namespace Solribex.Mapa.Mensagens.LayersImutaveis.Dados
+{
+    public sealed record IdentidadeMapaLayerImutavel(int Valor);
+}
+
+namespace Solribex.Mathematics.Model.Geographic
+{
+    /// <summary>A UTM zone that map coordinates are relative to.</summary>
+    public readonly record struct UtmZoneRelative(int Zona, bool Norte);
+}
+
+namespace Solribex.Maquina.Mensagens.ModuloCapacidade.Trabalhos.Dados
+{
+    public sealed record IdentidadeTrabalho(int Valor);
+}

@@ -64,14 +64,14 @@ namespace Solribex.Maquina.Cadastro
                     ? Result<ControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico>.Ok(new() { Identidade = r.Identidade, Configuracao = Ler(fluxoIncremental, r.Identidade).Clone() })
                     : Result<ControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico>.Falha(AvisosControladorFluxoIncrementalTeorico.NaoEncontrado));
             bus.RegisterHandler<ConfigurarControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico>(r =>
-                Existe(r.Identidade) && Escrever(() => fluxoIncremental[r.Identidade] = r.Configuracao.Clone(), $"configuração do controlador de fluxo incremental {r.Identidade.Valor} salva: {r.Configuracao}")
+                Existe(r.Identidade) && Escrever(() => fluxoIncremental[r.Identidade] = r.Configuracao.Clone(), $"configuração do controlador de fluxo incremental {r.Identidade.Valor} salva: {r.Configuracao} {r.Observacao}")
                     ? AvisosControladorFluxoIncrementalTeorico.Nenhum : AvisosControladorFluxoIncrementalTeorico.NaoEncontrado);
             bus.RegisterHandler<ObterControladorFluxoTeorico, Result<ControladorFluxoTeorico, AvisosControladorFluxoTeorico>>(r =>
                 Existe(r.Identidade)
                     ? Result<ControladorFluxoTeorico, AvisosControladorFluxoTeorico>.Ok(new() { Identidade = r.Identidade, Configuracao = Ler(fluxo, r.Identidade).Clone() })
                     : Result<ControladorFluxoTeorico, AvisosControladorFluxoTeorico>.Falha(AvisosControladorFluxoTeorico.NaoEncontrado));
             bus.RegisterHandler<ConfigurarControladorFluxoTeorico, AvisosControladorFluxoTeorico>(r =>
-                Existe(r.Identidade) && Escrever(() => fluxo[r.Identidade] = r.Configuracao.Clone(), $"configuração do controlador de fluxo {r.Identidade.Valor} salva: {r.Configuracao}")
+                Existe(r.Identidade) && Escrever(() => fluxo[r.Identidade] = r.Configuracao.Clone(), $"configuração do controlador de fluxo {r.Identidade.Valor} salva: {r.Configuracao} {r.Observacao}")
                     ? AvisosControladorFluxoTeorico.Nenhum : AvisosControladorFluxoTeorico.NaoEncontrado);
             bus.RegisterHandler<ObterSaidaPonteHTeorica, SaidaPonteHTeorica>(r => new SaidaPonteHTeorica { Identidade = r.Identidade });
             bus.RegisterHandler<ObterSaidaTransistorTeorica, SaidaTransistorTeorica>(r => new SaidaTransistorTeorica { Identidade = r.Identidade });

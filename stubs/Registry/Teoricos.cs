@@ -17,7 +17,7 @@ namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequenc
         public required ConfiguracaoControladorFluxoIncremental Configuracao { get; set; }
     }
 
-    public enum AvisosControladorFluxoIncrementalTeorico { Nenhum, NaoEncontrado }
+    public enum AvisosControladorFluxoIncrementalTeorico { Nenhum, NaoEncontrado, Ok = Nenhum }
 }
 
 namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental
@@ -27,7 +27,9 @@ namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequenc
     public sealed record ObterControladorFluxoIncrementalTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade)
         : IRequest<Result<ControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico>>;
 
-    public sealed record ConfigurarControladorFluxoIncrementalTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade, ConfiguracaoControladorFluxoIncremental Configuracao)
+    /// <summary>Stores the configuration of a slot; a note, when given, goes with the registry's record of it.</summary>
+    public sealed record ConfigurarControladorFluxoIncrementalTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade, ConfiguracaoControladorFluxoIncremental Configuracao,
+        string? Observacao = null)
         : IRequest<AvisosControladorFluxoIncrementalTeorico>;
 }
 
@@ -40,12 +42,14 @@ namespace Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequenc
         public required ConfiguracaoControladorFluxo Configuracao { get; set; }
     }
 
-    public enum AvisosControladorFluxoTeorico { Nenhum, NaoEncontrado, NENHUM = Nenhum }
+    public enum AvisosControladorFluxoTeorico { Nenhum, NaoEncontrado, NENHUM = Nenhum, Ok = Nenhum }
 
     public sealed record ObterControladorFluxoTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade)
         : IRequest<Result<ControladorFluxoTeorico, AvisosControladorFluxoTeorico>>;
 
-    public sealed record ConfigurarControladorFluxoTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade, ConfiguracaoControladorFluxo Configuracao)
+    /// <summary>Stores the configuration of a slot; a note, when given, goes with the registry's record of it.</summary>
+    public sealed record ConfigurarControladorFluxoTeorico(IdentidadeDispositivo Solicitante, IdentidadeComponenteTeorico Identidade, ConfiguracaoControladorFluxo Configuracao,
+        string? Observacao = null)
         : IRequest<AvisosControladorFluxoTeorico>;
 }
 
