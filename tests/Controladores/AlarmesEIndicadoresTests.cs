@@ -50,7 +50,7 @@ public class AlarmesEIndicadoresTests
     [Fact]
     public async Task RetornoCalibradoUsaOsLimitesInteiros()
     {
-        using var maquina = new Maquina(Arquivo with { Parametros = Copia(p => p.RetornoCalibradoP1 = true) });
+        using var maquina = new Maquina(Arquivo with { Parametros = Parametros(p => p.RetornoCalibradoP1 = true) });
         var controlador = await maquina.Controlador(Tipo.Produto1Incremental);
         Ligar(controlador, 0, 1);
         controlador.TrocarComando(100);
@@ -144,13 +144,5 @@ public class AlarmesEIndicadoresTests
         await maquina.Posicoes(1, 0);
 
         Assert.Equal(((float?)0f, (float?)0f, (float?)0f), (controlador.Indicadores.RendimentoQualidade, controlador.Indicadores.RendimentoTrabalhado, controlador.Indicadores.RendimentoTotal));
-    }
-
-    private static Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao.ParametroTipoAplicacaoPulverizacao Copia(
-        Action<Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao.ParametroTipoAplicacaoPulverizacao> alterar)
-    {
-        var copia = Arquivo.Parametros.Copiar();
-        alterar(copia);
-        return copia;
     }
 }

@@ -63,6 +63,15 @@ public sealed class Maquina : IDisposable
         }
     }
 
+    /// <summary>The machine file's parameters, changed.</summary>
+    public static Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao.ParametroTipoAplicacaoPulverizacao Parametros(
+        Action<Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao.ParametroTipoAplicacaoPulverizacao> alterar)
+    {
+        var copia = Arquivo.Parametros.Copiar();
+        alterar(copia);
+        return copia;
+    }
+
     public IEnumerable<string> Alarmes => Cadastro.Alarmes.Select(a => a.Identidade.Alarme.Nome);
 
     public void Dispose() => Eletronica.Dispose();

@@ -14,12 +14,7 @@ namespace ControladorLiquido.Tests.Telas;
 public class ConfiguracaoTests
 {
     /// <summary>The example's machine with plain flow controllers in the product slots.</summary>
-    private static readonly ArquivoMaquinaPosicional Posicional = new();
-
-    private sealed class ArquivoMaquinaPosicional
-    {
-        public Solribex.Maquina.Cadastro.ArquivoMaquina Arquivo { get; } = Maquina.Arquivo with { Slots = Maquina.Arquivo.Slots with { Componentes = [null, 60, 34, 61, 35, 62, 36] } };
-    }
+    private static readonly Solribex.Maquina.Cadastro.ArquivoMaquina Posicional = Arquivo with { Slots = Arquivo.Slots with { Componentes = [null, 60, 34, 61, 35, 62, 36] } };
 
     private static readonly IdentidadeComponenteTeorico Slot1 = new(102), Slot3 = new(104);
 
@@ -36,7 +31,7 @@ public class ConfiguracaoTests
     [Fact]
     public async Task ConfiguracaoControladorFluxoCarregaSalvaLeEEscreveNaEletronica()
     {
-        using var maquina = new Maquina(Posicional.Arquivo);
+        using var maquina = new Maquina(Posicional);
         var telas = new Telas(maquina);
         var tela = await telas.Abrir<ModeloApresentacaoConfiguracaoControladorFluxo, Tipo>(Tipo.Produto3Posicional);
 
@@ -62,7 +57,7 @@ public class ConfiguracaoTests
     [Fact]
     public async Task ConfiguracaoControladorFluxoValidaFaixaERestaura()
     {
-        using var maquina = new Maquina(Posicional.Arquivo);
+        using var maquina = new Maquina(Posicional);
         var telas = new Telas(maquina);
         var tela = await telas.Abrir<ModeloApresentacaoConfiguracaoControladorFluxo, Tipo>(Tipo.Produto1Posicional);
 
@@ -150,7 +145,7 @@ public class ConfiguracaoTests
     [Fact]
     public async Task FluxoDoOperadorMostraOsBicosDeCadaProduto()
     {
-        using var maquina = new Maquina(Arquivo with { Parametros = Copia(p => (p.QuantidadeDeBicosP2, p.QuantidadeDeBicosP3) = (30, 36)) });
+        using var maquina = new Maquina(Arquivo with { Parametros = Parametros(p => (p.QuantidadeDeBicosP2, p.QuantidadeDeBicosP3) = (30, 36)) });
         var telas = new Telas(maquina);
         var tela = await telas.Abrir<ModeloApresentacaoConfiguracaoDeFluxoDoOperador, Tipo>(Tipo.TeoricoPosicionalTresProdutos);
 
@@ -203,13 +198,5 @@ public class ConfiguracaoTests
 
         var parametros = maquina.Cadastro.Configuracao.Parametros;
         Assert.Equal(("Produto 2", 600f, 20f), (parametros.NomeProdutoP2, parametros.TanqueP2, parametros.PorcentagemNivelTanqueP2));
-    }
-
-    private static Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao.ParametroTipoAplicacaoPulverizacao Copia(
-        Action<Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposAplicacao.ParametroTipoAplicacaoPulverizacao> alterar)
-    {
-        var copia = Arquivo.Parametros.Copiar();
-        alterar(copia);
-        return copia;
     }
 }
