@@ -92,7 +92,7 @@ namespace Solribex.Maquina.Cadastro
 
         public void DefinirConfiguracao(IdentidadeComponenteTeorico identidade, ConfiguracaoControladorFluxo configuracao) => fluxo[identidade] = configuracao;
 
-        public T Ler<T>(Dictionary<IdentidadeComponenteTeorico, T> configuracoes, IdentidadeComponenteTeorico identidade) where T : new()
+        private T Ler<T>(Dictionary<IdentidadeComponenteTeorico, T> configuracoes, IdentidadeComponenteTeorico identidade) where T : new()
         {
             lock (sync)
                 return configuracoes.TryGetValue(identidade, out var configuracao) ? configuracao : configuracoes[identidade] = new T();

@@ -131,6 +131,21 @@ public class ControladoresTests
     }
 
     [Fact]
+    public async Task ControladorDeFluxoCadastradoDepoisConfiguraAEletronica()
+    {
+        using var maquina = new Maquina(Arquivo with { Componentes = Arquivo.Componentes.Where(c => c.Id != 50).ToArray() });
+        var controlador = await maquina.Controlador(Tipo.Produto1Incremental);
+        Assert.False(controlador.Configurado);
+
+        var configuracao = new ConfiguracaoControladorFluxoIncremental { LpmSetPointMax = 60 };
+        await maquina.Eletronica.Cadastrar(new ControladorFluxoIncremental { Identidade = new(50), IdentidadeMicrocontrolador = new(1), Configuracao = configuracao });
+
+        for (var i = 0; i < 100 && !controlador.Configurado; i++) await Task.Delay(10);
+        Assert.True(controlador.Configurado);
+        Assert.Equal(600, maquina.Eletronica.Componente<ControladorFluxoIncremental>(new(50))!.Configuracao.FlowmeterK);
+    }
+
+    [Fact]
     public async Task SemPontesHAsSecoesUsamTransistores()
     {
         using var maquina = new Maquina(Arquivo with { Slots = Arquivo.Slots with { Secoes = Arquivo.Slots.Secoes.Select(s => new int?[] { null, s[1] }).ToArray() } });
