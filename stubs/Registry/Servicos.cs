@@ -49,6 +49,18 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.Apontamento
 
 namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componentes
 {
+    internal static class Slots
+    {
+        /// <summary>What each slot holds, in order, or null when any slot holds nothing.</summary>
+        public static async Task<T[]?> Todos<T>(ComponenteTeorico[] componentes, Func<ComponenteTeorico, Task<T?>> obter) where T : class
+        {
+            var itens = new T[componentes.Length];
+            for (var i = 0; i < componentes.Length; i++)
+                if ((itens[i] = (await obter(componentes[i]).ConfigureAwait(false))!) is null) return null;
+            return itens;
+        }
+    }
+
     public static class ServicoComponenteSensorPosicao
     {
         /// <summary>True when the slot names a position sensor, standard or precise, that the boards know.</summary>
@@ -136,10 +148,7 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
         /// <summary>Every slot's output, or null when any slot has none.</summary>
         public static async Task<SaidaPonteH[]?> Obter(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico[] componentes, CancellationToken cancellationToken)
         {
-            var saidas = new SaidaPonteH[componentes.Length];
-            for (var i = 0; i < componentes.Length; i++)
-                if ((saidas[i] = (await Obter(bus, solicitante, componentes[i], cancellationToken).ConfigureAwait(false))!) is null) return null;
-            return saidas;
+            return await Slots.Todos(componentes, c => Obter(bus, solicitante, c, cancellationToken)).ConfigureAwait(false);
         }
 
         public static async Task<SaidaPonteHTeorica?> ObterTeorico(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico componente, CancellationToken cancellationToken) =>
@@ -147,10 +156,7 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
 
         public static async Task<SaidaPonteHTeorica[]?> ObterTeorico(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico[] componentes, CancellationToken cancellationToken)
         {
-            var saidas = new SaidaPonteHTeorica[componentes.Length];
-            for (var i = 0; i < componentes.Length; i++)
-                if ((saidas[i] = (await ObterTeorico(bus, solicitante, componentes[i], cancellationToken).ConfigureAwait(false))!) is null) return null;
-            return saidas;
+            return await Slots.Todos(componentes, c => ObterTeorico(bus, solicitante, c, cancellationToken)).ConfigureAwait(false);
         }
 
         public static async Task<bool> Configurar(Bus bus, IdentidadeDispositivo solicitante, SaidaPonteHTeorica[] teoricas, SaidaPonteH[] saidas, CancellationToken cancellationToken)
@@ -175,27 +181,14 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioEmbarcado.Componente
         /// <summary>Every slot's output, or null when any slot has none.</summary>
         public static async Task<SaidaTransistor[]?> Obter(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico[] componentes, CancellationToken cancellationToken)
         {
-            var saidas = new SaidaTransistor[componentes.Length];
-            for (var i = 0; i < componentes.Length; i++)
-            {
-                if (componentes[i].IdentidadeComponente is null
-                    || !(await bus.Send(new ObterSaidaTransistor(solicitante, componentes[i].IdentidadeComponente!, true, true), cancellationToken).ConfigureAwait(false)).TryGetValue(out saidas[i], out _))
-                    return null;
-            }
-
-            return saidas;
+            return await Slots.Todos(componentes, async c => c.IdentidadeComponente is null ? null
+                : (await bus.Send(new ObterSaidaTransistor(solicitante, c.IdentidadeComponente, true, true), cancellationToken).ConfigureAwait(false)).TryGetValue(out var saida, out _) ? saida : null).ConfigureAwait(false);
         }
 
         public static async Task<SaidaTransistorTeorica[]?> ObterTeorico(Bus bus, IdentidadeDispositivo solicitante, ComponenteTeorico[] componentes, CancellationToken cancellationToken)
         {
-            var saidas = new SaidaTransistorTeorica[componentes.Length];
-            for (var i = 0; i < componentes.Length; i++)
-            {
-                if (componentes[i].IdentidadeComponente is null) return null;
-                saidas[i] = await bus.Send(new ObterSaidaTransistorTeorica(solicitante, componentes[i].Identidade), cancellationToken).ConfigureAwait(false);
-            }
-
-            return saidas;
+            return await Slots.Todos(componentes, async c => c.IdentidadeComponente is null ? null
+                : await bus.Send(new ObterSaidaTransistorTeorica(solicitante, c.Identidade), cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
         }
 
         public static async Task<bool> Configurar(Bus bus, IdentidadeDispositivo solicitante, SaidaTransistorTeorica[] teoricas, SaidaTransistor[] saidas, CancellationToken cancellationToken)
