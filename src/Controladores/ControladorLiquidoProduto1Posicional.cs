@@ -129,7 +129,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 
         protected override Task Controlando()
         {
-            return Task.CompletedTask;
+            return base.Controlando();
         }
         
         private Task EventoEletronica(StatusSaidaPonteHAlterado notification, CancellationToken cancellationToken)

@@ -102,7 +102,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
         }
         protected override Task Controlando()
         {
-            return Task.CompletedTask;
+            return base.Controlando();
         }
         Task EventoEletronica(StatusSaidaPonteHAlterado notification, CancellationToken cancellationToken)
         {

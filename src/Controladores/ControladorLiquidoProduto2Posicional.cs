@@ -209,8 +209,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
         /// <inheritdoc />
         protected override Task Controlando()
         {
-            // This controller does no periodic work of its own here.
-            return Task.CompletedTask;
+            return base.Controlando();
         }
 
         #endregion

@@ -153,7 +153,7 @@ public class ControladorLiquidoProduto3Incremental : ModeloControladorPulverizac
 
         protected override Task Controlando()
         {
-            return Task.CompletedTask;
+            return base.Controlando();
         }
 
         /// <summary>

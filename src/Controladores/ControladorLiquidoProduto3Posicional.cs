@@ -110,7 +110,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 
         protected override Task Controlando()
         {
-            return Task.CompletedTask;
+            return base.Controlando();
         }
 
         /// <summary>

@@ -18,6 +18,7 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.Controla
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Eventos;
 using Solribex.Maquina.Mensagens.ModuloControlador.Alarmes.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
+using Solribex.Maquina.Mensagens.ModuloControlador.Sensores.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Dados;
 using Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDoDispositivo.Dados;
@@ -178,23 +179,41 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
         if (Indicadores is IndicadoresPulverizacao indicadores)
             (indicadores.NivelTanqueP1, indicadores.NivelTanqueP2, indicadores.NivelTanqueP3) = (cadastro.NiveisTanque[0], cadastro.NiveisTanque[1], cadastro.NiveisTanque[2]);
 
+        // The theoretical doses start at the stored dose targets' means, counted as no sample.
+        var metas = cadastro.MetasSensor;
+        float[] doses = [metas.DoseTeoricaP1?.Media ?? 0, metas.DoseTeoricaP2?.Media ?? 0, metas.DoseTeoricaP3?.Media ?? 0];
+        if (SensoresEditavel is MediaSensorPulverizacao media)
+        {
+            media.Reiniciar();
+            media.DoseTeoricaP1.Atualizar(doses[0], true);
+            media.DoseTeoricaP2.Atualizar(doses[1], true);
+            media.DoseTeoricaP3.Atualizar(doses[2], true);
+            media.Reiniciar();
+        }
+
         var secoes = DispositivoControlando.Secoes.Count;
         ParametrosSecaoEditavel.Clear();
         ParametrosSecaoEditavel.AddRange(Enumerable.Repeat(true, secoes));
         SensoresSecaoEditavel.Clear();
-        SensoresSecaoEditavel.AddRange(Enumerable.Range(0, secoes).Select(_ => (TSensores)(object)SensoresZerados()));
+        SensoresSecaoEditavel.AddRange(Enumerable.Range(0, secoes).Select(_ => (TSensores)(object)SensoresZerados(doses)));
         SensoresSecao = SensoresSecaoEditavel.Select(s => (TSensores)(object)((SensoresPulverizacao)(object)s).Copiar()).ToList();
-        Sensores = (TSensores)(object)SensoresZerados();
+        Sensores = (TSensores)(object)SensoresZerados(doses);
         StatusControladorEditavel = NovoStatus(secoes);
         StatusControlador = StatusControladorEditavel.Copiar();
     }
 
-    /// <summary>The editable parameters become the stored ones, in the registry.</summary>
+    /// <summary>The editable parameters become the stored ones, and the current theoretical doses the dose targets' means, in the registry.</summary>
     public async Task<bool> SalvarConfiguracao()
     {
         Parametros = (TParametro)(object)((ParametroTipoAplicacaoPulverizacao)(object)ParametrosEditaveis).Copiar();
+        var sensores = (SensoresPulverizacao)(object)Sensores;
+        var metas = ((MetasSensorPulverizacao)(object)MetasSensor).Copiar();
+        metas.DoseTeoricaP1 = MetaDose(metas.DoseTeoricaP1, sensores.DoseTeoricaP1);
+        metas.DoseTeoricaP2 = MetaDose(metas.DoseTeoricaP2, sensores.DoseTeoricaP2);
+        metas.DoseTeoricaP3 = MetaDose(metas.DoseTeoricaP3, sensores.DoseTeoricaP3);
+        MetasSensor = (TMetasSensor)(object)metas;
         NotificarPropriedadeAlterada(nameof(Parametros));
-        return await Bus.Send(new CadastroMaquina.SalvarParametros(Solicitante, (ParametroTipoAplicacaoPulverizacao)(object)Parametros)).ConfigureAwait(false);
+        return await Bus.Send(new CadastroMaquina.SalvarParametros(Solicitante, (ParametroTipoAplicacaoPulverizacao)(object)Parametros, metas)).ConfigureAwait(false);
     }
 
     /// <summary>The host starts the controller: it checks the electronics, lets the controller start, draws its map and follows the GPS and the flow readings.</summary>
@@ -336,10 +355,12 @@ public abstract class ModeloControladorGenerico<TMetasSensor, TMetasAlarme, TMet
             .Select(i => new StatusSecaoControlador(i, false, false, null, null, null, null, null, null, null, null))))
     };
 
-    private static SensoresPulverizacao SensoresZerados() => new()
+    private static MetaSensor MetaDose(MetaSensor? meta, float? dose) => (meta ?? new MetaSensor(0, 0, 0, 0)) with { Media = dose ?? 0 };
+
+    private static SensoresPulverizacao SensoresZerados(float[] doses) => new()
     {
         Velocidade = 0, VazaoLpmP1 = 0, VazaoLpmP2 = 0, VazaoLpmP3 = 0, PressaoBarP1 = 0, PressaoBarP2 = 0, PressaoBarP3 = 0,
-        DoseTeoricaP1 = 0, DoseTeoricaP2 = 0, DoseTeoricaP3 = 0, DoseRealP1 = 0, DoseRealP2 = 0, DoseRealP3 = 0,
+        DoseTeoricaP1 = doses[0], DoseTeoricaP2 = doses[1], DoseTeoricaP3 = doses[2], DoseRealP1 = 0, DoseRealP2 = 0, DoseRealP3 = 0,
         ErroDaDoseP1 = 0, ErroDaDoseP2 = 0, ErroDaDoseP3 = 0
     };
 

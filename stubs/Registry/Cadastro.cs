@@ -36,7 +36,7 @@ namespace Solribex.Maquina.Cadastro
 
     public sealed record ObterConfiguracaoCadastrada(IdentidadeDispositivo Solicitante) : IRequest<ConfiguracaoCadastrada>;
 
-    public sealed record SalvarParametros(IdentidadeDispositivo Solicitante, ParametroTipoAplicacaoPulverizacao Parametros) : IRequest<bool>;
+    public sealed record SalvarParametros(IdentidadeDispositivo Solicitante, ParametroTipoAplicacaoPulverizacao Parametros, MetasSensorPulverizacao MetasSensor) : IRequest<bool>;
 
     public sealed record AlterarSessaoDeTrabalho(IdentidadeDispositivo Solicitante, SessaoDeTrabalho SessaoDeTrabalho) : IRequest<bool>;
 
@@ -54,7 +54,7 @@ namespace Solribex.Maquina.Cadastro
             bus.RegisterHandler<ObterSessaoDoDispositivo, Result<SessaoDoDispositivo, AvisosSessaoDoDispositivo>>(_ => Result<SessaoDoDispositivo, AvisosSessaoDoDispositivo>.Ok(SessaoDoDispositivo));
             bus.RegisterHandler<ObterConfiguracaoCadastrada, ConfiguracaoCadastrada>(_ => Configuracao);
             bus.RegisterHandler<ObterMicrocontrolador, IdentidadeMicrocontrolador>(r => r.Eletronica == Configuracao.DispositivoControlando.IdentidadeEletronica ? microcontrolador : null!);
-            bus.RegisterHandler<SalvarParametros, bool>(r => Escrever(() => Configuracao = Configuracao with { Parametros = r.Parametros.Copiar() }, "parâmetros salvos"));
+            bus.RegisterHandler<SalvarParametros, bool>(r => Escrever(() => Configuracao = Configuracao with { Parametros = r.Parametros.Copiar(), MetasSensor = r.MetasSensor.Copiar() }, "parâmetros salvos"));
             bus.RegisterHandler<AlterarSessaoDeTrabalho, bool>(r => Escrever(() => SessoesDeTrabalho.Add(r.SessaoDeTrabalho.Copiar()), "sessão de trabalho alterada"));
             bus.RegisterHandler<CadastrarApontamentoAlarmeResumido, bool>(r => Escrever(() => Alarmes.Add(r.Apontamento), "alarme registrado: " + r.Apontamento));
             bus.RegisterHandler<DescadastrarApontamentoAlarmeResumido, bool>(r => Escrever(() => Alarmes.Remove(r.Apontamento), "alarme removido: " + r.Apontamento));

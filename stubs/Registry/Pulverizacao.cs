@@ -105,6 +105,8 @@ namespace Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPu
         public MetaSensor ErroDaDoseP1 { get; set; } = new(0, 5, -10, 10);
         public MetaSensor ErroDaDoseP2 { get; set; } = new(0, 5, -10, 10);
         public MetaSensor ErroDaDoseP3 { get; set; } = new(0, 5, -10, 10);
+
+        public MetasSensorPulverizacao Copiar() => (MetasSensorPulverizacao)MemberwiseClone();
     }
 
     public static class FabricaIdentidadeSensorPulverizacao

@@ -156,14 +156,17 @@ public class ControladoresTests
         Assert.Null(maquina.Eletronica.Componente<SaidaPonteH>(new(30))!.Configuracao);
     }
 
-    [Fact]
-    public async Task ControlandoCalculaDoseEErroPorSecaoEConsumo()
+    [Theory]
+    [InlineData(Tipo.Produto1Incremental)]
+    [InlineData(Tipo.Produto3Incremental)]
+    public async Task ControlandoCalculaDoseEErroPorSecaoEConsumo(Tipo tipo)
     {
         using var maquina = new Maquina();
-        var controlador = await maquina.Controlador(Tipo.Produto1Incremental);
-        controlador.TrocarComando(100);
+        var controlador = await maquina.Controlador(tipo);
+        controlador.TrocarComando(100, 0, 20);
         Ligar(controlador, 0, 1);
         await maquina.Fluxo(50, 18);
+        await maquina.Fluxo(52, 3.6f);
 
         await maquina.Posicoes(3, 18);
 
@@ -173,12 +176,14 @@ public class ControladoresTests
         Assert.Equal(0f, controlador.SensoresSecao[0].ErroDaDoseP1!.Value, 3);
         Assert.Equal(0f, controlador.SensoresSecao[2].DoseRealP1);
         Assert.Equal(100f, controlador.Sensores.DoseRealP1!.Value, 3);
+        Assert.Equal(20f, controlador.Sensores.DoseRealP3!.Value, 3);
 
         await maquina.Fluxo(50, 9);
         await maquina.Posicoes(1, 18);
         Assert.Equal(-50f, controlador.Sensores.ErroDaDoseP1!.Value, 3);
         // Two seconds at 18 L/min and one at 9 L/min are booked from the tank.
         Assert.Equal(1500f - 0.6f - 0.15f, controlador.Indicadores.NivelTanqueP1!.Value, 2);
+        Assert.Equal(20f - 0.18f, controlador.Indicadores.NivelTanqueP3!.Value, 2);
     }
 
     [Fact]

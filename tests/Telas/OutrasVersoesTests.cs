@@ -35,6 +35,8 @@ public class OutrasVersoesTests
         Assert.False(tela.HabilitarSalvar);
         tela.Dose = 120;
         Assert.False(tela.HabilitarSalvar);
+        // Opened again, the screen shows the saved dose.
+        Assert.Equal(120f, (await telas.Abrir<ModeloApresentacaoDoseTaxaFixa, Tipo>(Tipo.Produto1Incremental)).Dose);
     }
 
     [Fact]
