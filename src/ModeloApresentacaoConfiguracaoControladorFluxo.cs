@@ -720,11 +720,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         /// </summary>
         private async Task FuncaoSalvarDadosCalibrados()
         {
-            this.ConfiguracaoControladorFluxo.ZonaMorta = new Percent(this.ZonaMorta.GetValueOrDefault());
-            this.ConfiguracaoControladorFluxo.PotenciaInicial = new Percent(this.PotencialInicial.GetValueOrDefault());
-            this.ConfiguracaoControladorFluxo.PotenciaMinima = new Percent(this.PotenciaMinimo.GetValueOrDefault());
-            this.ConfiguracaoControladorFluxo.PotenciaMaxima = new Percent(this.PotenciaMaximo.GetValueOrDefault());
-            this.ConfiguracaoControladorFluxo.IncrementoMaximo = new Percent(this.IncrementalInicial.GetValueOrDefault());
+            this.CopiarCamposParaConfiguracao();
             // Compares with null rather than IsNull(), unlike the reads.
             if (this.ProdutoSelecionado == this.Produtos[0] && this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.Identidade != null)
             {
@@ -784,12 +780,25 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         }
 
         /// <summary>
-        /// Writes the configuration being edited to the electronics. It sends
-        /// ConfiguracaoControladorFluxo as is, without copying the five screen fields into it
-        /// first, and the list snapshot is not updated.
+        /// Copies the five screen fields into the configuration being edited. A null field
+        /// becomes 0.
+        /// </summary>
+        private void CopiarCamposParaConfiguracao()
+        {
+            this.ConfiguracaoControladorFluxo.ZonaMorta = new Percent(this.ZonaMorta.GetValueOrDefault());
+            this.ConfiguracaoControladorFluxo.PotenciaInicial = new Percent(this.PotencialInicial.GetValueOrDefault());
+            this.ConfiguracaoControladorFluxo.PotenciaMinima = new Percent(this.PotenciaMinimo.GetValueOrDefault());
+            this.ConfiguracaoControladorFluxo.PotenciaMaxima = new Percent(this.PotenciaMaximo.GetValueOrDefault());
+            this.ConfiguracaoControladorFluxo.IncrementoMaximo = new Percent(this.IncrementalInicial.GetValueOrDefault());
+        }
+
+        /// <summary>
+        /// Writes the configuration being edited to the electronics, with the five screen fields
+        /// copied into it first. The list snapshot is not updated.
         /// </summary>
         private async Task FuncaoSalvarDadosCalibradosReal()
         {
+            this.CopiarCamposParaConfiguracao();
             if (this.ProdutoSelecionado == this.Produtos[0])
             {
                 if (this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente.IsNull())
@@ -864,9 +873,9 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         {
             if (this.ProdutoSelecionado == this.Produtos[0])
             {
-                // Uses the != operator of ConfiguracaoControladorFluxo. Restore only runs when
-                // that operator reports a difference from the snapshot.
-                if (this.RealizarRestauracao && (this.listConfiguracaoControladorFluxo[0] != this.ConfiguracaoControladorFluxo))
+                // Edits of the five screen fields never reach ConfiguracaoControladorFluxo, so
+                // restore runs whether or not the configuration differs from the snapshot.
+                if (this.RealizarRestauracao)
                 {
                     this.ConfiguracaoControladorFluxo.PropertyChanged -= this.ConfiguracaoControladorFluxo_PropertyChanged;
                     // Restores a clone, so further edits don't alter the snapshot.
@@ -887,7 +896,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             }
             else if (this.Produtos.Count > 1 && this.ProdutoSelecionado == this.Produtos[1])
             {
-                if (this.RealizarRestauracao && (this.listConfiguracaoControladorFluxo[1] != this.ConfiguracaoControladorFluxo))
+                if (this.RealizarRestauracao)
                 {
                     this.ConfiguracaoControladorFluxo.PropertyChanged -= this.ConfiguracaoControladorFluxo_PropertyChanged;
                     this.ConfiguracaoControladorFluxo = this.listConfiguracaoControladorFluxo[1].Clone();
@@ -905,7 +914,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             }
             else if (this.Produtos.Count > 2 && this.ProdutoSelecionado == this.Produtos[2])
             {
-                if (this.RealizarRestauracao && (this.listConfiguracaoControladorFluxo[2] != this.ConfiguracaoControladorFluxo))
+                if (this.RealizarRestauracao)
                 {
                     this.ConfiguracaoControladorFluxo.PropertyChanged -= this.ConfiguracaoControladorFluxo_PropertyChanged;
                     this.ConfiguracaoControladorFluxo = this.listConfiguracaoControladorFluxo[2].Clone();

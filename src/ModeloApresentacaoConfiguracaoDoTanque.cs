@@ -174,11 +174,12 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         /// </summary>
         private DadosAlarmeCapacidade ProcessarDadosDoProduto(float? paramCapacidade, float? paramPorcentagem, string nomeProduto, string nomeTraducao)
         {
+            var capacidade = paramCapacidade != null && paramCapacidade > 0 ? paramCapacidade.Value : 1000;
             return new DadosAlarmeCapacidade()
             {
                 NomeProduto = nomeProduto.IsNullOrEmpty() ? nomeTraducao : nomeProduto,
-                CapacidadeDoTanque = paramCapacidade != null && paramCapacidade > 0 ? paramCapacidade.Value : 1000,
-                LtNivelAlarme = (float)Math.Round((float)paramCapacidade * (float)paramPorcentagem.Value / 100)
+                CapacidadeDoTanque = capacidade,
+                LtNivelAlarme = (float)Math.Round(capacidade * (float)paramPorcentagem.Value / 100)
             };
         }
 

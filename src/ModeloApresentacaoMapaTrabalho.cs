@@ -51,6 +51,7 @@ public class ModeloApresentacaoMapaTrabalho : ModeloApresentacaoControladorLiqui
 
     public ModeloApresentacaoMapaTrabalho(Bus bus, MessageDialog messageDialog, System.Threading.SynchronizationContext synchronizatonContext, NavigationController navigationController) : base(bus, messageDialog, synchronizatonContext, navigationController)
     {
+        ComandoVoltar = new SynchronizedCommand(TaskComandoVoltar);
     }
 
     public ICommand ComandoVoltar

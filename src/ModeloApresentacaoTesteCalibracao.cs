@@ -571,13 +571,12 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
         // This converts km/h to m/s. For example, 10 / 3.6 ≈ 2.78.
         float velocidadeMs = this.VelocidadeSimulada / 3.6f;
         float larguraAplicacao = this.LarguraAplicacao;
-        float quantidadeBicos = this.QuantidadeBicos;
         float doseHa = doseTeorica / 10_000;
 
-        // Worked example: dose 25 gives doseHa 0.0025. At 2.78 m/s, width 12 and 24 nozzles,
-        // 3.333e-5 × 0.0025 × 2.78 × 12 × 24 ≈ 6.67e-5. The stability test compares the flow
+        // The total flow in L/min. Worked example: dose 25 gives doseHa 0.0025. At 2.78 m/s
+        // and width 12, 0.0025 × 2.78 × 60 × 12 ≈ 5 L/min. The stability test compares the flow
         // reading against this value.
-        this.LitrosTeorico = 3.33333333333333E-05f * doseHa * velocidadeMs * larguraAplicacao * quantidadeBicos;
+        this.LitrosTeorico = doseHa * velocidadeMs * 60 * larguraAplicacao;
         this.litrosAcumulado = 0;
 
         var sucessoControlador = this.tipoControlador switch

@@ -1076,6 +1076,7 @@ public abstract partial class ModeloApresentacaoTesteCalibracaoBase : ModeloApre
 
     private void OnProdutoSelecionadoChanged() {
         ObterDadosCalibracaoBase();
+        ObterDadosEspecificos().Forget();
     }
 
     /// <summary>

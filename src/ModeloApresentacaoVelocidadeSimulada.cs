@@ -475,13 +475,13 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
 
         private async Task TaskSetDoseTeorica()
         {
-            // A negative dose only raises the error dialog; execution then continues, so the
-            // remaining checks still run after the dialog closes.
+            // A negative dose raises the error dialog and is not applied.
             if (DoseTeoricaLt < 0)
             {
                 await MessageDialog.ShowAsync(StringsLiquido.ErroDoseNegativaAplicacao,
                     StringsLiquido.Erro, EventLevel.Error,
                     MessageDialogResult.OK).WithSync();
+                return;
             }
             // Applying a dose has no effect while the run is stopped; SetDoseEnabled stays as it
             // was, so the button remains active.

@@ -147,6 +147,19 @@ public class CalibracaoTests
     }
 
     [Fact]
+    public async Task TrocarDeProdutoCarregaOsDadosDoSeuControladorDeFluxo()
+    {
+        using var maquina = new Maquina();
+        var telas = new Telas(maquina);
+        var incremental = await telas.Abrir<ModeloApresentacaoTesteCalibracaoIncremental, ModeloControladorPulverizacao>(await maquina.Controlador(Tipo.Produto2Incremental, iniciar: false));
+        var posicional = await telas.Abrir<ModeloApresentacaoTesteCalibracaoPosicional, ModeloControladorPulverizacao>(await maquina.Controlador(Tipo.Produto2Posicional, iniciar: false));
+
+        incremental.ProdutoSelecionado = incremental.Produtos[1];
+        posicional.ProdutoSelecionado = posicional.Produtos[1];
+        Assert.Equal((500f, 500f), (incremental.PulsosAtuais, posicional.PulsosAtuais));
+    }
+
+    [Fact]
     public async Task TestePosicionalComandaFluxoESalvaPulsosPorLitro()
     {
         var (maquina, telas, tela) = await Iniciar<ModeloApresentacaoTesteCalibracaoPosicional>(Tipo.Produto1Posicional,

@@ -45,8 +45,10 @@ public class ConfiguracaoTests
         Assert.Equal(new Percent(15), maquina.Cadastro.ConfiguracaoFluxo(Slot1).PotenciaMinima);
         Assert.Contains("ShowPopupCalibrar", telas.Popups);
 
+        tela.PotenciaMaximo = 88;
         await Executar(tela.ComandoAlterarReal);
-        Assert.Equal(new Percent(15), maquina.Eletronica.Componente<ControladorFluxo>(new(60))!.Configuracao.PotenciaMinima);
+        var real = maquina.Eletronica.Componente<ControladorFluxo>(new(60))!.Configuracao;
+        Assert.Equal((new Percent(15), new Percent(88)), (real.PotenciaMinima, real.PotenciaMaxima));
 
         tela.ProdutoSelecionado = tela.Produtos[1];
         Assert.Equal(500f, tela.ConfiguracaoControladorFluxo.PulsosPorLitro);
@@ -76,6 +78,11 @@ public class ConfiguracaoTests
         Assert.Equal(new Percent(90), tela.ConfiguracaoControladorFluxo.PotenciaMaxima);
         Assert.Equal(20f, tela.PotenciaMinimo);
         Assert.False(tela.HabilitarRestaurar);
+
+        tela.PotenciaMaximo = 70;
+        Assert.True(tela.HabilitarRestaurar);
+        await Executar(tela.ComandoRestaurar);
+        Assert.Equal(90f, tela.PotenciaMaximo);
     }
 
     [Fact]
@@ -178,13 +185,15 @@ public class ConfiguracaoTests
     [Fact]
     public async Task TanqueValidaNomeCapacidadeEAlarmeESalva()
     {
-        using var maquina = new Maquina();
+        using var maquina = new Maquina(Arquivo with { Parametros = Parametros(p => p.TanqueP3 = null) });
         var telas = new Telas(maquina);
         var tela = await telas.Abrir<ModeloApresentacaoConfiguracaoDoTanque, Tipo>(Tipo.TerraPresencaTripla);
 
         Assert.Equal(3, tela.DadosCapacidadeCollection.Count);
         var linha = tela.DadosCapacidadeCollection[1];
         Assert.Equal((600f, 60f), (linha.CapacidadeDoTanque, linha.LtNivelAlarme));
+        // An unset capacity shows 1000 L, and the alarm level comes from it.
+        Assert.Equal((1000f, 100f), (tela.DadosCapacidadeCollection[2].CapacidadeDoTanque, tela.DadosCapacidadeCollection[2].LtNivelAlarme));
 
         linha.LtNivelAlarme = 600;
         Assert.False(tela.IsSalvarEnabled);

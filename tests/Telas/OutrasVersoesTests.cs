@@ -56,6 +56,9 @@ public class OutrasVersoesTests
         tela.ProdutoAtual = tela.Produtos[0];
         Assert.Equal(["SensorAtual", "LegendaAtual"], alteradas);
         Assert.Equal(0x66, tela.BorderColor.A);
+
+        await Executar(tela.ComandoVoltar);
+        Assert.Equal(1, telas.Voltas);
     }
 
     [Fact]
@@ -70,16 +73,18 @@ public class OutrasVersoesTests
         await Executar(tela.ComandoIniciarTeste!);
         Assert.Equal(EstadoCalibracao.Estabilizando, tela.EstadoCalibracao);
         var comando = maquina.Eletronica.Componente<ControladorFluxoIncremental>(new(50))!.Comando;
+        // 100 L/ha at 10 km/h over 12 m is 20 L/min.
+        Assert.Equal(20f, tela.LitrosTeorico, 3);
         Assert.Equal(tela.LitrosTeorico, comando.LitrosPorMinuto);
         Assert.True(maquina.Eletronica.Componente<SaidaPonteH>(new(34))!.Comando.Horario);
 
         // Collection starts by itself once the flow has stayed on target for 5 s.
-        await maquina.Fluxo(50, 0.1f);
+        await maquina.Fluxo(50, 20);
         await Task.Delay(TimeSpan.FromSeconds(5.1));
-        await maquina.Fluxo(50, 0.1f);
-        await maquina.Fluxo(50, 0.2f);
+        await maquina.Fluxo(50, 20);
+        await maquina.Fluxo(50, 20.2f);
         Assert.Equal(EstadoCalibracao.Coletando, tela.EstadoCalibracao);
-        Assert.Equal(0.15f, tela.LitrosMedio, 3);
+        Assert.Equal(20.1f, tela.LitrosMedio, 3);
 
         tela.MlColetado = -1;
         await Executar(tela.ComandoAdicionarColeta!);
@@ -140,6 +145,10 @@ public class OutrasVersoesTests
         await Executar(tela.ComandoSetDoseTeorica);
         Assert.Equal((100f, 70f, 20f), (controlador.Sensores.DoseTeoricaP1!.Value, controlador.Sensores.DoseTeoricaP2!.Value, controlador.Sensores.DoseTeoricaP3!.Value));
         Assert.False(tela.SetDoseEnabled);
+        tela.DoseTeoricaLt = -5;
+        await Executar(tela.ComandoSetDoseTeorica);
+        Assert.Contains("negativa", telas.Dialogos);
+        Assert.Equal(70f, controlador.Sensores.DoseTeoricaP2);
 
         await Executar(tela.ComandoIniciarVelocidadeSimulada);
         Assert.All(controlador.StatusControladorEditavel.Secoes, s => Assert.False(s.Status));
