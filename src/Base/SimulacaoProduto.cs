@@ -527,7 +527,7 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
         }
     }
 
-    public bool AvisoTanqueMinimo => PorcentagemTanqueMinimo > 0 && TanqueAtual <= PorcentagemTanqueMinimo;
+    public bool AvisoTanqueMinimo => PorcentagemTanqueMinimo > 0 && TanqueAtualPorcentagem <= PorcentagemTanqueMinimo;
 
     public required ReadOnlyObservableCollection<SimulacaoStatusSecao> Secoes
     {

@@ -175,14 +175,13 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
     /// <summary>
     /// A local change is first pushed to the controller; the controller's change event sets Status
     /// back to the same value, and the equality guard in the setter stops the loop. The valve
-    /// command runs only once both sides agree.
+    /// command then runs once, with both sides in agreement.
     /// </summary>
     private void OnStatusChanged()
     {
         if (SecaoControlador.Status != Status)
         {
             SecaoControlador.Status = Status;
-            return;
         }
 
         if (!Status)

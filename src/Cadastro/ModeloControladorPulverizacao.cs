@@ -475,176 +475,188 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 
             Atualizando = true;
 
-            // Durations are refreshed first because the checks below compare them against
-            // AlarmTimer.
-            AtualizarDuracaoAlarme();
+            try
+            {
+                // Durations are refreshed first because the checks below compare them against
+                // AlarmTimer.
+                AtualizarDuracaoAlarme();
 
-            //PERDA DE SINAL DE GPS
-            if (StatusControladorEditavel.SensorPosicao.Qualidade == QualidadeGps.Invalida)
-            {
-                if (alarmePerdaSinalGps == null)
+                //PERDA DE SINAL DE GPS
+                if (StatusControladorEditavel.SensorPosicao.Qualidade == QualidadeGps.Invalida)
                 {
-                    alarmePerdaSinalGps = await CadastarAlarmeResumidoComErro(
-                        FabricaIdentidadeAlarmePulverizacao.PerdaSinalGps).NoSync();
-                }
-            }
-            else
-            {
-                if (alarmePerdaSinalGps != null)
-                {
-                    var alarm = alarmePerdaSinalGps;
-                    alarmePerdaSinalGps = null;
-                    await DescadastarAlarmeResumidoComErroBanco(alarm).NoSync();
-                }
-            }
-
-            //MUDANÇA SOLUÇÃO GPS
-            if (StatusControladorEditavel.SensorPosicao.Qualidade != StatusControlador.SensorPosicao.Qualidade)
-            {
-                if (alarmeMudaSolucaoGps == null)
-                {
-                    alarmeMudaSolucaoGps =
-                        await CadastarAlarmeResumidoComErro(FabricaIdentidadeAlarmePulverizacao.MudaSolucaoGps).NoSync();
-                }
-            }
-            else
-            {
-                if (alarmeMudaSolucaoGps != null)
-                {
-                    var alarm = alarmeMudaSolucaoGps;
-                    alarmeMudaSolucaoGps = null;
-                    await DescadastarAlarmeResumidoComErroBanco(alarm).NoSync();
-                }
-            }
-
-            //NIVEL DO TANQUE
-            if (Indicadores.NivelTanqueP1 <
-                Parametros.PorcentagemNivelTanqueP1 * Parametros.TanqueP1 / 100 ||
-                Indicadores.NivelTanqueP2 <
-                Parametros.PorcentagemNivelTanqueP2 * Parametros.TanqueP2 / 100 ||
-                Indicadores.NivelTanqueP3 < Parametros.PorcentagemNivelTanqueP3 * Parametros.TanqueP3 / 100)
-            {
-                if (alarmeCapacidadeDoTanque == null)
-                {
-                    alarmeCapacidadeDoTanque =
-                        await CadastarAlarmeResumidoComErro(FabricaIdentidadeAlarmePulverizacao.CapacidadeDoTanque).NoSync();
-                }
-            }
-            else
-            {
-                if (alarmeCapacidadeDoTanque != null)
-                {
-                    var alarm = alarmeCapacidadeDoTanque;
-                    alarmeCapacidadeDoTanque = null;
-                    await DescadastarAlarmeResumidoComErroBanco(alarm).NoSync();
-                }
-            }
-
-            // dispara
-            var valorLpmMax = false;
-            var valorLpmMin = false;
-
-            // Scale for the flow limits in the alarm checks below. It stays 1 with calibrated
-            // return and is otherwise the LarguraSecoess/Largura ratio, matching the scaling in
-            // LpmTeoricoInterno. Example: 12 m of 24 m with a maximum of 40 trips above 20.
-            var percente = 1f;
-            if (Parametros.RetornoCalibradoP1 != true)
-            {
-                percente = (float)(LarguraSecoess.Value / Largura.Value);
-            }
-
-            // && binds tighter than ||, so each product is compared only against its own maximum.
-            // A product whose maximum is zero or less never trips this.
-            if ((SensoresEditavel.VazaoLpmP1.Valor > percente * ParametrosEditaveis.VazaoMaximoP1 &&
-                 ParametrosEditaveis.VazaoMaximoP1 > 0) ||
-                (SensoresEditavel.VazaoLpmP2.Valor > percente * ParametrosEditaveis.VazaoMaximoP2 &&
-                 ParametrosEditaveis.VazaoMaximoP2 > 0) ||
-                (SensoresEditavel.VazaoLpmP3.Valor > percente * ParametrosEditaveis.VazaoMaximoP3 &&
-                 ParametrosEditaveis.VazaoMaximoP3 > 0))
-            {
-                valorLpmMax = true;
-            }
-
-            // A product trips the minimum only while it has a positive target dose, so products
-            // left at dose 0 are ignored here.
-            if (SensoresEditavel.VazaoLpmP1.Valor < percente * ParametrosEditaveis.VazaoMinimoP1 &&
-                SensoresEditavel.DoseTeoricaP1.Valor > 0 ||
-                SensoresEditavel.VazaoLpmP2.Valor < percente * ParametrosEditaveis.VazaoMinimoP2 &&
-                SensoresEditavel.DoseTeoricaP2.Valor > 0 ||
-                SensoresEditavel.VazaoLpmP3.Valor < percente * ParametrosEditaveis.VazaoMinimoP3 &&
-                SensoresEditavel.DoseTeoricaP3.Valor > 0)
-            {
-                valorLpmMin = true;
-            }
-
-            //// ALARMES
-
-            //// LPM MAXIMO E MINIMO
-            //LPM maximo (pode por lpm para todos)
-            if (StatusControladorEditavel.Status && valorLpmMax)
-            {
-                // This is a two-step debounce. The first tick only creates an unregistered record
-                // stamped with the current time. The record is registered once its Duracao exceeds
-                // AlarmTimer (3 s), and only if none is registered yet. Any tick without the
-                // condition discards the record, so the 3 s must be continuous.
-                if (alarmeLpmMaximoTemp == null)
-                {
-                    alarmeLpmMaximoTemp = CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.VazaoMaxima);
-                }
-                else if (alarmeVazaoMaxima == null && alarmeLpmMaximoTemp.Duracao > AlarmTimer)
-                {
-                    alarmeVazaoMaxima = await CadastarAlarmeResumido(alarmeLpmMaximoTemp).NoSync();
-                }
-            }
-            else
-            {
-                alarmeLpmMaximoTemp = null;
-                if (alarmeVazaoMaxima != null)
-                {
-                    // The field is copied and cleared before awaiting the removal, so it no longer
-                    // refers to the alarm being removed while the await is pending.
-                    var alarm = alarmeVazaoMaxima;
-                    alarmeVazaoMaxima = null;
-                    await DescadastarAlarmeResumido(alarm).NoSync();
-                }
-            }
-
-            // LPM minimo
-            if (StatusControladorEditavel.Status && valorLpmMin)
-            {
-                if (alarmeLpmMinimoTemp == null)
-                {
-                    alarmeLpmMinimoTemp = CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.VazaoMinima);
-                }
-                else if (alarmeVazaoMinima == null && alarmeLpmMinimoTemp.Duracao > AlarmTimer)
-                {
-                    alarmeVazaoMinima = await CadastarAlarmeResumido(alarmeLpmMinimoTemp).NoSync();
-                }
-            }
-            else
-            {
-                alarmeLpmMinimoTemp = null;
-                if (alarmeVazaoMinima != null)
-                {
-                    var alarm = alarmeVazaoMinima;
-                    alarmeVazaoMinima = null;
-                    await DescadastarAlarmeResumido(alarm).NoSync();
-                }
-            }
-
-            //FLUXO PARADO
-            if (StatusControladorEditavel.Status && alarmeVazaoMinima != null)
-            {
-                // Unlike the minimum check, this does not look at the target dose, so a product
-                // with dose 0 and no flow also counts.
-                if (SensoresEditavel.VazaoLpmP1.Valor < percente * LpmMinimoEletronicaP1 ||
-                    SensoresEditavel.VazaoLpmP2.Valor < percente * LpmMinimoEletronicaP2 ||
-                    SensoresEditavel.VazaoLpmP3.Valor < percente * LpmMinimoEletronicaP3)
-                {
-                    if (alarmeFluxoParado == null)
+                    if (alarmePerdaSinalGps == null)
                     {
-                        alarmeFluxoParado = await CadastarAlarmeResumido(
-                            FabricaIdentidadeAlarmePulverizacao.FluxoParado).NoSync();
+                        alarmePerdaSinalGps = await CadastarAlarmeResumidoComErro(
+                            FabricaIdentidadeAlarmePulverizacao.PerdaSinalGps).NoSync();
+                    }
+                }
+                else
+                {
+                    if (alarmePerdaSinalGps != null)
+                    {
+                        var alarm = alarmePerdaSinalGps;
+                        alarmePerdaSinalGps = null;
+                        await DescadastarAlarmeResumidoComErroBanco(alarm).NoSync();
+                    }
+                }
+
+                //MUDANÇA SOLUÇÃO GPS
+                if (StatusControladorEditavel.SensorPosicao.Qualidade != StatusControlador.SensorPosicao.Qualidade)
+                {
+                    if (alarmeMudaSolucaoGps == null)
+                    {
+                        alarmeMudaSolucaoGps =
+                            await CadastarAlarmeResumidoComErro(FabricaIdentidadeAlarmePulverizacao.MudaSolucaoGps).NoSync();
+                    }
+                }
+                else
+                {
+                    if (alarmeMudaSolucaoGps != null)
+                    {
+                        var alarm = alarmeMudaSolucaoGps;
+                        alarmeMudaSolucaoGps = null;
+                        await DescadastarAlarmeResumidoComErroBanco(alarm).NoSync();
+                    }
+                }
+
+                //NIVEL DO TANQUE
+                if (Indicadores.NivelTanqueP1 <
+                    Parametros.PorcentagemNivelTanqueP1 * Parametros.TanqueP1 / 100 ||
+                    Indicadores.NivelTanqueP2 <
+                    Parametros.PorcentagemNivelTanqueP2 * Parametros.TanqueP2 / 100 ||
+                    Indicadores.NivelTanqueP3 < Parametros.PorcentagemNivelTanqueP3 * Parametros.TanqueP3 / 100)
+                {
+                    if (alarmeCapacidadeDoTanque == null)
+                    {
+                        alarmeCapacidadeDoTanque =
+                            await CadastarAlarmeResumidoComErro(FabricaIdentidadeAlarmePulverizacao.CapacidadeDoTanque).NoSync();
+                    }
+                }
+                else
+                {
+                    if (alarmeCapacidadeDoTanque != null)
+                    {
+                        var alarm = alarmeCapacidadeDoTanque;
+                        alarmeCapacidadeDoTanque = null;
+                        await DescadastarAlarmeResumidoComErroBanco(alarm).NoSync();
+                    }
+                }
+
+                // dispara
+                var valorLpmMax = false;
+                var valorLpmMin = false;
+
+                // Scale for the flow limits in the alarm checks below. It stays 1 with calibrated
+                // return and is otherwise the LarguraSecoess/Largura ratio, matching the scaling in
+                // LpmTeoricoInterno. Example: 12 m of 24 m with a maximum of 40 trips above 20.
+                var percente = 1f;
+                if (Parametros.RetornoCalibradoP1 != true)
+                {
+                    percente = (float)(LarguraSecoess.Value / Largura.Value);
+                }
+
+                // && binds tighter than ||, so each product is compared only against its own maximum.
+                // A product whose maximum is zero or less never trips this.
+                if ((SensoresEditavel.VazaoLpmP1.Valor > percente * ParametrosEditaveis.VazaoMaximoP1 &&
+                     ParametrosEditaveis.VazaoMaximoP1 > 0) ||
+                    (SensoresEditavel.VazaoLpmP2.Valor > percente * ParametrosEditaveis.VazaoMaximoP2 &&
+                     ParametrosEditaveis.VazaoMaximoP2 > 0) ||
+                    (SensoresEditavel.VazaoLpmP3.Valor > percente * ParametrosEditaveis.VazaoMaximoP3 &&
+                     ParametrosEditaveis.VazaoMaximoP3 > 0))
+                {
+                    valorLpmMax = true;
+                }
+
+                // A product trips the minimum only while it has a positive target dose, so products
+                // left at dose 0 are ignored here.
+                if (SensoresEditavel.VazaoLpmP1.Valor < percente * ParametrosEditaveis.VazaoMinimoP1 &&
+                    SensoresEditavel.DoseTeoricaP1.Valor > 0 ||
+                    SensoresEditavel.VazaoLpmP2.Valor < percente * ParametrosEditaveis.VazaoMinimoP2 &&
+                    SensoresEditavel.DoseTeoricaP2.Valor > 0 ||
+                    SensoresEditavel.VazaoLpmP3.Valor < percente * ParametrosEditaveis.VazaoMinimoP3 &&
+                    SensoresEditavel.DoseTeoricaP3.Valor > 0)
+                {
+                    valorLpmMin = true;
+                }
+
+                //// ALARMES
+
+                //// LPM MAXIMO E MINIMO
+                //LPM maximo (pode por lpm para todos)
+                if (StatusControladorEditavel.Status && valorLpmMax)
+                {
+                    // This is a two-step debounce. The first tick only creates an unregistered record
+                    // stamped with the current time. The record is registered once its Duracao exceeds
+                    // AlarmTimer (3 s), and only if none is registered yet. Any tick without the
+                    // condition discards the record, so the 3 s must be continuous.
+                    if (alarmeLpmMaximoTemp == null)
+                    {
+                        alarmeLpmMaximoTemp = CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.VazaoMaxima);
+                    }
+                    else if (alarmeVazaoMaxima == null && alarmeLpmMaximoTemp.Duracao > AlarmTimer)
+                    {
+                        alarmeVazaoMaxima = await CadastarAlarmeResumido(alarmeLpmMaximoTemp).NoSync();
+                    }
+                }
+                else
+                {
+                    alarmeLpmMaximoTemp = null;
+                    if (alarmeVazaoMaxima != null)
+                    {
+                        // The field is copied and cleared before awaiting the removal, so it no longer
+                        // refers to the alarm being removed while the await is pending.
+                        var alarm = alarmeVazaoMaxima;
+                        alarmeVazaoMaxima = null;
+                        await DescadastarAlarmeResumido(alarm).NoSync();
+                    }
+                }
+
+                // LPM minimo
+                if (StatusControladorEditavel.Status && valorLpmMin)
+                {
+                    if (alarmeLpmMinimoTemp == null)
+                    {
+                        alarmeLpmMinimoTemp = CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.VazaoMinima);
+                    }
+                    else if (alarmeVazaoMinima == null && alarmeLpmMinimoTemp.Duracao > AlarmTimer)
+                    {
+                        alarmeVazaoMinima = await CadastarAlarmeResumido(alarmeLpmMinimoTemp).NoSync();
+                    }
+                }
+                else
+                {
+                    alarmeLpmMinimoTemp = null;
+                    if (alarmeVazaoMinima != null)
+                    {
+                        var alarm = alarmeVazaoMinima;
+                        alarmeVazaoMinima = null;
+                        await DescadastarAlarmeResumido(alarm).NoSync();
+                    }
+                }
+
+                //FLUXO PARADO
+                if (StatusControladorEditavel.Status && alarmeVazaoMinima != null)
+                {
+                    // Unlike the minimum check, this does not look at the target dose, so a product
+                    // with dose 0 and no flow also counts.
+                    if (SensoresEditavel.VazaoLpmP1.Valor < percente * LpmMinimoEletronicaP1 ||
+                        SensoresEditavel.VazaoLpmP2.Valor < percente * LpmMinimoEletronicaP2 ||
+                        SensoresEditavel.VazaoLpmP3.Valor < percente * LpmMinimoEletronicaP3)
+                    {
+                        if (alarmeFluxoParado == null)
+                        {
+                            alarmeFluxoParado = await CadastarAlarmeResumido(
+                                FabricaIdentidadeAlarmePulverizacao.FluxoParado).NoSync();
+                        }
+                    }
+                    else
+                    {
+                        if (alarmeFluxoParado != null)
+                        {
+                            var alarm = alarmeFluxoParado;
+                            alarmeFluxoParado = null;
+                            await DescadastarAlarmeResumido(alarm).NoSync();
+                        }
                     }
                 }
                 else
@@ -656,111 +668,106 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
                         await DescadastarAlarmeResumido(alarm).NoSync();
                     }
                 }
-            }
-            else
-            {
-                if (alarmeFluxoParado != null)
-                {
-                    var alarm = alarmeFluxoParado;
-                    alarmeFluxoParado = null;
-                    await DescadastarAlarmeResumido(alarm).NoSync();
-                }
-            }
 
-            // VALVULA NÃO FECHA
-            if (StatusControladorEditavel.Status == false &&
-                (SensoresEditavel.VazaoLpmP1.Valor > percente * ParametrosEditaveis.VazaoMaximoP1 &&
-                 ParametrosEditaveis.VazaoMaximoP1 > 0 ||
-                 SensoresEditavel.VazaoLpmP2.Valor > percente * ParametrosEditaveis.VazaoMaximoP2 &&
-                 ParametrosEditaveis.VazaoMaximoP2 > 0 ||
-                 SensoresEditavel.VazaoLpmP3.Valor > percente * ParametrosEditaveis.VazaoMaximoP3 &&
-                 ParametrosEditaveis.VazaoMaximoP3 > 0))
-            {
-                if (alarmeValvulaNaoFechaTemp == null)
+                // VALVULA NÃO FECHA
+                if (StatusControladorEditavel.Status == false &&
+                    (SensoresEditavel.VazaoLpmP1.Valor > percente * ParametrosEditaveis.VazaoMaximoP1 &&
+                     ParametrosEditaveis.VazaoMaximoP1 > 0 ||
+                     SensoresEditavel.VazaoLpmP2.Valor > percente * ParametrosEditaveis.VazaoMaximoP2 &&
+                     ParametrosEditaveis.VazaoMaximoP2 > 0 ||
+                     SensoresEditavel.VazaoLpmP3.Valor > percente * ParametrosEditaveis.VazaoMaximoP3 &&
+                     ParametrosEditaveis.VazaoMaximoP3 > 0))
                 {
-                    alarmeValvulaNaoFechaTemp =
-                        CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.ValvulaNaoFecha);
+                    if (alarmeValvulaNaoFechaTemp == null)
+                    {
+                        alarmeValvulaNaoFechaTemp =
+                            CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.ValvulaNaoFecha);
+                    }
+                    else
+                    {
+                        if (alarmeValvulaNaoFecha == null && alarmeValvulaNaoFechaTemp.Duracao > AlarmTimer)
+                        {
+                            alarmeValvulaNaoFecha = await CadastarAlarmeResumido(alarmeValvulaNaoFechaTemp).NoSync();
+                        }
+                    }
+                }
+                // While off, the record is kept or dropped by the check for any flow below, which
+                // shares it.
+                else if (StatusControladorEditavel.Status)
+                {
+                    alarmeValvulaNaoFechaTemp = null;
+                    if (alarmeValvulaNaoFecha != null)
+                    {
+                        var alarm = alarmeValvulaNaoFecha;
+                        alarmeValvulaNaoFecha = null;
+                        await DescadastarAlarmeResumido(alarm).NoSync();
+                    }
+                }
+
+                // DOSE FORA DA META
+                if (StatusControlador.SensorPosicao.Velocidade.Value > 0.01f && StatusControladorEditavel.Status &&
+                    (SensoresEditavel.ErroDaDoseP1.Valor > MetasSensor.ErroDaDoseP1.Desvio ||
+                     SensoresEditavel.ErroDaDoseP1.Valor < -MetasSensor.ErroDaDoseP1.Desvio ||
+                     SensoresEditavel.ErroDaDoseP2.Valor > MetasSensor.ErroDaDoseP2.Desvio ||
+                     SensoresEditavel.ErroDaDoseP2.Valor < -MetasSensor.ErroDaDoseP2.Desvio ||
+                     SensoresEditavel.ErroDaDoseP3.Valor > MetasSensor.ErroDaDoseP3.Desvio ||
+                     SensoresEditavel.ErroDaDoseP3.Valor < -MetasSensor.ErroDaDoseP3.Desvio))
+                {
+                    if (alarmeDoseForaDaMetaTemp == null)
+                    {
+                        alarmeDoseForaDaMetaTemp = CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.DoseForaDaMeta);
+                    }
+                    else
+                    {
+                        if (alarmeDoseForaDaMeta == null && alarmeDoseForaDaMetaTemp.Duracao > AlarmTimer)
+                        {
+                            alarmeDoseForaDaMeta = await CadastarAlarmeResumido(alarmeDoseForaDaMetaTemp).NoSync();
+                        }
+                    }
                 }
                 else
                 {
-                    if (alarmeValvulaNaoFecha == null && alarmeValvulaNaoFechaTemp.Duracao > AlarmTimer)
+                    alarmeDoseForaDaMetaTemp = null;
+                    if (alarmeDoseForaDaMeta != null)
                     {
-                        alarmeValvulaNaoFecha = await CadastarAlarmeResumido(alarmeValvulaNaoFechaTemp).NoSync();
+                        var alarm = alarmeDoseForaDaMeta;
+                        alarmeDoseForaDaMeta = null;
+                        await DescadastarAlarmeResumido(alarm).NoSync();
                     }
                 }
-            }
-            else
-            {
-                alarmeValvulaNaoFechaTemp = null;
-                if (alarmeValvulaNaoFecha != null)
-                {
-                    var alarm = alarmeValvulaNaoFecha;
-                    alarmeValvulaNaoFecha = null;
-                    await DescadastarAlarmeResumido(alarm).NoSync();
-                }
-            }
 
-            // DOSE FORA DA META
-            if (StatusControlador.SensorPosicao.Velocidade.Value > 0.01f && StatusControladorEditavel.Status &&
-                (SensoresEditavel.ErroDaDoseP1.Valor > MetasSensor.ErroDaDoseP1.Desvio ||
-                 SensoresEditavel.ErroDaDoseP1.Valor < -MetasSensor.ErroDaDoseP1.Desvio ||
-                 SensoresEditavel.ErroDaDoseP2.Valor > MetasSensor.ErroDaDoseP2.Desvio ||
-                 SensoresEditavel.ErroDaDoseP2.Valor < -MetasSensor.ErroDaDoseP2.Desvio ||
-                 SensoresEditavel.ErroDaDoseP3.Valor > MetasSensor.ErroDaDoseP3.Desvio ||
-                 SensoresEditavel.ErroDaDoseP3.Valor < -MetasSensor.ErroDaDoseP3.Desvio))
-            {
-                if (alarmeDoseForaDaMetaTemp == null)
+                // VALVULA NÃO FECHA DESLIGADOS
+                if (StatusControladorEditavel.Status == false &&
+                    (SensoresEditavel.VazaoLpmP1.Valor > 0.1f || SensoresEditavel.VazaoLpmP2.Valor > 0.1f || SensoresEditavel.VazaoLpmP3.Valor > 0.1f))
                 {
-                    alarmeDoseForaDaMetaTemp = CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.DoseForaDaMeta);
+                    if (alarmeValvulaNaoFechaTemp == null)
+                    {
+                        alarmeValvulaNaoFechaTemp =
+                            CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.ValvulaNaoFecha);
+                    }
+                    else
+                    {
+                        if (alarmeValvulaNaoFecha == null && alarmeValvulaNaoFechaTemp.Duracao > AlarmTimer)
+                        {
+                            alarmeValvulaNaoFecha = await CadastarAlarmeResumido(alarmeValvulaNaoFechaTemp).NoSync();
+                        }
+                    }
                 }
                 else
                 {
-                    if (alarmeDoseForaDaMeta == null && alarmeDoseForaDaMetaTemp.Duracao > AlarmTimer)
+                    alarmeValvulaNaoFechaTemp = null;
+                    if (alarmeValvulaNaoFecha != null)
                     {
-                        alarmeDoseForaDaMeta = await CadastarAlarmeResumido(alarmeDoseForaDaMetaTemp).NoSync();
+                        var alarm = alarmeValvulaNaoFecha;
+                        alarmeValvulaNaoFecha = null;
+                        await DescadastarAlarmeResumido(alarm).NoSync();
                     }
                 }
             }
-            else
+            finally
             {
-                alarmeDoseForaDaMetaTemp = null;
-                if (alarmeDoseForaDaMeta != null)
-                {
-                    var alarm = alarmeDoseForaDaMeta;
-                    alarmeDoseForaDaMeta = null;
-                    await DescadastarAlarmeResumido(alarm).NoSync();
-                }
+                Atualizando = false;
             }
-
-            // VALVULA NÃO FECHA DESLIGADOS
-            if (StatusControladorEditavel.Status == false &&
-                (SensoresEditavel.VazaoLpmP1.Valor > 0.1f || SensoresEditavel.VazaoLpmP2.Valor > 0.1f || SensoresEditavel.VazaoLpmP3.Valor > 0.1f))
-            {
-                if (alarmeValvulaNaoFechaTemp == null)
-                {
-                    alarmeValvulaNaoFechaTemp =
-                        CriarAlarmeResumido(FabricaIdentidadeAlarmePulverizacao.ValvulaNaoFecha);
-                }
-                else
-                {
-                    if (alarmeValvulaNaoFecha == null && alarmeValvulaNaoFechaTemp.Duracao > AlarmTimer)
-                    {
-                        alarmeValvulaNaoFecha = await CadastarAlarmeResumido(alarmeValvulaNaoFechaTemp).NoSync();
-                    }
-                }
-            }
-            else
-            {
-                alarmeValvulaNaoFechaTemp = null;
-                if (alarmeValvulaNaoFecha != null)
-                {
-                    var alarm = alarmeValvulaNaoFecha;
-                    alarmeValvulaNaoFecha = null;
-                    await DescadastarAlarmeResumido(alarm).NoSync();
-                }
-            }
-
-            Atualizando = false;
         }
 
         protected override async Task TrocouPosicao(CancellationToken cancellationToken)

@@ -45,11 +45,13 @@ internal sealed class LegendaErroDaDose : LegendWithPaint
         }
 
         // For example dose 10, percentages 0.1 and 0.2 give points 10⁻³⁸-style minimum, -2, -1, 1,
-        // 2, maximum; colors must have at least as many entries as percentages.
+        // 2, maximum; colors must have at least as many entries as percentages. A band takes the
+        // colour of its start point, so each positive point takes the colour of the band beyond
+        // it, and the bands mirror the negative side.
         list.Add( new Tuple<float, Color>( float.MinValue, colors.Last( ) ) );
 
         for( var i = percentages.Count - 1; i >= 0; --i ) list.Add( new Tuple<float, Color>( -doseReal * percentages[i], colors[i] ) );
-        for( var i = 0; i < percentages.Count; ++i ) list.Add( new Tuple<float, Color>( doseReal * percentages[i], colors[i] ) );
+        for( var i = 0; i < percentages.Count; ++i ) list.Add( new Tuple<float, Color>( doseReal * percentages[i], i + 1 < percentages.Count ? colors[i + 1] : colors.Last( ) ) );
 
         list.Add( new Tuple<float, Color>( float.MaxValue, colors.Last( ) ) );
 

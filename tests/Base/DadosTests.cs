@@ -1,5 +1,6 @@
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Utils;
+using Solribex.Mathematics.Model.Drawing;
 
 namespace ControladorLiquido.Tests.Base;
 
@@ -40,6 +41,18 @@ public class DadosTests
         Assert.True(dados.CampoInvalido);
         dados.LtNivelAlarme = 5000;
         Assert.Equal(100f, dados.PorcentagemNivelAlarme);
+    }
+
+    [Fact]
+    public void LegendaDoErroDaDoseESimetrica()
+    {
+        Color verde = new(0, 255, 0), amarelo = new(255, 255, 0), vermelho = new(255, 0, 0);
+        // Dose 10 with bands at 10 % and 20 %: within 1 green, from 1 to 2 yellow, beyond 2 red, on both sides.
+        var legenda = new LegendaErroDaDose(10, [0.1f, 0.2f], [verde, amarelo, vermelho]);
+
+        Assert.Equal(verde, legenda.GetColor(0));
+        Assert.Equal((amarelo, amarelo), (legenda.GetColor(-1.5f), legenda.GetColor(1.5f)));
+        Assert.Equal((vermelho, vermelho), (legenda.GetColor(-3), legenda.GetColor(3)));
     }
 
     [Fact]

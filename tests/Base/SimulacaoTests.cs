@@ -46,7 +46,7 @@ public class SimulacaoTests
         VazaoMinima = 5,
         TanqueAtual = 1000,
         CapacidadeTanque = 2000,
-        PorcentagemTanqueMinimo = 100,
+        PorcentagemTanqueMinimo = 20,
         Secoes = new ReadOnlyObservableCollection<SimulacaoStatusSecao>(new ObservableCollection<SimulacaoStatusSecao>(secoes))
     };
 
@@ -110,9 +110,15 @@ public class SimulacaoTests
     }
 
     [Fact]
-    public void TanqueNaoFicaNegativo()
+    public void TanqueNaoFicaNegativoEAvisaAbaixoDaPorcentagemMinima()
     {
         var produto = Produto(new Comando(), new Comando(), Secao(0, new Comando()));
+        // 300 L of 2000 L is 15 %, under the 20 % minimum; 1000 L is 50 %.
+        produto.TanqueAtual = 300;
+        Assert.True(produto.AvisoTanqueMinimo);
+        produto.TanqueAtual = 1000;
+        Assert.False(produto.AvisoTanqueMinimo);
+
         produto.TanqueAtual = 0.001f;
         produto.AtualizarLitrosPorMinutoTeorico(new KilometrePerHour(18));
         produto.Secoes[0].Status = true;
@@ -201,16 +207,17 @@ public class SimulacaoTests
         var controlador = new StatusSecaoControlador(0, false, false, null, null, null, null, null, null, null, null);
         var secao = Secao(0, valvula, controlador);
 
-        // A local change is pushed to the controller; the valve follows the controller's changes.
+        // A local change is pushed to the controller and commands the valve once; so does each
+        // change of the controller.
         secao.Status = true;
         Assert.True(controlador.Status);
-        Assert.Empty(valvula.Execucoes);
+        Assert.Single(valvula.Execucoes);
 
         controlador.Status = false;
         Assert.False(secao.Status);
         controlador.Status = true;
         Assert.True(secao.Status);
-        Assert.Equal(2, valvula.Execucoes.Count);
+        Assert.Equal(3, valvula.Execucoes.Count);
 
         secao.AtualizarValvula(true, new Solribex.Mathematics.Model.Dimensions.Percent(0));
         Assert.False(secao.ValidarValvula());
@@ -218,7 +225,9 @@ public class SimulacaoTests
         secao.SemComunicacao = true;
         Assert.False(secao.Status);
         Assert.False(controlador.Status);
-        Assert.Equal(2, valvula.Execucoes.Count);
+        Assert.Equal(3, valvula.Execucoes.Count);
+        // Switching off resets the reported valve.
+        Assert.False(secao.ValvulaEstaAberta);
 
         secao.IdentidadeValvula = null;
         controlador.Status = true;

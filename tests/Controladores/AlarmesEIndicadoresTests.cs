@@ -1,4 +1,5 @@
 using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.CriacaoGeometria;
+using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioOperacao.ApontamentosAlarmeResumido;
 using static ControladorLiquido.Tests.Controladores.Maquina;
 using Tipo = Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador.IdentidadeTipoControladorPulverizacao;
 
@@ -22,6 +23,19 @@ public class AlarmesEIndicadoresTests
         Assert.Contains("MudaSolucaoGps", maquina.Alarmes);
         await maquina.Posicoes(1, 10);
         Assert.DoesNotContain("MudaSolucaoGps", maquina.Alarmes);
+    }
+
+    [Fact]
+    public async Task UmRegistroQueFalhaNaoParaOsAlarmesSeguintes()
+    {
+        using var maquina = new Maquina();
+        await maquina.Controlador(Tipo.Produto1Incremental);
+        maquina.Bus.RegisterHandler<CadastrarApontamentoAlarmeResumido, bool>(bool (_) => throw new InvalidOperationException("cadastro fora do ar"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => maquina.Posicoes(1, 10, QualidadeGps.Invalida));
+
+        maquina.Bus.RegisterHandler<CadastrarApontamentoAlarmeResumido, bool>(r => { maquina.Cadastro.Alarmes.Add(r.Apontamento); return true; });
+        await maquina.Posicoes(1, 10, QualidadeGps.Invalida);
+        Assert.Contains("PerdaSinalGps", maquina.Alarmes);
     }
 
     [Fact]
@@ -90,6 +104,9 @@ public class AlarmesEIndicadoresTests
         var controlador = await maquina.Controlador(Tipo.Produto1Incremental);
         Assert.DoesNotContain("CapacidadeDoTanque", maquina.Alarmes);
 
+        // Switched off with a section on: 5 L/min is under the maximum for that width, and any flow
+        // counts.
+        controlador.StatusControladorEditavel.Secoes[0].Status = true;
         await maquina.Fluxo(50, 5);
         await maquina.Posicoes(6, 18);
         Assert.Contains("ValvulaNaoFecha", maquina.Alarmes);
