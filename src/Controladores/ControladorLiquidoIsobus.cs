@@ -47,7 +47,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 			// tried as a precise sensor. Either one passing is enough.
 			if (!resultObterSensorPosicao.TryGetValue(out SensorPosicao sensorPosicao, out AvisosSensorPosicao avisosObterSensorPosicao))
 			{
-				var resultObterSensorPosicaoPreciso = await Bus.Send(new ObterSensorPosicaoPreciso(DispositivoControlando.Identidade.IdentidadeDispositivo, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync();
+				var resultObterSensorPosicaoPreciso = await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync();
 				if (!resultObterSensorPosicaoPreciso.TryGetValue(out SensorPosicaoPreciso sensorPosicaoPreciso , out AvisosSensorPosicaoPreciso avisosObterSensorPosicaoPreciso))
 					return false;
 			}

@@ -89,17 +89,18 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
         ServicoComponenteControladorFluxoIncremental.ConfigurarTeorico(fluxo, new[] { DispositivoControlando.ComponenteTeorico1 }, null);
 
         //SaidasPonteH
-        var response2 = await Bus.Send(new ObterTodasSaidasPonteH(Solicitante, (IdentidadeMicrocontrolador?)null), cancellationToken).NoSync();
+        var response2 = await Bus.Send(new ObterTodasSaidasPonteH(Solicitante, identidadeMicrocontrolador), cancellationToken).NoSync();
         if (!response2.TryGetValue(out var ponteHLista, out var avisos2))
             return false;
-        // The outputs are sorted by identity, highest first. The main valve takes the output at
-        // index 4, and section i takes the output at index i.
+        // The outputs are sorted by identity, highest first. Section i takes the output at index
+        // i, and the main valve the output at index 4, or the first after the sections when there
+        // are more than four.
         var ponteH = ponteHLista.OrderByDescending(x => x.Identidade.Valor).ToArray();
         // At least one output per section plus four more is required, so 6 sections need 10
         // outputs. With fewer, nothing is assigned and false is returned.
         if (ponteH.Length < DispositivoControlando.Secoes.Count + 4)
             return false;
-        DispositivoControlando.ComponenteTeorico2.IdentidadeComponente = ponteH[4].Identidade;
+        DispositivoControlando.ComponenteTeorico2.IdentidadeComponente = ponteH[Math.Max(4, DispositivoControlando.Secoes.Count)].Identidade;
         for (int i = DispositivoControlando.Secoes.Count - 1; i >= 0; i--)
         {
             DispositivoControlando.SecoesComponente[i].ComponenteTeorico0.IdentidadeComponente = ponteH[i].Identidade;
@@ -158,7 +159,7 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
             Bus.Send(new AlterarComandoControladorFluxoIncremental(DispositivoControlando.Identidade.IdentidadeDispositivo, controladorFluxoIncremental.Identidade, controladorFluxoIncremental.Comando), cancellationToken);
 
             //Desligar válvula secao
-            AtualizarValvulasSecao();
+            await AtualizarValvulasSecao().WithSync();
         }
     }
 
@@ -262,9 +263,9 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
                 return;
         }
 
-        // Initialisation is re-run on the captured context only when the notification names a
-        // component other than this device's flow controller.
-        if (notification.IdentidadeComponente != DispositivoControlando.ComponenteTeorico1.IdentidadeComponente)
+        // Initialisation is re-run on the captured context only when the notification names this
+        // device's flow controller.
+        if (notification.IdentidadeComponente == DispositivoControlando.ComponenteTeorico1.IdentidadeComponente)
         {
             await ContextSwitcher.SwitchTo(SynchronizationContext);
             Configurado = await InicializarEletronica(cancellationToken).NoSync();
@@ -376,13 +377,14 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
                         continue;
                 }
 
+                // As for the main valve, inversion swaps the direction flags.
                 if (StatusControladorEditavel.Secoes[i].Status)
                 {
-                    pontesH[i].Comando = new ComandoSaidaPonteH(100, true, false);
+                    pontesH[i].Comando = (Parametros.InverterValvulaP1 ?? false) ? new ComandoSaidaPonteH(100, false, true) : new ComandoSaidaPonteH(100, true, false);
                 }
                 else
                 {
-                    pontesH[i].Comando = new ComandoSaidaPonteH(100, false, true);
+                    pontesH[i].Comando = (Parametros.InverterValvulaP1 ?? false) ? new ComandoSaidaPonteH(100, true, false) : new ComandoSaidaPonteH(100, false, true);
                 }
                 var id = pontesH[i].Identidade;
                 var data = pontesH[i].Comando;
@@ -408,11 +410,11 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
 
                 if (StatusControladorEditavel.Secoes[i].Status)
                 {
-                    transistores[i].Comando = new ComandoSaidaTransistor(100);
+                    transistores[i].Comando = new ComandoSaidaTransistor((Parametros.InverterValvulaP1 ?? false) ? 0 : 100);
                 }
                 else
                 {
-                    transistores[i].Comando = new ComandoSaidaTransistor(0);
+                    transistores[i].Comando = new ComandoSaidaTransistor((Parametros.InverterValvulaP1 ?? false) ? 100 : 0);
                 }
                 var id = transistores[i].Identidade;
                 var data = transistores[i].Comando;

@@ -47,7 +47,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             if (!resultSensorPosicao.TryGetValue(out var sensorPosicao, out var avisosPosicao))
             {                      
                 var resultSensorPosicaoPreciso = await Bus.Send(new ObterSensorPosicaoPreciso(
-                        ((DispositivoControlando)DispositivoControlando!).Identidade.IdentidadeDispositivo,
+                        Solicitante,
                         DispositivoControlando!.ComponenteTeoricoSensorPosicao.IdentidadeComponente!, true, true),
                     cancellationToken).NoSync();
 

@@ -42,10 +42,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             if (DispositivoControlando == null) return false;
             if (DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente == null) return false;
             // The standard position sensor is tried first; only if it cannot be fetched is the
-            // same identity looked up as a precise sensor, which is requested by the device
-            // identity instead of Solicitante. Failing both rejects the configuration.
+            // same identity looked up as a precise sensor. Failing both rejects the
+            // configuration.
             if (!(await Bus.Send<Result<SensorPosicao, AvisosSensorPosicao>>(new ObterSensorPosicao(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken)).TryGetValue(out _, out _))
-                if (!(await Bus.Send(new ObterSensorPosicaoPreciso(DispositivoControlando.Identidade.IdentidadeDispositivo, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync()).TryGetValue(out _, out _)) return false;
+                if (!(await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync()).TryGetValue(out _, out _)) return false;
             // In mock mode only the position sensor is checked; the digital inputs and the section
             // components are not required to exist.
             if (Mock) return true;

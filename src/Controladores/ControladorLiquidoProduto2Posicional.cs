@@ -67,7 +67,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
                 ==
                 false
                 &&
-                (await Bus.Send(new ObterSensorPosicaoPreciso((DispositivoControlando.Identidade.IdentidadeDispositivo), DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken)
+                (await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken)
                 .NoSync())
                 .TryGetValue(out SensorPosicaoPreciso _, out AvisosSensorPosicaoPreciso _)
                 ==

@@ -43,7 +43,7 @@ public class ControladorLiquidoProduto3Incremental : ModeloControladorPulverizac
 
             if (!result.TryGetValue(out var sensorPosicao, out var _))
             {
-                var resultPosicaoPreciso = await Bus.Send(new ObterSensorPosicaoPreciso(DispositivoControlando.Identidade.IdentidadeDispositivo,
+                var resultPosicaoPreciso = await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante,
                     DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync();
                 if (!resultPosicaoPreciso.TryGetValue(out var sensorPosicaoPreciosa, out var _))
                     return false;

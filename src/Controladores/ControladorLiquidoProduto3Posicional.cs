@@ -38,7 +38,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 
             if ((await Bus.Send(new ObterSensorPosicao(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken)).TryGetValue(out var res, out var avi))
             { }
-            else if ((await Bus.Send(new ObterSensorPosicaoPreciso(DispositivoControlando.Identidade.IdentidadeDispositivo, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync()).TryGetValue(out var res2, out var avi2))
+            else if ((await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync()).TryGetValue(out var res2, out var avi2))
             { } else
                 return false;
 

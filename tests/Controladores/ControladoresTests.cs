@@ -77,7 +77,8 @@ public class ControladoresTests
     [Fact]
     public async Task ConfigurarAutomaticamenteEscolheSensorFluxoEPontesH()
     {
-        using var maquina = new Maquina();
+        // An output of another board is not offered.
+        using var maquina = new Maquina(Arquivo with { Componentes = [.. Arquivo.Componentes, new("SaidaPonteH", 38, 2, false, 0, null, null)] });
         var controlador = await maquina.Controlador(Tipo.Produto1Incremental, iniciar: false);
         foreach (var slot in controlador.DispositivoControlando.Componentes) slot.IdentidadeComponente = null;
 
@@ -99,6 +100,12 @@ public class ControladoresTests
 
         Assert.False(await controlador.ConfigurarAutomaticamente(default));
         Assert.Null(controlador.DispositivoControlando.SecoesComponente[0].ComponenteTeorico0.IdentidadeComponente);
+
+        // With a ninth output the main valve takes the one after the five sections.
+        maquina.Eletronica.Adicionar(new SaidaPonteH { Identidade = new(38), IdentidadeMicrocontrolador = new(1) });
+        Assert.True(await controlador.ConfigurarAutomaticamente(default));
+        Assert.Equal([38, 37, 36, 35, 34], controlador.DispositivoControlando.SecoesComponente.Select(s => s.ComponenteTeorico0.IdentidadeComponente!.Valor));
+        Assert.Equal(33, controlador.DispositivoControlando.ComponenteTeorico2.IdentidadeComponente!.Valor);
     }
 
     [Fact]
@@ -143,6 +150,28 @@ public class ControladoresTests
         for (var i = 0; i < 100 && !controlador.Configurado; i++) await Task.Delay(10);
         Assert.True(controlador.Configurado);
         Assert.Equal(600, maquina.Eletronica.Componente<ControladorFluxoIncremental>(new(50))!.Configuracao.FlowmeterK);
+
+        // Unplugged again, it leaves the controller unconfigured.
+        await maquina.Eletronica.Descadastrar(new IdentidadeComponente(50));
+        for (var i = 0; i < 100 && controlador.Configurado; i++) await Task.Delay(10);
+        Assert.False(controlador.Configurado);
+    }
+
+    [Fact]
+    public async Task ValvulaInvertidaFechaAsSecoesNoOutroSentido()
+    {
+        var invertida = Arquivo with
+        {
+            Parametros = Parametros(p => p.InverterValvulaP1 = true),
+            Componentes = Arquivo.Componentes.Select(c => c with { Horario = false }).ToArray()
+        };
+        using var pontes = new Maquina(invertida);
+        await (await pontes.Controlador(Tipo.Produto1Incremental)).Parar();
+        Assert.All(new[] { 30, 31, 32, 33, 34 }, id => Assert.True(pontes.Eletronica.Componente<SaidaPonteH>(new(id))!.Comando.Horario));
+
+        using var transistores = new Maquina(invertida with { Slots = Arquivo.Slots with { Secoes = Arquivo.Slots.Secoes.Select(s => new int?[] { null, s[1] }).ToArray() } });
+        await (await transistores.Controlador(Tipo.Produto1Incremental)).Parar();
+        Assert.All(new[] { 40, 41, 42, 43 }, id => Assert.Equal(100f, transistores.Eletronica.Componente<SaidaTransistor>(new(id))!.Comando.Potencia));
     }
 
     [Fact]
