@@ -588,7 +588,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
 
         /// <summary>
         /// Reads the stored configuration of one component into slot index, and also makes it the
-        /// configuration being edited. Failures are ignored silently and leave the slot unchanged.
+        /// configuration being edited. A failure is reported and leaves the slot unchanged.
         /// </summary>
         private async Task ObterConfiguracaoFluxoControlador(IdentidadeComponenteTeorico identidadeComponenteTeorico, int index = 0)
         {
@@ -608,6 +608,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 this.HabilitarCalibracao = false;
                 this.HabilitarCalibracaoReal = false;
                 this.HabilitarReal = true;
+            }
+            else
+            {
+                await this.MessageDialog.ShowAsync(StringsLiquido.ErroObtendoConfiguracao, aviso.ToString(), EventLevel.Error, MessageDialogResult.OK);
             }
         }
 

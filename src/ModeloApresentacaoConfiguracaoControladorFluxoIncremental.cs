@@ -340,7 +340,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         /// <summary>
         /// This reads the saved model configuration for one component into the list slot given by
         /// index, which defaults to product 1. The slot must already exist. On failure, both the
-        /// slot and the edited object stay unchanged and no message is shown.
+        /// slot and the edited object stay unchanged and the failure is reported.
         /// </summary>
         private async Task ObterConfiguracaoFluxoIncrementalControlador(global::Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados.IdentidadeComponenteTeorico identidadeComponenteTeorico, int index = 0)
         {
@@ -360,6 +360,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 HabilitarCalibracao = false;
                 HabilitarCalibracaoReal = false;
                 HabilitarReal = true;
+            }
+            else
+            {
+                await MessageDialog.ShowAsync(StringsLiquido.ErroObtendoConfiguracao, avisos.ToString(), EventLevel.Error);
             }
         }
 
@@ -707,7 +711,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 this.ConfiguracaoControladorFluxoIncremental.PropertyChanged += ConfiguracaoControladorFluxoIncremental_PropertyChanged;
             }
             // After a switch, only reading from the electronics is enabled. The validity flags
-            // keep their last values until the next edit.
+            // start again from the new product's stored values, so an invalid edit of the previous
+            // product does not keep its actions disabled.
+            boolAtivarLpm = true;
+            boolAtivarDuty = true;
             HabilitarCalibracao = false;
             HabilitarCalibracaoReal = false;
             HabilitarReal = true;

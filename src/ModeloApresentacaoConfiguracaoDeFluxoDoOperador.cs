@@ -619,6 +619,19 @@ public class ModeloApresentacaoConfiguracaoDeFluxoDoOperador
                     EventLevel.Error);
         }
 
+        // A flow controller that refuses the constant is reported like a failed save.
+        if (!result)
+        {
+            await MessageDialog.ShowAsync(
+                    StringsLiquido.ErroSalvar,
+                    null,
+                    EventLevel.Error);
+
+            IsSalvarEnabled = true;
+
+            return;
+        }
+
         IsSalvarEnabled = false;
         ShowPopupSalvoComSucesso?.Execute(null);
     }
@@ -724,9 +737,8 @@ public class ModeloApresentacaoConfiguracaoDeFluxoDoOperador
     }
 
     /// <summary>
-    /// Loads the values of the newly selected product. Assumes the configuration list for the
-    /// active control type holds an entry at the selected index, which SetarPropriedades ensures
-    /// when every product loaded.
+    /// Loads the values of the newly selected product. A product whose configuration did not load
+    /// in SetarPropriedades has no entry in the configuration list and gets no configuration.
     /// </summary>
     private void OnProdutoSelecionadoChanged()
     {
@@ -746,13 +758,13 @@ public class ModeloApresentacaoConfiguracaoDeFluxoDoOperador
 
         if (InfoTipoControle == StringsLiquido.TipoControladorIncremental)
         {
-            ConfiguracaoIncrementalAtual = ListaDeConfiguracoesIncremental[indexProdutoSelecionado];
+            ConfiguracaoIncrementalAtual = ListaDeConfiguracoesIncremental.ElementAtOrDefault(indexProdutoSelecionado);
             // A missing configuration shows 0, which validation treats as invalid.
             ConstanteFluxometro = ConfiguracaoIncrementalAtual?.FlowmeterK ?? 0;
         }
         else if(InfoTipoControle == StringsLiquido.TipoControladorPosicional)
         {
-            ConfiguracaoPosicionalAtual = ListaDeConfiguracoesPosicional[indexProdutoSelecionado];
+            ConfiguracaoPosicionalAtual = ListaDeConfiguracoesPosicional.ElementAtOrDefault(indexProdutoSelecionado);
             ConstanteFluxometro = ConfiguracaoPosicionalAtual?.PulsosPorLitro ?? 0;
         }
 

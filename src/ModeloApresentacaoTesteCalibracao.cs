@@ -675,10 +675,11 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
             _ => throw new NotSupportedException("Tipo de controlador não suportado"),
         };
 
-        // If the stop command is refused, the valves are left as they are and ColetaIniciada keeps
-        // its value.
+        // If the stop command is refused, the valves are left as they are, ColetaIniciada keeps
+        // its value and the test counts as running again, so stopping can be retried.
         if (!comandoExecutado)
         {
+            this.TesteIniciado = true;
             await this.MessageDialog.ShowAsync(
                 $"Erro parar teste Controlador Fluxo \nID: {this.identidadeControladorFluxoPrincipal}\nlitros: {this.LitrosTeorico}",
                 "Erro",
@@ -880,9 +881,9 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
                 true,
                 true)).WithSync();
 
-        // If the real controller cannot be read, the save still counts as successful on the
-        // theoretical value alone.
-        if (controladorIncrementalRealResult.TryGetValue(out var controladorIncrementalReal, out _))
+        // If the real controller cannot be read, it keeps its old pulses, so the save is reported
+        // as failed.
+        if (controladorIncrementalRealResult.TryGetValue(out var controladorIncrementalReal, out var avisosLeitura))
         {
             controladorIncrementalReal.Configuracao.FlowmeterK = this.NovoPulsos;
 
@@ -901,6 +902,15 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
                     MessageDialogResult.Ok).WithSync();
                 return false;
             }
+        }
+        else
+        {
+            await this.MessageDialog.ShowAsync(
+                $"Falha ao salvar: {avisosLeitura}",
+                "Falha",
+                EventLevel.Error,
+                MessageDialogResult.Ok).WithSync();
+            return false;
         }
 
         return true;
@@ -941,9 +951,9 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
                 true,
                 true)).WithSync();
 
-        // If the real controller cannot be read, the save still counts as successful on the
-        // theoretical value alone.
-        if (controladorPosicionalRealResult.TryGetValue(out var controladorPosicionalReal, out _))
+        // If the real controller cannot be read, it keeps its old pulses, so the save is reported
+        // as failed.
+        if (controladorPosicionalRealResult.TryGetValue(out var controladorPosicionalReal, out var avisosLeitura))
         {
             controladorPosicionalReal.Configuracao.PulsosPorLitro = this.NovoPulsos;
 
@@ -962,6 +972,15 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
                     MessageDialogResult.Ok).WithSync();
                 return false;
             }
+        }
+        else
+        {
+            await this.MessageDialog.ShowAsync(
+                $"Falha ao salvar: {avisosLeitura}",
+                "Falha",
+                EventLevel.Error,
+                MessageDialogResult.Ok).WithSync();
+            return false;
         }
 
         return true;

@@ -87,8 +87,9 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 HistoricoControlado: true,
                 DadosEmTempoReal: true));
 
-            // When the device read fails, the device write is skipped and the method still returns
-            // true, even though only the theoretical configuration was updated.
+            // When the device read fails, the device keeps its old constant: the read warning is
+            // shown and the save reported as failed, though the theoretical configuration was
+            // updated.
             if (_resultadoLer.TryGetValue(out var _controladorFluxo, out var _aviso)!)
             {
                 _controladorFluxo.Configuracao.FlowmeterK = NovoPulsos;
@@ -100,6 +101,11 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                     return false;
                 }
 
+            }
+            else
+            {
+                await MessageDialog.ShowAsync($"Falha ao salvar: {_aviso}", "Falha", EventLevel.Error);
+                return false;
             }
 
             return true;

@@ -134,6 +134,14 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao {
                     return false;
                 }
             }
+            else {
+                // A real controller that cannot be read keeps its old constant, so the save is
+                // reported as failed.
+                await MessageDialog.ShowAsync($"Falha ao salvar: {avisosControladorPulverizacao}",
+                                              "Falha",
+                                              EventLevel.Warning).WithSync();
+                return false;
+            }
 
             return true;
         }

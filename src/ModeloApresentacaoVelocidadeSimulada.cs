@@ -492,9 +492,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             // Disables the apply action until DoseTeoricaLt changes again; OnDoseTeoricaLtChanged
             // turns it back on.
             SetDoseEnabled = false;
-            // Returns only when both speed and dose are negative; either one negative on its own
-            // does not stop execution here.
-            if (VelocidadeSimulada < 0 && DoseTeoricaLt < 0) return;
+            // Returns when either speed or dose is negative.
+            if (VelocidadeSimulada < 0 || DoseTeoricaLt < 0) return;
             // The product is identified by comparing the selected name with the configured names
             // P1, P2 and P3; a name that matches none of them falls through with no action.
             // The dose goes to the selected product; the other products keep theirs.

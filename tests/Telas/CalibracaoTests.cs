@@ -78,6 +78,28 @@ public class CalibracaoTests
     }
 
     [Fact]
+    public async Task SemLerOControladorRealOSalvarFalha()
+    {
+        var (incremental, telasIncremental, telaIncremental) = await Iniciar<ModeloApresentacaoTesteCalibracaoIncremental>(Tipo.Produto1Incremental);
+        using var _ = incremental;
+        var (posicional, telasPosicional, telaPosicional) = await Iniciar<ModeloApresentacaoTesteCalibracaoPosicional>(Tipo.Produto1Posicional,
+            Arquivo with { Slots = Arquivo.Slots with { Componentes = [null, 60, 34] } });
+        using var __ = posicional;
+
+        foreach (var (maquina, telas, tela, real) in new (Maquina, Telas, ModeloApresentacaoTesteCalibracaoBase, int)[] { (incremental, telasIncremental, telaIncremental, 50), (posicional, telasPosicional, telaPosicional, 60) })
+        {
+            tela.MlColetado = 1100;
+            await Executar(tela.ComandoAdicionarColeta);
+            await maquina.Eletronica.Descadastrar(new IdentidadeComponente(real));
+
+            await Executar(tela.ComandoSalvar);
+            Assert.Contains("Falha ao salvar: NaoEncontrado", telas.Dialogos);
+            Assert.DoesNotContain("SistemaCalibrado", maquina.Alarmes);
+            Assert.Equal(600f, tela.PulsosAtuais);
+        }
+    }
+
+    [Fact]
     public async Task MaisDeVinteECincoPorCentoPedeConfirmacao()
     {
         var (maquina, telas, tela) = await Iniciar<ModeloApresentacaoTesteCalibracaoIncremental>(Tipo.Produto1Incremental);

@@ -1,7 +1,10 @@
+using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao;
 using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.DependencyInversion;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxo.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
+using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental;
+using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
 using Solribex.Mathematics.Model.Dimensions;
 using ControladorLiquido.Tests.Controladores;
@@ -108,8 +111,12 @@ public class ConfiguracaoTests
         await Executar(tela.ComandoAlterarReal);
         Assert.Equal(20f, maquina.Eletronica.Componente<ControladorFluxoIncremental>(new(50))!.Configuracao.DutyMin);
 
+        // An invalid flow range left on product 1 does not hold back a valid edit of product 2.
+        tela.ConfiguracaoControladorFluxoIncremental.LpmSetPointMin = 70;
         tela.ProdutoSelecionado = tela.Produtos[1];
         Assert.Equal(30f, tela.ConfiguracaoControladorFluxoIncremental.LpmSetPointMax);
+        tela.ConfiguracaoControladorFluxoIncremental.DutyMax = 85;
+        Assert.True(tela.HabilitarCalibracao);
         tela.ConfiguracaoControladorFluxoIncremental.LpmSetPointMax = 25;
         tela.RealizarRestauracao = true;
         await Executar(tela.ComandoRestaurar);
@@ -147,6 +154,29 @@ public class ConfiguracaoTests
         Assert.Equal(3f, maquina.Cadastro.Configuracao.Parametros.TempoAberturaValvulaP3);
         Assert.Equal(420f, maquina.Cadastro.ConfiguracaoFluxoIncremental(new IdentidadeComponenteTeorico(106)).FlowmeterK);
         Assert.Contains("ShowPopupSalvoComSucesso", telas.Popups);
+
+        // A flow controller that refuses the constant is a failed save.
+        maquina.Bus.RegisterHandler<ConfigurarControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico>(_ => AvisosControladorFluxoIncrementalTeorico.NaoEncontrado);
+        tela.ConstanteFluxometro = 430;
+        await Executar(tela.ComandoSalvar);
+        Assert.Contains("Erro ao salvar.", telas.Dialogos);
+        Assert.Single(telas.Popups, "ShowPopupSalvoComSucesso");
+        Assert.True(tela.IsSalvarEnabled);
+    }
+
+    [Fact]
+    public async Task FluxoDoOperadorAbreSemAConfiguracaoDoControladorDeFluxo()
+    {
+        using var maquina = new Maquina();
+        var telas = new Telas(maquina);
+        maquina.Bus.RegisterHandler<ObterControladorFluxoIncrementalTeorico, Result<ControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico>>(
+            _ => Result<ControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico>.Falha(AvisosControladorFluxoIncrementalTeorico.NaoEncontrado));
+
+        var tela = await telas.Abrir<ModeloApresentacaoConfiguracaoDeFluxoDoOperador, Tipo>(Tipo.TeoricoIncrementalUmProduto);
+
+        Assert.Contains("Erro ao obter a configuração.", telas.Dialogos);
+        Assert.Equal(tela.ListaDeProdutos[0], tela.ProdutoSelecionado);
+        Assert.Equal(0f, tela.ConstanteFluxometro);
     }
 
     [Fact]

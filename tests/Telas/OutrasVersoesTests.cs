@@ -5,6 +5,7 @@ using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadas
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
+using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
 using ControladorLiquido.Tests.Controladores;
 using static ControladorLiquido.Tests.Telas.Telas;
 using Tipo = Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador.IdentidadeTipoControladorPulverizacao;
@@ -111,6 +112,14 @@ public class OutrasVersoesTests
         Assert.Equal(tela.NovoPulsos, maquina.Eletronica.Componente<ControladorFluxoIncremental>(new(50))!.Configuracao.FlowmeterK);
         Assert.Contains("ShowPopupSalvar", telas.Popups);
         Assert.Equal(1, telas.Voltas);
+
+        // Without the real controller, a save is a failure.
+        var outra = await telas.Abrir<ModeloApresentacaoTesteCalibracao, Tipo>(Tipo.UmControladorFluxoIncremental);
+        await maquina.Eletronica.Descadastrar(new IdentidadeComponente(50));
+        outra.NovoPulsos = tela.NovoPulsos + 1;
+        await Executar(outra.ComandoSalvar);
+        Assert.Contains("Falha ao salvar: NaoEncontrado", telas.Dialogos);
+        Assert.Single(telas.Popups, "ShowPopupSalvar");
     }
 
     [Fact]
