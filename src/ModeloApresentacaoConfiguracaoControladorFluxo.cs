@@ -611,7 +611,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             }
             else
             {
-                await this.MessageDialog.ShowAsync(StringsLiquido.ErroObtendoConfiguracao, aviso.ToString(), EventLevel.Error, MessageDialogResult.OK);
+                await this.MessageDialog.ShowAsync(aviso.ToString(), StringsLiquido.ErroObtendoConfiguracao, EventLevel.Error, MessageDialogResult.OK);
             }
         }
 

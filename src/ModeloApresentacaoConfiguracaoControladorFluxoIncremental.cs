@@ -363,7 +363,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             }
             else
             {
-                await MessageDialog.ShowAsync(StringsLiquido.ErroObtendoConfiguracao, avisos.ToString(), EventLevel.Error);
+                await MessageDialog.ShowAsync(avisos.ToString(), StringsLiquido.ErroObtendoConfiguracao, EventLevel.Error);
             }
         }
 
