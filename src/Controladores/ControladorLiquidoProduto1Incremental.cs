@@ -14,7 +14,6 @@ using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.C
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloBasico.SaidasPonteH.Dados;
 using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloBasico.SaidasTransistor.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
-using Solribex.Maquina.Mensagens.ModuloEmbarcado.Microcontroladores.Dados;
 using System;
 using System.Linq;
 using System.Threading;
