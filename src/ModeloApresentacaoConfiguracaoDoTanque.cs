@@ -179,7 +179,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             {
                 NomeProduto = nomeProduto.IsNullOrEmpty() ? nomeTraducao : nomeProduto,
                 CapacidadeDoTanque = capacidade,
-                LtNivelAlarme = (float)Math.Round(capacidade * (float)paramPorcentagem.Value / 100)
+                LtNivelAlarme = (float)Math.Round(capacidade * paramPorcentagem.Value / 100)
             };
         }
 

@@ -658,10 +658,6 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
                     ? ObterValvulaTransistor(secaoComponente, numeroProduto)
                     : ObterValvulaPonteH(secaoComponente, numeroProduto);
 
-
-            if (identidadeValvula == null)
-                identidadeValvula = null;
-
             var statusSecaoControlador = Secoes[indice];
 
             var statusSecao = new SimulacaoStatusSecao

@@ -800,7 +800,7 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
                 {
                     // Example: 5 per minute at speed 10 and width 12 gives 60 × 5 × 10 / (10 × 12)
                     // = 25.
-                    this.DoseReal = (float)((60f * litrosPorMinuto * 10f) / (this.VelocidadeSimulada * this.LarguraAplicacao));
+                    this.DoseReal = (60f * litrosPorMinuto * 10f) / (this.VelocidadeSimulada * this.LarguraAplicacao);
                 }
                 // This is the error as a percentage of the target dose. For example, target 25 and
                 // real 20 gives (25 − 20) / 25 × 100 = 20. A target dose of 0 gives a non-finite

@@ -665,9 +665,7 @@ public abstract partial class ModeloApresentacaoTesteCalibracaoBase : ModeloApre
         // NaN must be tested explicitly because any comparison with NaN is false, so "<= 1" alone
         // would let it through.
         if (NovoPulsos <= 1 || float.IsNaN(NovoPulsos)) {
-            var notificationMessage = StringsLiquido.PulsoInvalido;
-
-            await MessageDialog.ShowAsync(string.Format(CultureInfo.InvariantCulture, notificationMessage, NovoPulsos), StringsLiquido.Atencao, EventLevel.Verbose).WithSync();
+            await MessageDialog.ShowAsync(string.Format(CultureInfo.InvariantCulture, StringsLiquido.PulsoInvalido, NovoPulsos), StringsLiquido.Atencao, EventLevel.Verbose).WithSync();
             EstadoCalibracao = EstadoCalibracao.NaoInicializado;
 
             LimparColetas();
@@ -1133,7 +1131,7 @@ public abstract partial class ModeloApresentacaoTesteCalibracaoBase : ModeloApre
     /// <summary>
     /// A transistor output is fully on at 100 or off at 0.
     /// </summary>
-    internal static ComandoSaidaTransistor NovoTransistor(bool s) => new((float)(s ? 100 : 0));
+    internal static ComandoSaidaTransistor NovoTransistor(bool s) => new(s ? 100 : 0);
 
     private Task<AvisosSaidaTransistor> AlterarComandoTransistor(IdentidadeComponente identidade, ComandoSaidaTransistor comando) =>
         Bus.Send(new AlterarComandoSaidaTransistor(ModeloControlador!.DispositivoControlando.Identidade.IdentidadeDispositivo, identidade, comando));

@@ -90,7 +90,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             // When the device read fails, the device keeps its old constant: the read warning is
             // shown and the save reported as failed, though the theoretical configuration was
             // updated.
-            if (_resultadoLer.TryGetValue(out var _controladorFluxo, out var _aviso)!)
+            if (_resultadoLer.TryGetValue(out var _controladorFluxo, out var _aviso))
             {
                 _controladorFluxo.Configuracao.FlowmeterK = NovoPulsos;
                 var _resultado = await Bus.Send(new ConfigurarControladorFluxoIncremental(ModeloControlador.DispositivoControlando!.Identidade.IdentidadeDispositivo, IdentidadeControladorFluxoPrincipal, _controladorFluxo.Configuracao));

@@ -249,7 +249,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             SensoresEditavel.DoseTeoricaP3.Atualizar(dose3, true);
 
             // SensoresSecao and SensoresSecaoEditavel must have an entry for each device section.
-            for (var cont = 0; cont < ((DispositivoControlando)DispositivoControlando).Secoes.Count; cont++)
+            for (var cont = 0; cont < DispositivoControlando.Secoes.Count; cont++)
             {
                 SensoresSecao[cont].DoseTeoricaP1 = dose1;
                 SensoresSecao[cont].DoseTeoricaP2 = dose2;
@@ -391,20 +391,20 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 
             // SensoresSecaoEditavel and StatusControladorEditavel.Secoes must each hold at least
             // as many entries as the device has sections, or the indexing throws.
-            for (var cont = 0; cont < ((DispositivoControlando)DispositivoControlando).Secoes.Count; cont++)
+            for (var cont = 0; cont < DispositivoControlando.Secoes.Count; cont++)
             {
                 SensoresSecaoEditavel[cont].Velocidade = StatusControladorEditavel.SensorPosicao.Velocidade.Value;
 
                 //Dose real p1
                 SensoresSecaoEditavel[cont].DoseRealP1 =
                     CalcularDose(SensoresSecaoEditavel[cont].VazaoLpmP1.Value,
-                        ((DispositivoControlando)DispositivoControlando).Secoes[cont].Largura.Value);
+                        DispositivoControlando.Secoes[cont].Largura.Value);
                 SensoresSecaoEditavel[cont].DoseRealP2 =
                     CalcularDose(SensoresSecaoEditavel[cont].VazaoLpmP2.Value,
-                        ((DispositivoControlando)DispositivoControlando).Secoes[cont].Largura.Value);
+                        DispositivoControlando.Secoes[cont].Largura.Value);
                 SensoresSecaoEditavel[cont].DoseRealP3 =
                     CalcularDose(SensoresSecaoEditavel[cont].VazaoLpmP3.Value,
-                        ((DispositivoControlando)DispositivoControlando).Secoes[cont].Largura.Value);
+                        DispositivoControlando.Secoes[cont].Largura.Value);
 
                 //Erro P1
                 SensoresSecaoEditavel[cont].ErroDaDoseP1 = SensoresEditavel.DoseTeoricaP1.Valor != 0

@@ -198,17 +198,13 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
         using (var signal = await semaphoreStatus.GetSignalAsync(cancellationToken).NoSync())
         {
             //Fluxo
-            var fluxo1 = await ServicoComponenteControladorFluxoIncremental.Obter(Bus, Solicitante, DispositivoControlando.ComponenteTeorico1, cancellationToken).WithSync();
-            controladorFluxoIncremental = fluxo1;
+            controladorFluxoIncremental = await ServicoComponenteControladorFluxoIncremental.Obter(Bus, Solicitante, DispositivoControlando.ComponenteTeorico1, cancellationToken).WithSync();
             //Geral
-            var geral1 = await ServicoComponenteSaidaPonteH.Obter(Bus, Solicitante, DispositivoControlando.ComponenteTeorico2, cancellationToken).WithSync();
-            geral = geral1;
+            geral = await ServicoComponenteSaidaPonteH.Obter(Bus, Solicitante, DispositivoControlando.ComponenteTeorico2, cancellationToken).WithSync();
             //PonteH
-            var ponteH1 = await ServicoComponenteSaidaPonteH.Obter(Bus, Solicitante, ponteHList, cancellationToken).WithSync();
-            pontesH = ponteH1;
+            pontesH = await ServicoComponenteSaidaPonteH.Obter(Bus, Solicitante, ponteHList, cancellationToken).WithSync();
             //Transistor
-            var transistor1 = await ServicoComponenteSaidaTransistor.Obter(Bus, Solicitante, transistorList, cancellationToken).WithSync();
-            transistores = transistor1;
+            transistores = await ServicoComponenteSaidaTransistor.Obter(Bus, Solicitante, transistorList, cancellationToken).WithSync();
 
             // Without a flow controller or main valve the section outputs stay unconfigured and
             // false is returned.

@@ -7,7 +7,6 @@ using Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Cadas
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SaidasPonteH.Eventos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
-using DispositivoControlando = Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados.DispositivoControlando;
 
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Controladores
 {
@@ -75,7 +74,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             if (DispositivoControlando == null) return false;
             
             var idMicrocontrolador = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(
-                Bus, Solicitante, ((DispositivoControlando)DispositivoControlando!).IdentidadeEletronica, cancellationToken);
+                Bus, Solicitante, DispositivoControlando!.IdentidadeEletronica, cancellationToken);
 
             var resultSensorPosicao = await Bus.Send(new ObterTodosSensoresPosicao(Solicitante, idMicrocontrolador), cancellationToken);
             // An empty sensor list counts as a failure, so the fallback also runs when the lookup
@@ -137,7 +136,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             // Events arriving with no device are ignored.
             if (DispositivoControlando == null) return Task.CompletedTask;
 
-            for (var i = 0; i < ((DispositivoControlando)DispositivoControlando!).Secoes.Count; i++)
+            for (var i = 0; i < DispositivoControlando!.Secoes.Count; i++)
             {
             }
             
