@@ -77,9 +77,9 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
             return false;
 
         //ControladorFluxoIncremental
-        var response1 = await Bus.Send(new ObterTodosControladoresFluxoIncremental(Solicitante, identidadeMicrocontrolador), cancellationToken).WithSync();
+        var resultFluxo = await Bus.Send(new ObterTodosControladoresFluxoIncremental(Solicitante, identidadeMicrocontrolador), cancellationToken).WithSync();
         // A failed response and an empty list are both treated as a failed auto-configuration.
-        if (!response1.TryGetValue(out var fluxoLista, out var avisos1) || fluxoLista.Length == 0)
+        if (!resultFluxo.TryGetValue(out var fluxoLista, out var avisosFluxo) || fluxoLista.Length == 0)
             return false;
 
         // Controllers are offered highest identity first. ConfigurarTeorico takes them from this
@@ -88,8 +88,8 @@ public partial class ControladorLiquidoProduto1Incremental : ModeloControladorPu
         ServicoComponenteControladorFluxoIncremental.ConfigurarTeorico(fluxo, new[] { DispositivoControlando.ComponenteTeorico1 }, null);
 
         //SaidasPonteH
-        var response2 = await Bus.Send(new ObterTodasSaidasPonteH(Solicitante, identidadeMicrocontrolador), cancellationToken).NoSync();
-        if (!response2.TryGetValue(out var ponteHLista, out var avisos2))
+        var resultPonteH = await Bus.Send(new ObterTodasSaidasPonteH(Solicitante, identidadeMicrocontrolador), cancellationToken).NoSync();
+        if (!resultPonteH.TryGetValue(out var ponteHLista, out var avisosPonteH))
             return false;
         // The outputs are sorted by identity, highest first. Section i takes the output at index
         // i, and the main valve the output at index 4, or the first after the sections when there

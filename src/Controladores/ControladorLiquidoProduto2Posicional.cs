@@ -145,17 +145,17 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             if ((await
                 Bus.Send(new ObterTodosSensoresPosicao(Solicitante, microcontrolador), cancellationToken)
                 .WithSync())
-                .TryGetValue(out SensorPosicao[] spp, out AvisosSensorPosicao _)
+                .TryGetValue(out SensorPosicao[] sensoresPosicao, out AvisosSensorPosicao _)
                 &&
-                spp.Length > 0)
-                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = spp.First().Identidade;
+                sensoresPosicao.Length > 0)
+                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensoresPosicao.First().Identidade;
             else if ((await
                 Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, null), cancellationToken)
                 .WithSync())
-                .TryGetValue(out SensorPosicaoPreciso[] sppp, out AvisosSensorPosicaoPreciso _)
+                .TryGetValue(out SensorPosicaoPreciso[] sensoresPosicaoPreciso, out AvisosSensorPosicaoPreciso _)
                 &&
-                sppp.Length > 0)
-                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sppp.First().Identidade;
+                sensoresPosicaoPreciso.Length > 0)
+                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensoresPosicaoPreciso.First().Identidade;
             else
                 return false;
 

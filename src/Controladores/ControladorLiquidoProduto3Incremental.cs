@@ -45,7 +45,7 @@ public class ControladorLiquidoProduto3Incremental : ModeloControladorPulverizac
             {
                 var resultPosicaoPreciso = await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante,
                     DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync();
-                if (!resultPosicaoPreciso.TryGetValue(out var sensorPosicaoPreciosa, out var _))
+                if (!resultPosicaoPreciso.TryGetValue(out var sensorPosicaoPreciso, out var _))
                     return false;
             }
 
@@ -60,14 +60,14 @@ public class ControladorLiquidoProduto3Incremental : ModeloControladorPulverizac
             // second is not queried if the first fails.
             var resultEntrada = await Bus.Send(new ObterEntradaDigital(Solicitante, DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, true, true), cancellationToken).WithSync();
 
-            if (!resultEntrada.TryGetValue(out var EntradaDigital, out var _))
+            if (!resultEntrada.TryGetValue(out var entradaDigital, out var _))
                 return false;
 
             if (DispositivoControlando.ComponenteTeorico2.IdentidadeComponente == null)
                 return false;
             resultEntrada = await Bus.Send(new ObterEntradaDigital(Solicitante, DispositivoControlando.ComponenteTeorico2.IdentidadeComponente, true, true), cancellationToken).WithSync();
 
-            if (!resultEntrada.TryGetValue(out EntradaDigital, out _))
+            if (!resultEntrada.TryGetValue(out entradaDigital, out _))
                 return false;
 
             // Each section needs an H-bridge output in its first component and a digital input in
@@ -77,16 +77,16 @@ public class ControladorLiquidoProduto3Incremental : ModeloControladorPulverizac
                 if (secao.ComponenteTeorico1.IdentidadeComponente == null)
                     return false;
 
-                var saidaPonteH = await Bus.Send(new ObterSaidaPonteH(Solicitante, secao.ComponenteTeorico1.IdentidadeComponente, true, true), cancellationToken).WithSync();
+                var resultSaidaPonteH = await Bus.Send(new ObterSaidaPonteH(Solicitante, secao.ComponenteTeorico1.IdentidadeComponente, true, true), cancellationToken).WithSync();
 
-                if (!saidaPonteH.TryGetValue(out var saidaPonteH2, out var _))
+                if (!resultSaidaPonteH.TryGetValue(out var saidaPonteH, out var _))
                     return false;
 
                 if (secao.ComponenteTeorico2.IdentidadeComponente == null)
                     return false;
                 resultEntrada = await Bus.Send(new ObterEntradaDigital(Solicitante, secao.ComponenteTeorico2.IdentidadeComponente, true, true), cancellationToken).WithSync();
 
-                if (!resultEntrada.TryGetValue(out EntradaDigital, out _))
+                if (!resultEntrada.TryGetValue(out entradaDigital, out _))
                     return false;
             }
 
@@ -104,18 +104,18 @@ public class ControladorLiquidoProduto3Incremental : ModeloControladorPulverizac
             if (DispositivoControlando == null)
                 return false;
 
-            var identificacao = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus,
+            var identidadeMicrocontrolador = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus,
                         Solicitante,
                         DispositivoControlando.IdentidadeEletronica, cancellationToken).WithSync();
 
             // An empty array counts the same as a failed lookup, so the fallback runs.
-            var result = await Bus.Send(new ObterTodosSensoresPosicao(Solicitante, identificacao), cancellationToken).WithSync();
+            var result = await Bus.Send(new ObterTodosSensoresPosicao(Solicitante, identidadeMicrocontrolador), cancellationToken).WithSync();
             if (!result.TryGetValue(out var sensorPosicao, out var _) || sensorPosicao.Length == 0)
             {
                 var resultPosicaoPreciso = await Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, null), cancellationToken).WithSync();
-                if (!resultPosicaoPreciso.TryGetValue(out var sensorPosicaoPreciosa, out var _) || sensorPosicaoPreciosa.Length == 0)
+                if (!resultPosicaoPreciso.TryGetValue(out var sensorPosicaoPreciso, out var _) || sensorPosicaoPreciso.Length == 0)
                     return false;
-                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensorPosicaoPreciosa[0].Identidade;
+                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensorPosicaoPreciso[0].Identidade;
             }
             else
                 DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensorPosicao[0].Identidade;

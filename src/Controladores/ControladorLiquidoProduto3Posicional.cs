@@ -36,9 +36,9 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             if (DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente == null)
                 return false;
 
-            if ((await Bus.Send(new ObterSensorPosicao(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken)).TryGetValue(out var res, out var avi))
+            if ((await Bus.Send(new ObterSensorPosicao(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken)).TryGetValue(out var sensorPosicao, out var avisosSensorPosicao))
             { }
-            else if ((await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync()).TryGetValue(out var res2, out var avi2))
+            else if ((await Bus.Send(new ObterSensorPosicaoPreciso(Solicitante, DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken).NoSync()).TryGetValue(out var sensorPosicaoPreciso, out var avisosSensorPosicaoPreciso))
             { } else
                 return false;
 
@@ -62,15 +62,15 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
             if (DispositivoControlando == null)
                 return false;
 
-            var id = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus, Solicitante, DispositivoControlando.IdentidadeEletronica, cancellationToken);
+            var identidadeMicrocontrolador = await ServicoSessaoDeTrabalho.ObterMicrocontrolador(Bus, Solicitante, DispositivoControlando.IdentidadeEletronica, cancellationToken);
 
-            if ((await Bus.Send(new ObterTodosSensoresPosicao(Solicitante, id), cancellationToken)).TryGetValue(out var sensores, out var avisosSensores) && sensores.Length != 0)
+            if ((await Bus.Send(new ObterTodosSensoresPosicao(Solicitante, identidadeMicrocontrolador), cancellationToken)).TryGetValue(out var sensores, out var avisosSensores) && sensores.Length != 0)
             {
                 DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensores[0].Identidade;
             }
-            else if ((await Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, null), cancellationToken)).TryGetValue(out var sensoresp, out var avisosSensoresp) && sensoresp.Length != 0)
+            else if ((await Bus.Send(new ObterTodosSensoresPosicaoPreciso(Solicitante, null), cancellationToken)).TryGetValue(out var sensoresPreciso, out var avisosSensoresPreciso) && sensoresPreciso.Length != 0)
             {
-                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensoresp[0].Identidade;
+                DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente = sensoresPreciso[0].Identidade;
             }
             else
                 return false;
