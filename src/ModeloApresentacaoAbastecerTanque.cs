@@ -160,7 +160,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 return;
             }
 
-            DesabilitarAbastecer = ProdutosTanque.Any(item => item is { Selecionado: true, Capacidade: var value, TanqueAtualEmLitros: var foo } && Math.Abs(value - foo) >= 0.001f && item.Abastecer is null);
+            DesabilitarAbastecer = ProdutosTanque.Any(item => item is { Selecionado: true, Capacidade: var capacidade, TanqueAtualEmLitros: var tanqueAtual } && Math.Abs(capacidade - tanqueAtual) >= 0.001f && item.Abastecer is null);
         }
 
         private DadosTanqueProdutos CriarDadosTanqueProdutos(string? nomeProduto, string? nomeTraducao, float? capacidadeTanque, float? porcentagemNivelDoTanque, float? tanqueAtual)

@@ -631,10 +631,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 }
 
                 Result<ControladorFluxo, AvisosControladorFluxo> resultado = await this.Bus.Send(new ObterControladorFluxo(this.ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, false, false));
-                if (resultado.TryGetValue(out ControladorFluxo controladorPulverizacao, out AvisosControladorFluxo aviso))
+                if (resultado.TryGetValue(out ControladorFluxo controladorFluxo, out AvisosControladorFluxo aviso))
                 {
                     this.ConfiguracaoControladorFluxo.PropertyChanged -= this.ConfiguracaoControladorFluxo_PropertyChanged;
-                    this.ConfiguracaoControladorFluxo = controladorPulverizacao.Configuracao.Clone();
+                    this.ConfiguracaoControladorFluxo = controladorFluxo.Configuracao.Clone();
                     this.ConfiguracaoControladorFluxo.PropertyChanged += this.ConfiguracaoControladorFluxo_PropertyChanged;
                     // Live values can be saved to the stored settings or written back to the
                     // electronics, so both save buttons are enabled and reading again is disabled.
@@ -665,10 +665,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 }
 
                 Result<ControladorFluxo, AvisosControladorFluxo> resultado = await this.Bus.Send(new ObterControladorFluxo(this.ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico3.IdentidadeComponente, false, false));
-                if (resultado.TryGetValue(out ControladorFluxo controladorPulverizacao, out AvisosControladorFluxo aviso))
+                if (resultado.TryGetValue(out ControladorFluxo controladorFluxo, out AvisosControladorFluxo aviso))
                 {
                     this.ConfiguracaoControladorFluxo.PropertyChanged -= this.ConfiguracaoControladorFluxo_PropertyChanged;
-                    this.ConfiguracaoControladorFluxo = controladorPulverizacao.Configuracao.Clone();
+                    this.ConfiguracaoControladorFluxo = controladorFluxo.Configuracao.Clone();
                     this.ConfiguracaoControladorFluxo.PropertyChanged += this.ConfiguracaoControladorFluxo_PropertyChanged;
                     this.HabilitarCalibracao = true;
                     this.HabilitarCalibracaoReal = true;
@@ -694,10 +694,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
                 }
 
                 Result<ControladorFluxo, AvisosControladorFluxo> resultado = await this.Bus.Send(new ObterControladorFluxo(this.ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico5.IdentidadeComponente, false, false));
-                if (resultado.TryGetValue(out ControladorFluxo controladorPulverizacao, out AvisosControladorFluxo aviso))
+                if (resultado.TryGetValue(out ControladorFluxo controladorFluxo, out AvisosControladorFluxo aviso))
                 {
                     this.ConfiguracaoControladorFluxo.PropertyChanged -= this.ConfiguracaoControladorFluxo_PropertyChanged;
-                    this.ConfiguracaoControladorFluxo = controladorPulverizacao.Configuracao.Clone();
+                    this.ConfiguracaoControladorFluxo = controladorFluxo.Configuracao.Clone();
                     this.ConfiguracaoControladorFluxo.PropertyChanged += this.ConfiguracaoControladorFluxo_PropertyChanged;
                     this.HabilitarCalibracao = true;
                     this.HabilitarCalibracaoReal = true;

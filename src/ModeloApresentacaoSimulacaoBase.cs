@@ -41,7 +41,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     /// Maps section valves to their statuses so a failed command can flag the right section.
     /// </summary>
     private readonly Dictionary<IdentidadeComponente, SimulacaoStatusSecao> valvulaPorSecao = [];
-    private readonly Dictionary<IdentidadeComponente, SimulacaoProduto> valvularGeralPorProduto = [];
+    private readonly Dictionary<IdentidadeComponente, SimulacaoProduto> valvulaGeralPorProduto = [];
 
     private bool _status;
     private double _largura;
@@ -632,14 +632,14 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         foreach (var produto in Produtos)
         {
             if (produto.IdentidadeValvulaGeral != null)
-                valvularGeralPorProduto.Add(produto.IdentidadeValvulaGeral, produto);
+                valvulaGeralPorProduto.Add(produto.IdentidadeValvulaGeral, produto);
         }
 
     }
 
     private ReadOnlyObservableCollection<SimulacaoStatusSecao> CarregarStatusSecoes(int numeroProduto)
     {
-        var produtos = new ObservableCollection<SimulacaoStatusSecao>();
+        var statusSecoes = new ObservableCollection<SimulacaoStatusSecao>();
 
         for (byte indice = 0; indice < ModeloControlador.DispositivoControlando.SecoesComponente.Count; indice++)
         {
@@ -679,10 +679,10 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
             // Section statuses are disposed together with the screen.
             disposables.Add(statusSecao);
 
-            produtos.Add(statusSecao);
+            statusSecoes.Add(statusSecao);
         }
 
-        return new ReadOnlyObservableCollection<SimulacaoStatusSecao>(produtos);
+        return new ReadOnlyObservableCollection<SimulacaoStatusSecao>(statusSecoes);
     }
 
     /// <summary>
@@ -877,9 +877,9 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     {
         ProdutoSelecionado.Status = true;
 
-        foreach (var secoesProduto in Secoes)
+        foreach (var secao in Secoes)
         {
-            secoesProduto.Status = true;
+            secao.Status = true;
         }
 
         return true;
@@ -892,9 +892,9 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
     {
         ProdutoSelecionado.Status = false;
 
-        foreach (var secoesProduto in Secoes)
+        foreach (var secao in Secoes)
         {
-            secoesProduto.Status = false;
+            secao.Status = false;
         }
 
         return true;
@@ -917,7 +917,7 @@ public abstract partial class ModeloApresentacaoSimulacaoBase : ModeloApresentac
         // The first failure on a product's general valve flags it and toggles spraying, which
         // turns it off when it was on. It also shows an error. The SemComunicacao guard stops
         // repeated failures from toggling it back.
-        if (valvularGeralPorProduto.TryGetValue(identidadeValvula, out var produto) &&
+        if (valvulaGeralPorProduto.TryGetValue(identidadeValvula, out var produto) &&
             !produto.SemComunicacao)
         {
             produto.SemComunicacao = true;

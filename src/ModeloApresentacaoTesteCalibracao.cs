@@ -537,14 +537,14 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
         // Only the first section decides whether H-bridge or transistor outputs are used, so all
         // sections are expected to share one output type. An empty section list throws here.
         var secoes = this.ModeloControlador!.DispositivoControlando!.SecoesComponente;
-        IEnumerable<IdentidadeComponente> valvulasTask = UsaPonteH(secoes[0])
+        IEnumerable<IdentidadeComponente> valvulas = UsaPonteH(secoes[0])
             ? ObterTodasValvulasPonteH(secoes, this.qtdProdutos)
             : UsaTransistor(secoes[0])
                 ? ObterTodasValvulasTransistor(secoes, this.qtdProdutos)
                 : throw new NotSupportedException("Configuração de seções não suportada. Verifique se as seções estão configuradas corretamente.");
         // This is a deferred LINQ Select, so the section list is read again each time the valves
         // are switched.
-        this.identidadeValvulas = valvulasTask;
+        this.identidadeValvulas = valvulas;
 
         var obterDadosEspecificos = input switch {
             var x when UsaPulverizacaoIncremental(input) => this.ObterDadosControladorIncrementalEspecifico(),
@@ -709,29 +709,29 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
         // Only the general valve follows InverterValvula. The section valves always get the status
         // unchanged.
         bool statusInvertido = this.inverterValvulaGeral ? !status : status;
-        var comando1 = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaPonteH(statusInvertido);
-        var comando2 = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaPonteH(status);
+        var comandoValvulaGeral = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaPonteH(statusInvertido);
+        var comandoValvulasSecao = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaPonteH(status);
         
         // The general valve is switched before the section valves, one awaited command at a time.
-        await this.EnviarComandoSaidaPonteH(this.identidadeValvulaGeral, comando1).WithSync();
+        await this.EnviarComandoSaidaPonteH(this.identidadeValvulaGeral, comandoValvulaGeral).WithSync();
         
         foreach (var valvula in this.identidadeValvulas)
         {
-            await this.EnviarComandoSaidaPonteH(valvula, comando2).WithSync();
+            await this.EnviarComandoSaidaPonteH(valvula, comandoValvulasSecao).WithSync();
         }
     }
 
     private async Task AlterarStatusValvulasTransistor(bool status)
     {
         bool statusInvertido = this.inverterValvulaGeral ? !status : status;
-        var comando1 = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaTransistor(statusInvertido);
-        var comando2 = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaTransistor(status);
+        var comandoValvulaGeral = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaTransistor(statusInvertido);
+        var comandoValvulasSecao = ModeloApresentacaoTesteCalibracao.CriarComandoSaidaTransistor(status);
 
-        await this.EnviarComandoSaidaTransistor(this.identidadeValvulaGeral, comando1).WithSync();
+        await this.EnviarComandoSaidaTransistor(this.identidadeValvulaGeral, comandoValvulaGeral).WithSync();
         
         foreach (var valvula in this.identidadeValvulas)
         {
-            await this.EnviarComandoSaidaTransistor(valvula, comando2).WithSync();
+            await this.EnviarComandoSaidaTransistor(valvula, comandoValvulasSecao).WithSync();
         }
     }
 

@@ -25,10 +25,10 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
 
         protected override Task OnRunStarting(ModeloControladorPulverizacao input)
         {
-            var _identidadeControlador = (IdentidadeTipoControladorPulverizacao)input.IdentidadeTipoControlador.Valor;
+            var identidadeControlador = (IdentidadeTipoControladorPulverizacao)input.IdentidadeTipoControlador.Valor;
             // Only the three incremental controller types are accepted. Any other type fails
             // before the base run starts, so no event is registered and no data is loaded.
-            if (_identidadeControlador is not (IdentidadeTipoControladorPulverizacao.ControladorFluxoIncrementalPorNebulizadorRedundancia
+            if (identidadeControlador is not (IdentidadeTipoControladorPulverizacao.ControladorFluxoIncrementalPorNebulizadorRedundancia
                                         or IdentidadeTipoControladorPulverizacao.ControladorFluxoIncrementalPorNebulizador
                                         or IdentidadeTipoControladorPulverizacao.ControladorFluxoIncrementalPorTorreRedundancia))
                 Verify.FailOperation("Identidade do controlador deve ser incremental para teste de calibração incremental", new ArgumentException(null, nameof(input)));
@@ -45,8 +45,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
 
         protected override async Task ObterDadosEspecificos()
         {
-            var _identidadeControladorFluxoTeorico = ObterControladorTeoricoFluxoPrincipal(ModeloControlador!.DispositivoControlando!, IndiceProduto);
-            controladorIncrementalTeorico = (await Bus.Send(new ObterControladorFluxoIncrementalTeorico(ModeloControlador.DispositivoControlando!.Identidade.IdentidadeDispositivo, _identidadeControladorFluxoTeorico))).GetValue();
+            var identidadeControladorFluxoTeorico = ObterControladorTeoricoFluxoPrincipal(ModeloControlador!.DispositivoControlando!, IndiceProduto);
+            controladorIncrementalTeorico = (await Bus.Send(new ObterControladorFluxoIncrementalTeorico(ModeloControlador.DispositivoControlando!.Identidade.IdentidadeDispositivo, identidadeControladorFluxoTeorico))).GetValue();
             // The current pulse constant comes from the theoretical configuration, not from the
             // physical device.
             PulsosAtuais = controladorIncrementalTeorico.Configuracao.FlowmeterK;
@@ -56,8 +56,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         {
             // Stopping sends the parameterless command, while a run sends the command with
             // LitrosTeorico. Any warning other than Nenhum is reported as false.
-            var _comando = parar ? new ComandoControladorFluxoIncremental() : new ComandoControladorFluxoIncremental(LitrosTeorico);
-            return await Bus.Send(new AlterarComandoControladorFluxoIncremental(ModeloControlador!.DispositivoControlando!.Identidade.IdentidadeDispositivo, IdentidadeControladorFluxoPrincipal, _comando)) == AvisosControladorFluxoIncremental.Nenhum;
+            var comando = parar ? new ComandoControladorFluxoIncremental() : new ComandoControladorFluxoIncremental(LitrosTeorico);
+            return await Bus.Send(new AlterarComandoControladorFluxoIncremental(ModeloControlador!.DispositivoControlando!.Identidade.IdentidadeDispositivo, IdentidadeControladorFluxoPrincipal, comando)) == AvisosControladorFluxoIncremental.Nenhum;
         }
 
         protected override async Task<bool> SalvarPulsos()
@@ -65,23 +65,23 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             // The theoretical configuration is saved first. If that save fails, the method returns
             // before the physical device is read or written, so the device keeps its old pulse
             // constant.
-            var _identidadeControladorFluxoTeorico = ObterControladorTeoricoFluxoPrincipal(ModeloControlador!.DispositivoControlando!, IndiceProduto);
+            var identidadeControladorFluxoTeorico = ObterControladorTeoricoFluxoPrincipal(ModeloControlador!.DispositivoControlando!, IndiceProduto);
             // This changes the instance loaded in ObterDadosEspecificos in place. Because that
             // object is updated before the send, it keeps the new constant even when the save is
             // rejected.
             controladorIncrementalTeorico.Configuracao.FlowmeterK = NovoPulsos;
-            var _resultadoSalvarTeorico = await Bus.Send(new ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.DispositivoControlando!.Identidade.IdentidadeDispositivo, _identidadeControladorFluxoTeorico, controladorIncrementalTeorico.Configuracao));
+            var resultadoSalvarTeorico = await Bus.Send(new ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.DispositivoControlando!.Identidade.IdentidadeDispositivo, identidadeControladorFluxoTeorico, controladorIncrementalTeorico.Configuracao));
 
-            if(_resultadoSalvarTeorico != AvisosControladorFluxoIncrementalTeorico.Nenhum)
+            if(resultadoSalvarTeorico != AvisosControladorFluxoIncrementalTeorico.Nenhum)
             {
-                await MessageDialog.ShowAsync($"Falha ao salvar teorico: {_resultadoSalvarTeorico}", "Falha", EventLevel.Error);
+                await MessageDialog.ShowAsync($"Falha ao salvar teorico: {resultadoSalvarTeorico}", "Falha", EventLevel.Error);
                 return false;
             }
 
 
             // The device configuration is read again right before the write. Only FlowmeterK is
             // replaced, so every other field keeps what the device reported.
-            var _resultadoLer = await Bus.Send(new ObterControladorFluxoIncremental(
+            var resultadoLer = await Bus.Send(new ObterControladorFluxoIncremental(
                 ModeloControlador!.DispositivoControlando!.Identidade.IdentidadeDispositivo,
                 IdentidadeControladorFluxoPrincipal,
                 HistoricoControlado: true,
@@ -90,21 +90,21 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             // When the device read fails, the device keeps its old constant: the read warning is
             // shown and the save reported as failed, though the theoretical configuration was
             // updated.
-            if (_resultadoLer.TryGetValue(out var _controladorFluxo, out var _aviso))
+            if (resultadoLer.TryGetValue(out var controladorFluxo, out var aviso))
             {
-                _controladorFluxo.Configuracao.FlowmeterK = NovoPulsos;
-                var _resultado = await Bus.Send(new ConfigurarControladorFluxoIncremental(ModeloControlador.DispositivoControlando!.Identidade.IdentidadeDispositivo, IdentidadeControladorFluxoPrincipal, _controladorFluxo.Configuracao));
+                controladorFluxo.Configuracao.FlowmeterK = NovoPulsos;
+                var resultado = await Bus.Send(new ConfigurarControladorFluxoIncremental(ModeloControlador.DispositivoControlando!.Identidade.IdentidadeDispositivo, IdentidadeControladorFluxoPrincipal, controladorFluxo.Configuracao));
 
-                if (_resultado != AvisosControladorFluxoIncremental.Nenhum)
+                if (resultado != AvisosControladorFluxoIncremental.Nenhum)
                 {
-                    await MessageDialog.ShowAsync($"Falha ao salvar: {_resultado}", "Falha", EventLevel.Error);
+                    await MessageDialog.ShowAsync($"Falha ao salvar: {resultado}", "Falha", EventLevel.Error);
                     return false;
                 }
 
             }
             else
             {
-                await MessageDialog.ShowAsync($"Falha ao salvar: {_aviso}", "Falha", EventLevel.Error);
+                await MessageDialog.ShowAsync($"Falha ao salvar: {aviso}", "Falha", EventLevel.Error);
                 return false;
             }
 
@@ -120,11 +120,11 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             if (!TesteIniciado || IdentidadeControladorFluxoPrincipal != notification.IdentidadeComponente)
                 return Task.CompletedTask;
 
-            var _status = notification.StatusControladorFluxoIncremental;
+            var status = notification.StatusControladorFluxoIncremental;
 
             // The filtered flow goes first and the raw flow second, as ProcessarLeituraFluxo
             // expects.
-            return ProcessarLeituraFluxo(_status.LitrosPorMinutoFiltrado, _status.LitrosPorMinuto);
+            return ProcessarLeituraFluxo(status.LitrosPorMinutoFiltrado, status.LitrosPorMinuto);
         }
     }
 }

@@ -27,11 +27,11 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao {
 
         protected override async Task OnRunStarting(ModeloControladorPulverizacao input) {
             // The cast assumes IdentidadeTipoControlador holds a spray controller type identity.
-            var tipoItem = (IdentidadeTipoControladorPulverizacao)input.IdentidadeTipoControlador.Valor;
+            var identidadeControlador = (IdentidadeTipoControladorPulverizacao)input.IdentidadeTipoControlador.Valor;
 
             // todos os tipos de controlador de frequencia suportam controle por posição (ie. "controlar  até 37,05 litros")
 
-            if (!(tipoItem is IdentidadeTipoControladorPulverizacao.ControladorFrequenciaRotativo or IdentidadeTipoControladorPulverizacao.ControladorFrequenciaRotativoSensor)) {
+            if (!(identidadeControlador is IdentidadeTipoControladorPulverizacao.ControladorFrequenciaRotativo or IdentidadeTipoControladorPulverizacao.ControladorFrequenciaRotativoSensor)) {
                 Verify.FailOperation("Identidade do controlador deve ser posicional para teste de calibração posicional", new ArgumentException(null, nameof(input)));
             }
 
@@ -65,14 +65,14 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao {
 
             // A command built with a volume asks the controller to run to LitrosTeorico litres;
             // the command with no arguments is the stop command.
-            var comandoControladorPulverizacao = !parar ? new ComandoControladorFluxo(LitrosTeorico)
+            var comandoControladorFluxo = !parar ? new ComandoControladorFluxo(LitrosTeorico)
                                                         : new ComandoControladorFluxo();
 
             var avisos = await Bus.Send(
                 new AlterarComandoControladorFluxo(
                     ModeloControlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                     IdentidadeControladorFluxoPrincipal,
-                    comandoControladorPulverizacao
+                    comandoControladorFluxo
                 )
             ).WithSync();
 
@@ -113,22 +113,22 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao {
                 ModeloControlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                 IdentidadeControladorFluxoPrincipal, true, true)).WithSync();
 
-            if (resultControladorFluxo.TryGetValue(out var controladorPulverizacao, out var avisosControladorPulverizacao)) {
+            if (resultControladorFluxo.TryGetValue(out var controladorFluxo, out var avisosObterControladorFluxo)) {
                 // The real controller is read fresh right before writing, and only PulsosPorLitro
                 // is replaced, so its other settings are sent back as the controller reported
                 // them.
-                controladorPulverizacao.Configuracao.PulsosPorLitro = NovoPulsos;
+                controladorFluxo.Configuracao.PulsosPorLitro = NovoPulsos;
 
-                var avisosCommandoControladorPulverizacao = await Bus.Send(
+                var avisosConfigurarControladorFluxo = await Bus.Send(
                     new ConfigurarControladorFluxo(
                         ModeloControlador.DispositivoControlando.Identidade.IdentidadeDispositivo,
                         IdentidadeControladorFluxoPrincipal,
-                        controladorPulverizacao.Configuracao
+                        controladorFluxo.Configuracao
                     )
                 ).WithSync();
 
-                if (avisosCommandoControladorPulverizacao != AvisosControladorFluxo.Nenhum) {
-                    await MessageDialog.ShowAsync($"Falha ao salvar: {avisosCommandoControladorPulverizacao}",
+                if (avisosConfigurarControladorFluxo != AvisosControladorFluxo.Nenhum) {
+                    await MessageDialog.ShowAsync($"Falha ao salvar: {avisosConfigurarControladorFluxo}",
                                                   "Falha",
                                                   EventLevel.Warning).WithSync();
                     return false;
@@ -137,7 +137,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao {
             else {
                 // A real controller that cannot be read keeps its old constant, so the save is
                 // reported as failed.
-                await MessageDialog.ShowAsync($"Falha ao salvar: {avisosControladorPulverizacao}",
+                await MessageDialog.ShowAsync($"Falha ao salvar: {avisosObterControladorFluxo}",
                                               "Falha",
                                               EventLevel.Warning).WithSync();
                 return false;

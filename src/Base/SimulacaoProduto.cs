@@ -561,11 +561,11 @@ public partial class SimulacaoProduto : INotifyPropertyChanged
         // minute, and dividing by 10,000 gives hectares per minute. With Status on, only sections
         // that are on and still communicating count; otherwise the full Largura is used. Example:
         // 10 m at 18 km/h is 5 m/s, or 300 m/min, so 3,000 m²/min, or 0.3 ha/min.
-        float larguraAplicadaM = (float)((Status ? ObterSecoesAtivas().Sum(s => s.Largura.Value) : Largura) * velocidadePorMinuto);
-        float areaMetrosQuadrados = larguraAplicadaM / 10_000;
+        float metrosQuadradosPorMinuto = (float)((Status ? ObterSecoesAtivas().Sum(s => s.Largura.Value) : Largura) * velocidadePorMinuto);
+        float hectaresPorMinuto = metrosQuadradosPorMinuto / 10_000;
 
         // Example: a dose of 100 at 0.3 ha/min gives 30 L/min.
-        LitrosPorMinutoTeorico = DoseTeorica * areaMetrosQuadrados;
+        LitrosPorMinutoTeorico = DoseTeorica * hectaresPorMinuto;
 
         // The flow command runs only while the product is on. The theoretical value is still
         // updated while it is off.

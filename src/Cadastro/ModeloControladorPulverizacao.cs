@@ -549,19 +549,19 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
                 // Scale for the flow limits in the alarm checks below. It stays 1 with calibrated
                 // return and is otherwise the LarguraSecoess/Largura ratio, matching the scaling in
                 // LpmTeoricoInterno. Example: 12 m of 24 m with a maximum of 40 trips above 20.
-                var percente = 1f;
+                var fatorLargura = 1f;
                 if (Parametros.RetornoCalibradoP1 != true)
                 {
-                    percente = (float)(LarguraSecoess.Value / Largura.Value);
+                    fatorLargura = (float)(LarguraSecoess.Value / Largura.Value);
                 }
 
                 // && binds tighter than ||, so each product is compared only against its own maximum.
                 // A product whose maximum is zero or less never trips this.
-                if ((SensoresEditavel.VazaoLpmP1.Valor > percente * ParametrosEditaveis.VazaoMaximoP1 &&
+                if ((SensoresEditavel.VazaoLpmP1.Valor > fatorLargura * ParametrosEditaveis.VazaoMaximoP1 &&
                      ParametrosEditaveis.VazaoMaximoP1 > 0) ||
-                    (SensoresEditavel.VazaoLpmP2.Valor > percente * ParametrosEditaveis.VazaoMaximoP2 &&
+                    (SensoresEditavel.VazaoLpmP2.Valor > fatorLargura * ParametrosEditaveis.VazaoMaximoP2 &&
                      ParametrosEditaveis.VazaoMaximoP2 > 0) ||
-                    (SensoresEditavel.VazaoLpmP3.Valor > percente * ParametrosEditaveis.VazaoMaximoP3 &&
+                    (SensoresEditavel.VazaoLpmP3.Valor > fatorLargura * ParametrosEditaveis.VazaoMaximoP3 &&
                      ParametrosEditaveis.VazaoMaximoP3 > 0))
                 {
                     valorLpmMax = true;
@@ -569,11 +569,11 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 
                 // A product trips the minimum only while it has a positive target dose, so products
                 // left at dose 0 are ignored here.
-                if (SensoresEditavel.VazaoLpmP1.Valor < percente * ParametrosEditaveis.VazaoMinimoP1 &&
+                if (SensoresEditavel.VazaoLpmP1.Valor < fatorLargura * ParametrosEditaveis.VazaoMinimoP1 &&
                     SensoresEditavel.DoseTeoricaP1.Valor > 0 ||
-                    SensoresEditavel.VazaoLpmP2.Valor < percente * ParametrosEditaveis.VazaoMinimoP2 &&
+                    SensoresEditavel.VazaoLpmP2.Valor < fatorLargura * ParametrosEditaveis.VazaoMinimoP2 &&
                     SensoresEditavel.DoseTeoricaP2.Valor > 0 ||
-                    SensoresEditavel.VazaoLpmP3.Valor < percente * ParametrosEditaveis.VazaoMinimoP3 &&
+                    SensoresEditavel.VazaoLpmP3.Valor < fatorLargura * ParametrosEditaveis.VazaoMinimoP3 &&
                     SensoresEditavel.DoseTeoricaP3.Valor > 0)
                 {
                     valorLpmMin = true;
@@ -639,9 +639,9 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
                 {
                     // Unlike the minimum check, this does not look at the target dose, so a product
                     // with dose 0 and no flow also counts.
-                    if (SensoresEditavel.VazaoLpmP1.Valor < percente * LpmMinimoEletronicaP1 ||
-                        SensoresEditavel.VazaoLpmP2.Valor < percente * LpmMinimoEletronicaP2 ||
-                        SensoresEditavel.VazaoLpmP3.Valor < percente * LpmMinimoEletronicaP3)
+                    if (SensoresEditavel.VazaoLpmP1.Valor < fatorLargura * LpmMinimoEletronicaP1 ||
+                        SensoresEditavel.VazaoLpmP2.Valor < fatorLargura * LpmMinimoEletronicaP2 ||
+                        SensoresEditavel.VazaoLpmP3.Valor < fatorLargura * LpmMinimoEletronicaP3)
                     {
                         if (alarmeFluxoParado == null)
                         {
@@ -671,11 +671,11 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.C
 
                 // VALVULA NÃO FECHA
                 if (StatusControladorEditavel.Status == false &&
-                    (SensoresEditavel.VazaoLpmP1.Valor > percente * ParametrosEditaveis.VazaoMaximoP1 &&
+                    (SensoresEditavel.VazaoLpmP1.Valor > fatorLargura * ParametrosEditaveis.VazaoMaximoP1 &&
                      ParametrosEditaveis.VazaoMaximoP1 > 0 ||
-                     SensoresEditavel.VazaoLpmP2.Valor > percente * ParametrosEditaveis.VazaoMaximoP2 &&
+                     SensoresEditavel.VazaoLpmP2.Valor > fatorLargura * ParametrosEditaveis.VazaoMaximoP2 &&
                      ParametrosEditaveis.VazaoMaximoP2 > 0 ||
-                     SensoresEditavel.VazaoLpmP3.Valor > percente * ParametrosEditaveis.VazaoMaximoP3 &&
+                     SensoresEditavel.VazaoLpmP3.Valor > fatorLargura * ParametrosEditaveis.VazaoMaximoP3 &&
                      ParametrosEditaveis.VazaoMaximoP3 > 0))
                 {
                     if (alarmeValvulaNaoFechaTemp == null)

@@ -10,7 +10,7 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.U
 public class DadosAlarmeCapacidade : INotifyPropertyChanged
 {
     private string _identificacao;
-    private string _name;
+    private string _nomeProduto;
     private float _capacidadeDoTanque;
     private float _ltNivelAlarme;
 
@@ -44,12 +44,12 @@ public class DadosAlarmeCapacidade : INotifyPropertyChanged
 
     public string NomeProduto
     {
-        get => _name;
+        get => _nomeProduto;
         set
         {
-            if( string.Equals( _name, value, StringComparison.Ordinal ) ) return;
+            if( string.Equals( _nomeProduto, value, StringComparison.Ordinal ) ) return;
 
-            _name = value;
+            _nomeProduto = value;
             OnPropertyChanged( new PropertyChangedEventArgs( nameof( NomeProduto ) ) );
         }
     }
