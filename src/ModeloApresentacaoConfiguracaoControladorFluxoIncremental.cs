@@ -5,7 +5,10 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Maquina.Cadastro.ServicoAplicacao.DominioControlador.ModuloPulverizacao.TiposControlador;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
+using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental;
+using Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados;
 using Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados;
 using Solribex.Presentation.View;
 using Solribex.Validation;
@@ -342,11 +345,11 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
         /// index, which defaults to product 1. The slot must already exist. On failure, both the
         /// slot and the edited object stay unchanged and the failure is reported.
         /// </summary>
-        private async Task ObterConfiguracaoFluxoIncrementalControlador(global::Solribex.Maquina.Mensagens.ModuloEmbarcado.ComponentesTeorico.Dados.IdentidadeComponenteTeorico identidadeComponenteTeorico, int index = 0)
+        private async Task ObterConfiguracaoFluxoIncrementalControlador(IdentidadeComponenteTeorico identidadeComponenteTeorico, int index = 0)
         {
-            Result<global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncrementalTeorico, global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico> result = await Bus.Send(new global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ObterControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponenteTeorico));
+            Result<ControladorFluxoIncrementalTeorico, AvisosControladorFluxoIncrementalTeorico> result = await Bus.Send(new ObterControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, identidadeComponenteTeorico));
 
-            if (result.TryGetValue(out global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncrementalTeorico valor, out global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico avisos))
+            if (result.TryGetValue(out ControladorFluxoIncrementalTeorico valor, out AvisosControladorFluxoIncrementalTeorico avisos))
             {
                 // The handler is detached before the swap and attached to the new object
                 // afterwards. Without this, the old object would keep calling back into this
@@ -377,9 +380,9 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             if (ProdutoSelecionado == Produtos[0])
             {
                 if (ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente.IsNull()) return;
-                Result<global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncremental, global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental> result = await Bus.Send(new global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ObterControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, false, false));
-                if (result.TryGetValue(out global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncremental valor,
-                    out global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental avisos))
+                Result<ControladorFluxoIncremental, AvisosControladorFluxoIncremental> result = await Bus.Send(new ObterControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, false, false));
+                if (result.TryGetValue(out ControladorFluxoIncremental valor,
+                    out AvisosControladorFluxoIncremental avisos))
                 {
                     this.ConfiguracaoControladorFluxoIncremental.PropertyChanged -= ConfiguracaoControladorFluxoIncremental_PropertyChanged;
                     this.ConfiguracaoControladorFluxoIncremental = valor.Configuracao.Clone();
@@ -402,9 +405,9 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             {
                 if (ModeloControlador.DispositivoControlando.ComponenteTeorico3.IdentidadeComponente.IsNull()) return;
 
-                Result<global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncremental, global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental> result = await Bus.Send(new global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ObterControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, ModeloControlador.DispositivoControlando.ComponenteTeorico3.IdentidadeComponente,false, false));
-                if (result.TryGetValue(out global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncremental valor,
-                    out global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental avisos))
+                Result<ControladorFluxoIncremental, AvisosControladorFluxoIncremental> result = await Bus.Send(new ObterControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, ModeloControlador.DispositivoControlando.ComponenteTeorico3.IdentidadeComponente,false, false));
+                if (result.TryGetValue(out ControladorFluxoIncremental valor,
+                    out AvisosControladorFluxoIncremental avisos))
                 {
                     this.ConfiguracaoControladorFluxoIncremental.PropertyChanged -= ConfiguracaoControladorFluxoIncremental_PropertyChanged;
                     this.ConfiguracaoControladorFluxoIncremental = valor.Configuracao.Clone();
@@ -424,9 +427,9 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             {
                 if (ModeloControlador.DispositivoControlando.ComponenteTeorico5.IdentidadeComponente.IsNull()) return;
 
-                Result<global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncremental, global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental> result = await Bus.Send(new global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ObterControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, ModeloControlador.DispositivoControlando.ComponenteTeorico5.IdentidadeComponente,false, false));
-                if (result.TryGetValue(out global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.ControladorFluxoIncremental valor,
-                    out global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental avisos))
+                Result<ControladorFluxoIncremental, AvisosControladorFluxoIncremental> result = await Bus.Send(new ObterControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, ModeloControlador.DispositivoControlando.ComponenteTeorico5.IdentidadeComponente,false, false));
+                if (result.TryGetValue(out ControladorFluxoIncremental valor,
+                    out AvisosControladorFluxoIncremental avisos))
                 {
                     this.ConfiguracaoControladorFluxoIncremental.PropertyChanged -= ConfiguracaoControladorFluxoIncremental_PropertyChanged;
                     this.ConfiguracaoControladorFluxoIncremental = valor.Configuracao.Clone();
@@ -455,8 +458,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             // equals the selection is the one used.
             if (ProdutoSelecionado == Produtos[0] && ModeloControlador.DispositivoControlando.ComponenteTeorico1.Identidade != null)
             {
-                global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico avisos = await Bus.Send(new global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.Identidade, this.ConfiguracaoControladorFluxoIncremental));
-                if (avisos == global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico.Nenhum)
+                AvisosControladorFluxoIncrementalTeorico avisos = await Bus.Send(new ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.Identidade, this.ConfiguracaoControladorFluxoIncremental));
+                if (avisos == AvisosControladorFluxoIncrementalTeorico.Nenhum)
                 {
                     // A clone is stored in the slot so that later edits on screen do not change
                     // it.
@@ -475,8 +478,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             }
             else if (Produtos.Count > 1 && ProdutoSelecionado == Produtos[1] && ModeloControlador.DispositivoControlando.ComponenteTeorico3.Identidade != null)
             {
-                global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico avisos = await Bus.Send(new global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico3.Identidade, this.ConfiguracaoControladorFluxoIncremental));
-                if (avisos == global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico.Nenhum)
+                AvisosControladorFluxoIncrementalTeorico avisos = await Bus.Send(new ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico3.Identidade, this.ConfiguracaoControladorFluxoIncremental));
+                if (avisos == AvisosControladorFluxoIncrementalTeorico.Nenhum)
                 {
                     listConfiguracaoControladorFluxoIncremental[1] = ConfiguracaoControladorFluxoIncremental.Clone();
                     HabilitarCalibracao = false;
@@ -491,8 +494,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             }
             else if (Produtos.Count > 2 && ProdutoSelecionado == Produtos[2] && ModeloControlador.DispositivoControlando.ComponenteTeorico5.Identidade != null)
             {
-                global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico avisos = await Bus.Send(new global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico5.Identidade, this.ConfiguracaoControladorFluxoIncremental));
-                if (avisos == global::Solribex.Maquina.Embarcado.ComponentesTeorico.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncrementalTeorico.Nenhum)
+                AvisosControladorFluxoIncrementalTeorico avisos = await Bus.Send(new ConfigurarControladorFluxoIncrementalTeorico(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico5.Identidade, this.ConfiguracaoControladorFluxoIncremental));
+                if (avisos == AvisosControladorFluxoIncrementalTeorico.Nenhum)
                 {
                     listConfiguracaoControladorFluxoIncremental[2] = ConfiguracaoControladorFluxoIncremental.Clone();
                     HabilitarCalibracao = false;
@@ -517,8 +520,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             {
                 if (ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente.IsNull()) return;
 
-                global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental avisos = await Bus.Send(new global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ConfigurarControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, ConfiguracaoControladorFluxoIncremental));
-                if (avisos == global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental.Nenhum)
+                AvisosControladorFluxoIncremental avisos = await Bus.Send(new ConfigurarControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico1.IdentidadeComponente, ConfiguracaoControladorFluxoIncremental));
+                if (avisos == AvisosControladorFluxoIncremental.Nenhum)
                 {
                     HabilitarCalibracaoReal = false;
                     ShowPopupCalibrar?.Execute(null);
@@ -534,8 +537,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             else if (Produtos.Count > 1 && ProdutoSelecionado == Produtos[1])
             {
                 if (ModeloControlador.DispositivoControlando.ComponenteTeorico3.IdentidadeComponente.IsNull()) return;
-                global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental avisos = await Bus.Send(new global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ConfigurarControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico3.IdentidadeComponente, this.ConfiguracaoControladorFluxoIncremental));
-                if (avisos == global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental.Nenhum)
+                AvisosControladorFluxoIncremental avisos = await Bus.Send(new ConfigurarControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico3.IdentidadeComponente, this.ConfiguracaoControladorFluxoIncremental));
+                if (avisos == AvisosControladorFluxoIncremental.Nenhum)
                 {
                     HabilitarCalibracaoReal = false;
                     ShowPopupCalibrar?.Execute(null);
@@ -549,8 +552,8 @@ namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao
             else if (Produtos.Count > 2 && ProdutoSelecionado == Produtos[2])
             {
                 if (ModeloControlador.DispositivoControlando.ComponenteTeorico5.IdentidadeComponente.IsNull()) return;
-                global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental avisos = await Bus.Send(new global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.ConfigurarControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico5.IdentidadeComponente, this.ConfiguracaoControladorFluxoIncremental));
-                if (avisos == global::Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloFrequencia.ControladoresFluxoIncremental.Dados.AvisosControladorFluxoIncremental.Nenhum)
+                AvisosControladorFluxoIncremental avisos = await Bus.Send(new ConfigurarControladorFluxoIncremental(ModeloControlador.SessaoDoDispositivo.Identidade.IdentidadeDispositivo, this.ModeloControlador.DispositivoControlando.ComponenteTeorico5.IdentidadeComponente, this.ConfiguracaoControladorFluxoIncremental));
+                if (avisos == AvisosControladorFluxoIncremental.Nenhum)
                 {
                     HabilitarCalibracaoReal = false;
                     ShowPopupCalibrar?.Execute(null);

@@ -1,16 +1,23 @@
+using System.ComponentModel;
+using System.Windows.Input;
+using Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores;
+using Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados;
+using Solribex.Mathematics.Model.Dimensions;
+using Solribex.Mathematics.Model.Dimensions.Length;
+
 namespace Solribex.Maquina.Controladores.ControladorLiquido.ModeloApresentacao.Base;
 
 /// <summary>
 /// Mirrors a controller section's on/off status, drives the valve command and shuts the section off
 /// when communication is lost.
 /// </summary>
-public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged, System.IDisposable
+public class SimulacaoStatusSecao : INotifyPropertyChanged, IDisposable
 {
-    private Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados.IdentidadeComponente _identidadeValvula;
+    private IdentidadeComponente _identidadeValvula;
 
-    public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+    public event PropertyChangedEventHandler PropertyChanged;
 
-    public required Solribex.Maquina.Mensagens.ModuloEmbarcado.Componentes.Dados.IdentidadeComponente IdentidadeValvula
+    public required IdentidadeComponente IdentidadeValvula
     {
         get => _identidadeValvula;
         set
@@ -26,7 +33,7 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
 
     public required int NumeroProduto { get; init; }
 
-    public required Solribex.Mathematics.Model.Dimensions.Length.Metre Largura { get; init; }
+    public required Metre Largura { get; init; }
 
     private bool _status;
     public bool Status
@@ -53,8 +60,8 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
         }
     }
 
-    private Solribex.Mathematics.Model.Dimensions.Percent _potenciaTeorica;
-    public Solribex.Mathematics.Model.Dimensions.Percent PotenciaTeorica
+    private Percent _potenciaTeorica;
+    public Percent PotenciaTeorica
     {
         get => _potenciaTeorica;
         set
@@ -65,8 +72,8 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
         }
     }
 
-    private Solribex.Mathematics.Model.Dimensions.Percent _potenciaAtual = new(0);
-    public Solribex.Mathematics.Model.Dimensions.Percent PotenciaAtual
+    private Percent _potenciaAtual = new(0);
+    public Percent PotenciaAtual
     {
         get => _potenciaAtual;
         private set
@@ -79,7 +86,7 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
         }
     }
 
-    public bool PotenciaMaximaAtingida => PotenciaAtual == new Solribex.Mathematics.Model.Dimensions.Percent(100f);
+    public bool PotenciaMaximaAtingida => PotenciaAtual == new Percent(100f);
 
     private bool _semComunicacao;
     public bool SemComunicacao
@@ -94,11 +101,11 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
         }
     }
 
-    public required System.Windows.Input.ICommand ComandoAbrirFecharValvula { get; init; }
+    public required ICommand ComandoAbrirFecharValvula { get; init; }
 
-    private Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores.StatusSecaoControlador _secaoControlador;
+    private StatusSecaoControlador _secaoControlador;
 
-    public required Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores.StatusSecaoControlador SecaoControlador
+    public required StatusSecaoControlador SecaoControlador
     {
         get => _secaoControlador;
         // Subscribes to the controller here; Dispose is the matching unsubscribe and must be
@@ -112,7 +119,7 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
         }
     }
 
-    public void AtualizarValvula(bool valvulaEstaAberta, Solribex.Mathematics.Model.Dimensions.Percent potenciaAtual)
+    public void AtualizarValvula(bool valvulaEstaAberta, Percent potenciaAtual)
     {
         ValvulaEstaAberta = valvulaEstaAberta;
         PotenciaAtual = potenciaAtual;
@@ -127,7 +134,7 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
 
     public void Limpar()
     {
-        PotenciaAtual = new Solribex.Mathematics.Model.Dimensions.Percent(0);
+        PotenciaAtual = new Percent(0);
         ValvulaEstaAberta = false;
     }
 
@@ -138,7 +145,7 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
 
     protected void OnPropertyChanged(string propertyName)
     {
-        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     private void OnIdentidadeValvulaChanged()
@@ -162,11 +169,11 @@ public class SimulacaoStatusSecao : System.ComponentModel.INotifyPropertyChanged
         SecaoControlador.PropertyChanged += OnSecaoControladorPropertyChanged;
     }
 
-    private void OnSecaoControladorPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnSecaoControladorPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         // Controller status changes are ignored while there is no valve identity, so a section
         // without a valve is not switched on from outside.
-        if (e.PropertyName == nameof(Solribex.Maquina.Cadastro.ModeloAplicacao.DominioControlador.Controladores.StatusSecaoControlador.Status) && IdentidadeValvula is not null)
+        if (e.PropertyName == nameof(StatusSecaoControlador.Status) && IdentidadeValvula is not null)
         {
             Status = SecaoControlador.Status;
         }
