@@ -865,12 +865,7 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
 
         if (configurarControladorFluxoTeorico != AvisosControladorFluxoIncrementalTeorico.Ok)
         {
-            await this.MessageDialog.ShowAsync(
-                $"Falha ao salvar teorico: {configurarControladorFluxoTeorico}",
-                "Falha",
-                EventLevel.Error,
-                MessageDialogResult.Ok).WithSync();
-            return false;
+            return await this.FalharAoSalvar($"Falha ao salvar teorico: {configurarControladorFluxoTeorico}").WithSync();
         }
 
         // Tentar obter o controlador real para configurar também
@@ -895,22 +890,12 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
 
             if (configurarControladorFluxo != AvisosControladorFluxoIncremental.Ok)
             {
-                await this.MessageDialog.ShowAsync(
-                    $"Falha ao salvar: {configurarControladorFluxo}",
-                    "Falha",
-                    EventLevel.Error,
-                    MessageDialogResult.Ok).WithSync();
-                return false;
+                return await this.FalharAoSalvar($"Falha ao salvar: {configurarControladorFluxo}").WithSync();
             }
         }
         else
         {
-            await this.MessageDialog.ShowAsync(
-                $"Falha ao salvar: {avisosLeitura}",
-                "Falha",
-                EventLevel.Error,
-                MessageDialogResult.Ok).WithSync();
-            return false;
+            return await this.FalharAoSalvar($"Falha ao salvar: {avisosLeitura}").WithSync();
         }
 
         return true;
@@ -935,12 +920,7 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
 
         if (configurarControladorFluxoTeorico != AvisosControladorFluxoTeorico.Ok)
         {
-            await this.MessageDialog.ShowAsync(
-                $"Falha ao salvar teorico: {configurarControladorFluxoTeorico}",
-                "Falha",
-                EventLevel.Error,
-                MessageDialogResult.Ok).WithSync();
-            return false;
+            return await this.FalharAoSalvar($"Falha ao salvar teorico: {configurarControladorFluxoTeorico}").WithSync();
         }
 
         // Tentar obter o controlador real para configurar também
@@ -965,25 +945,24 @@ public partial class ModeloApresentacaoTesteCalibracao : ModeloApresentacaoContr
 
             if (configurarControladorFluxo != AvisosControladorFluxo.Ok)
             {
-                await this.MessageDialog.ShowAsync(
-                    $"Falha ao salvar: {configurarControladorFluxo}",
-                    "Falha",
-                    EventLevel.Error,
-                    MessageDialogResult.Ok).WithSync();
-                return false;
+                return await this.FalharAoSalvar($"Falha ao salvar: {configurarControladorFluxo}").WithSync();
             }
         }
         else
         {
-            await this.MessageDialog.ShowAsync(
-                $"Falha ao salvar: {avisosLeitura}",
-                "Falha",
-                EventLevel.Error,
-                MessageDialogResult.Ok).WithSync();
-            return false;
+            return await this.FalharAoSalvar($"Falha ao salvar: {avisosLeitura}").WithSync();
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// Shows why a save failed and returns false, so a save method can end with it.
+    /// </summary>
+    private async Task<bool> FalharAoSalvar(string mensagem)
+    {
+        await this.MessageDialog.ShowAsync(mensagem, "Falha", EventLevel.Error, MessageDialogResult.Ok).WithSync();
+        return false;
     }
 
     /// <summary>
