@@ -590,37 +590,28 @@ public class ModeloApresentacaoConfiguracaoDeFluxoDoOperador
         bool result = await ModeloControlador!.SalvarConfiguracao().WithSync();
         IdentidadeComponenteTeorico? idComponenteTeorico = ObterComponenteTeorico(indexProdutoSelecionado);
 
-        // Keeping Salvar enabled after a failure lets the operator retry without editing again.
+        if (result && idComponenteTeorico is not null)
+        {
+            if (InfoTipoControle == StringsLiquido.TipoControladorIncremental)
+            {
+                result &= await SalvarConfiguracaoControladorFluxoIncremental(idComponenteTeorico).WithSync();
+            }
+            else if (InfoTipoControle == StringsLiquido.TipoControladorPosicional)
+            {
+                result &= await SalvarConfiguracaoControladorFluxoPosicional(idComponenteTeorico).WithSync();
+            }
+            else
+            {
+                await MessageDialog.ShowAsync(
+                        StringsLiquido.TipoControleInvalido,
+                        null,
+                        EventLevel.Error);
+            }
+        }
+
+        // A failed save, and a flow controller that refuses the constant, keep Salvar enabled, so
+        // the operator can retry without editing again.
         if (!result || idComponenteTeorico is null)
-        {
-            await MessageDialog.ShowAsync(
-                    StringsLiquido.ErroSalvar,
-                    null,
-                    EventLevel.Error);
-
-            IsSalvarEnabled = true;
-
-            return;
-        }
-
-        if (InfoTipoControle == StringsLiquido.TipoControladorIncremental)
-        {
-            result &= await SalvarConfiguracaoControladorFluxoIncremental(idComponenteTeorico).WithSync();
-        }
-        else if (InfoTipoControle == StringsLiquido.TipoControladorPosicional)
-        {
-            result &= await SalvarConfiguracaoControladorFluxoPosicional(idComponenteTeorico).WithSync();
-        }
-        else
-        {
-            await MessageDialog.ShowAsync(
-                    StringsLiquido.TipoControleInvalido,
-                    null,
-                    EventLevel.Error);
-        }
-
-        // A flow controller that refuses the constant is reported like a failed save.
-        if (!result)
         {
             await MessageDialog.ShowAsync(
                     StringsLiquido.ErroSalvar,
